@@ -1,0 +1,13 @@
+using System.Configuration;
+
+namespace PrisaRix.WindowsService
+{
+	public static class ApplicationSettingsBaseExtension
+	{
+		public static string GetConfigFilePath(this ApplicationSettingsBase obj)
+		{
+			var type = (System.Type) obj.Context["SettingsClassType"];
+			return UserlessSettingsProvider.GetConfigFilePath(type.Name);
+		}
+	}
+}
