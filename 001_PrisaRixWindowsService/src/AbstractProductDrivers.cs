@@ -8,7 +8,7 @@ using PrisaRix.Core.Drivers.Models;
 using PrisaRix.Core.Utilities;
 using Microsoft.Win32;
 using System.Management;
-using PrisaRix.Core.k;
+using static PrisaRix.Core.Constants;
 using Version = PrisaRix.WindowsService.Scanning.Version;
 
 namespace PrisaRix.WindowsService

@@ -1,4 +1,4 @@
-using System.Configuration;
+using System.Configuration; using PrisaRix.Core;
 
 namespace PrisaRix.WindowsService
 {

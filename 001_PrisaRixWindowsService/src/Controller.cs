@@ -310,6 +310,11 @@ namespace PrisaRix.WindowsService {
             CancelAllUpdates();
         }
 
+        private void OnResumeAllOperations() {
+            Log.Info("\tUI app sent request to resume all operations.");
+            _downloadManager.ResumeAll(true);
+        }
+
         private void CancelAllUpdates() {
             ResetController();
             AppStateData.AppState = AppState.ScanCanceled;

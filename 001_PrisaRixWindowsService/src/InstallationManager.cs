@@ -11,7 +11,7 @@ using log4net;
 using System.Diagnostics.CodeAnalysis;
 using PrisaRix.Core;
 using PrisaRix.Core.Drivers.Models;
-using PrisaRix.Core.Drivers.Models.SystemUpdateInfo;
+using static PrisaRix.Core.Drivers.Models.SystemUpdateInfo; using WCF = PrisaRix.Core.WCF;
 
 namespace PrisaRix.WindowsService
 {

@@ -239,6 +239,18 @@ namespace PrisaRix.WindowsService
 				OnRequestState();
 		}
 
+		public void PauseAllOperations()
+		{
+			if (OnPauseAllOperations != null)
+				OnPauseAllOperations();
+		}
+
+		public void ResumeAllOperations()
+		{
+			if (OnResumeAllOperations != null)
+				OnResumeAllOperations();
+		}
+
 #endregion
 
 #region Service => UI

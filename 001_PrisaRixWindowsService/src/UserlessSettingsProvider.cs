@@ -4,7 +4,7 @@ using System.IO;
 using System.Xml;
 using log4net;
 
-namespace PrisaRix.WindowsService
+namespace PrisaRix.Core
 {
 	public class UserlessSettingsProvider : SettingsProvider
 	{
@@ -174,11 +174,11 @@ namespace PrisaRix.WindowsService
 				val = null;
 			}
 			if (val != null)
-				val.InnerText = propVal.SerializedValue.ToString();
+				val.InnerText = Convert.ToString(propVal.SerializedValue);
 			else
 			{
 				val = SettingsXML.CreateElement(propVal.Name);
-				val.InnerText = propVal.SerializedValue.ToString();
+				val.InnerText = Convert.ToString(propVal.SerializedValue);
 
 				SettingsXML.SelectSingleNode(SettingsRoot).
 					AppendChild(val);
@@ -354,11 +354,11 @@ namespace PrisaRix.WindowsService
 				val = null;
 			}
 			if (val != null)
-				val.InnerText = propVal.SerializedValue.ToString();
+				val.InnerText = Convert.ToString(propVal.SerializedValue);
 			else
 			{
 				val = SettingsXML.CreateElement(propVal.Name);
-				val.InnerText = propVal.SerializedValue.ToString();
+				val.InnerText = Convert.ToString(propVal.SerializedValue);
 
 				SettingsXML.SelectSingleNode(SettingsRoot).
 					AppendChild(val);

@@ -7,7 +7,7 @@ using System.Xml.Schema;
 using System.Xml.Serialization;
 using PrisaRix.Core;
 using PrisaRix.Core.Drivers.Models;
-using PrisaRix.Core.Drivers.Models.SystemUpdateInfo;
+using static PrisaRix.Core.Drivers.Models.SystemUpdateInfo;
 using log4net;
 
 namespace PrisaRix.WindowsService.DownloadManagerImpl

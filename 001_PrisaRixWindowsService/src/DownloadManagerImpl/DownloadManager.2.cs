@@ -1,7 +1,7 @@
 using System;
 using System.Security.Principal;
 using BackgroundCopyManager;
-using PrisaRix.Core.Drivers.Models.SystemUpdateInfo;
+using static PrisaRix.Core.Drivers.Models.SystemUpdateInfo;
 using log4net;
 
 namespace PrisaRix.WindowsService.DownloadManagerImpl

@@ -6,7 +6,7 @@ using System.Threading;
 using DawsClient;
 using PrisaRix.Core;
 using PrisaRix.Core.Drivers.Models;
-using PrisaRix.Core.Drivers.Models.SystemUpdateInfo;
+using static PrisaRix.Core.Drivers.Models.SystemUpdateInfo;
 using log4net;
 
 namespace PrisaRix.WindowsService.DownloadManagerImpl

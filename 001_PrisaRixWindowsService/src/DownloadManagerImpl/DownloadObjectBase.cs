@@ -1,6 +1,6 @@
 using PrisaRix.Core;
 using PrisaRix.Core.Drivers.Models;
-using PrisaRix.Core.Drivers.Models.SystemUpdateInfo;
+using static PrisaRix.Core.Drivers.Models.SystemUpdateInfo;
 using System;
 using BIT;
 

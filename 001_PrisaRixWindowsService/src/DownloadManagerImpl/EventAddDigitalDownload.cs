@@ -1,4 +1,4 @@
-using PrisaRix.Core.Drivers.Models.SystemUpdateInfo;
+using static PrisaRix.Core.Drivers.Models.SystemUpdateInfo;
 
 namespace PrisaRix.WindowsService.DownloadManagerImpl
 {

@@ -1,6 +1,6 @@
 using System;
 using BackgroundCopyManager;
-using PrisaRix.Core.Drivers.Models.SystemUpdateInfo;
+using static PrisaRix.Core.Drivers.Models.SystemUpdateInfo;
 
 namespace PrisaRix.WindowsService.DownloadManagerImpl
 {

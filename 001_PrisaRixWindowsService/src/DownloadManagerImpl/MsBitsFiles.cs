@@ -5,7 +5,7 @@ namespace PrisaRix.WindowsService.DownloadManagerImpl
 	public class MsBitsFiles : MsBitsEnum<IBackgroundCopyFile>
 	{
 		public MsBitsFiles(IEnumBackgroundCopyFiles files)
-			: base(() =>
+			: base(() => files.Reset(), () =>
 				{
 					IBackgroundCopyFile current = null;
 

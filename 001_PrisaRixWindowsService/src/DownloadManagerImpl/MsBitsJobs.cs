@@ -5,7 +5,7 @@ namespace PrisaRix.WindowsService.DownloadManagerImpl
 	public class MsBitsJobs : MsBitsEnum<IBackgroundCopyJob>
 	{
 		public MsBitsJobs(IEnumBackgroundCopyJobs jobs)
-			: base(() =>
+			: base(() => jobs.Reset(), () =>
 				{
 					IBackgroundCopyJob current = null;
 

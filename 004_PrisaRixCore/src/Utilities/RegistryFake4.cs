@@ -1,0 +1,32 @@
+using System;
+using Microsoft.Win32;
+
+namespace PrisaRix.Core.Utilities {
+    /// <summary>
+    /// Opens a registry key by its full name ("HKEY_LOCAL_MACHINE\...") in the 64-bit or the 32-bit registry view.
+    /// </summary>
+    public static class RegistryFake4 {
+        public enum RegistryView {
+            Registry64,
+            Registry32
+        }
+
+        public static RegistryKey GetKeyFromKeyName(string keyName, RegistryView view, bool writable) {
+            int separator = keyName.IndexOf('\\');
+            string hiveName = separator < 0 ? keyName : keyName.Substring(0, separator);
+            string subKeyName = separator < 0 ? string.Empty : keyName.Substring(separator + 1);
+
+            RegistryHive hive;
+            switch (hiveName.ToUpperInvariant()) {
+                case "HKEY_LOCAL_MACHINE": hive = RegistryHive.LocalMachine; break;
+                case "HKEY_CURRENT_USER": hive = RegistryHive.CurrentUser; break;
+                case "HKEY_CLASSES_ROOT": hive = RegistryHive.ClassesRoot; break;
+                case "HKEY_USERS": hive = RegistryHive.Users; break;
+                default: throw new ArgumentException("Unknown registry hive: " + hiveName, "keyName");
+            }
+
+            var baseKey = RegistryKey.OpenBaseKey(hive, view == RegistryView.Registry64 ? Microsoft.Win32.RegistryView.Registry64 : Microsoft.Win32.RegistryView.Registry32);
+            return baseKey.OpenSubKey(subKeyName, writable);
+        }
+    }
+}

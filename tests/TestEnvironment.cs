@@ -1,0 +1,104 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using log4net;
+using log4net.Appender;
+using log4net.Repository.Hierarchy;
+using PrisaRix.Core;
+using PrisaRix.WindowsService;
+
+namespace PrisaRix.Tests
+{
+    /// <summary>
+    /// Prepares the tests' update server (a copy of stubs/server beside the test binaries, read through file:
+    /// URIs) and the DAWS stand-in's file, and starts the service in this process, once per test process.
+    /// </summary>
+    public static class TestEnvironment
+    {
+        private static readonly object Sync = new object();
+        private static bool _prepared;
+        private static bool _serviceStarted;
+
+        private class StartableUpdateService : UpdateService
+        {
+            public void Start()
+            {
+                OnStart(null);
+            }
+        }
+
+        public static string BinDirectory
+        {
+            get { return AppDomain.CurrentDomain.BaseDirectory.TrimEnd('/'); }
+        }
+
+        public static string ServerDirectory
+        {
+            get { return Path.Combine(BinDirectory, "server"); }
+        }
+
+        public static string DawsLog
+        {
+            get { return Path.Combine(BinDirectory, "daws-events.log"); }
+        }
+
+        public static string RepositoryRoot
+        {
+            get
+            {
+                var dir = new DirectoryInfo(BinDirectory);
+                while (!File.Exists(Path.Combine(dir.FullName, "PrisaRix.sln")))
+                    dir = dir.Parent;
+                return dir.FullName;
+            }
+        }
+
+        public static void Prepare()
+        {
+            lock (Sync)
+            {
+                if (_prepared)
+                    return;
+                Environment.SetEnvironmentVariable("PRISARIX_DAWS_LOG", DawsLog);
+                var prepare = Process.Start(new ProcessStartInfo("bash",
+                    string.Format("\"{0}\" \"{1}\"", Path.Combine(RepositoryRoot, "stubs", "server", "prepare.sh"), ServerDirectory))
+                {
+                    UseShellExecute = false
+                });
+                prepare.WaitForExit();
+                if (prepare.ExitCode != 0)
+                    throw new InvalidOperationException("stubs/server/prepare.sh failed with exit code " + prepare.ExitCode);
+                _prepared = true;
+            }
+        }
+
+        /// <summary>
+        /// Starts UpdateService as the service host does (OnStart), once per test process: Controller.Initialize
+        /// subscribes the session's handlers, so it must run only once in a process, as in the service.
+        /// </summary>
+        public static void StartService()
+        {
+            lock (Sync)
+            {
+                if (_serviceStarted)
+                    return;
+                Prepare();
+                Logging.GetWinServiceLogger();
+                var log = new MemoryAppender();
+                log.ActivateOptions();
+                var root = ((Hierarchy)LogManager.GetRepository()).Root;
+                root.AddAppender(log);
+                new StartableUpdateService().Start();
+                string[] results = { "Receiver Started", "Receiver Failed to Start." };
+                for (var i = 0; i < 900 && !log.GetEvents().Any(e => results.Contains(e.RenderedMessage)); i++)
+                    Thread.Sleep(100);
+                root.RemoveAppender(log);
+                if (!log.GetEvents().Any(e => e.RenderedMessage == "Receiver Started"))
+                    throw new InvalidOperationException("The service did not start its receiver.");
+                _serviceStarted = true;
+            }
+        }
+    }
+}
