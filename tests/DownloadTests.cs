@@ -25,20 +25,9 @@ namespace PrisaRix.Tests
     public class DownloadTests
     {
         private static readonly string Dir = Path.Combine(Path.GetTempPath(), "prisarix-download-tests");
-        private static readonly object StartLock = new object();
-
-        /// <summary>Controller.Initialize subscribes the session's delegates, so it runs once per test process.</summary>
         private static Controller StartedController()
         {
-            lock (StartLock)
-            {
-                if (!DownloadManager.Instance.Initialized)
-                {
-                    if (AppConfigUtil.GetAppConfig() == null)
-                        TestEnvironment.Prepare();
-                    Assert.True(Controller.Instance.Initialize());
-                }
-            }
+            TestEnvironment.StartService();
             return Controller.Instance;
         }
 

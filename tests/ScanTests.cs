@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Collections.Specialized;
-using System.Configuration;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -24,16 +23,13 @@ namespace PrisaRix.Tests
     {
         private const string PowerManagerKey = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\{6F1B3C2A-7E4D-4B7A-9C11-2D5E8F0A4B31}";
         private const string NetworkDup = "drivers/network/Network_Driver_R301544.exe";
-        private static readonly object StartLock = new object();
         private static readonly string SampleMachine = Path.Combine(TestEnvironment.RepositoryRoot, "stubs", "machine", "sample.machine");
         private readonly string _machineFile = Path.GetTempFileName();
         private readonly string _machine = Environment.GetEnvironmentVariable("PRISARIX_MACHINE");
-        private readonly string _serverUri = ConfigurationManager.AppSettings["UpdateServerUri"];
 
         public ScanTests()
         {
             TestEnvironment.Prepare();
-            SetServerUri(new Uri(TestEnvironment.ServerDirectory + "/").AbsoluteUri);
             Environment.SetEnvironmentVariable("PRISARIX_MACHINE", SampleMachine);
             RegistryHelper.SaveSetting(k.ConfigKey.Criticality, 2);
             RegistryHelper.SaveSetting(k.ConfigKey.Debug_UseTestServerCatalogs, 0);
@@ -48,7 +44,6 @@ namespace PrisaRix.Tests
             RegistryHelper.SaveSetting(k.ConfigKey.Criticality, 2);
             SetInstalledPowerManager("2.0.3");
             SetBiosAttempts("A00", 0);
-            SetServerUri(_serverUri);
             File.Delete(_machineFile);
         }
 
@@ -59,18 +54,6 @@ namespace PrisaRix.Tests
             public List<UpdateInfo> Map(SystemUpdateInfo scanned, List<UpdateInfo> catalog) { return MapScannedDrivers(scanned, catalog); }
             public UpdateInfo Bios(SystemUpdateInfo scanned, List<UpdateInfo> catalog) { return MapScannedBIOS(scanned, catalog); }
             public List<UpdateInfo> Apps(List<UpdateInfo> catalog) { return MapScannedApps(catalog); }
-        }
-
-        private static void SetServerUri(string uri)
-        {
-            if (uri == null || ConfigurationManager.AppSettings["UpdateServerUri"] == uri)
-                return;
-            var file = new ExeConfigurationFileMap { ExeConfigFilename = AppDomain.CurrentDomain.SetupInformation.ConfigurationFile };
-            var config = ConfigurationManager.OpenMappedExeConfiguration(file, ConfigurationUserLevel.None);
-            config.AppSettings.Settings.Remove("UpdateServerUri");
-            config.AppSettings.Settings.Add("UpdateServerUri", uri);
-            config.Save(ConfigurationSaveMode.Modified);
-            ConfigurationManager.RefreshSection("appSettings");
         }
 
         private static void SetInstalledPowerManager(string version)
@@ -177,11 +160,7 @@ namespace PrisaRix.Tests
         [Fact]
         public void PollForUpdates_OffersTheSampleMachinesUpdates()
         {
-            lock (StartLock)
-            {
-                if (!DownloadManager.Instance.Initialized)
-                    Assert.True(Controller.Instance.Initialize());
-            }
+            TestEnvironment.StartService();
             Assert.True(WaitFor(() => Controller.Instance.AppStateData.AppState != AppState.DownloadTaskInitializing &&
                                       Controller.Instance.AppStateData.AppState != AppState.InstallationTaskInitializing, 60));
             State.Default.YellowBangs = null;

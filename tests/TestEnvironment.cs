@@ -62,6 +62,7 @@ namespace PrisaRix.Tests
                 if (_prepared)
                     return;
                 Environment.SetEnvironmentVariable("PRISARIX_DAWS_LOG", DawsLog);
+                Environment.SetEnvironmentVariable("PRISARIX_MACHINE_STATE", Path.Combine(BinDirectory, "machine.state"));
                 var prepare = Process.Start(new ProcessStartInfo("bash",
                     string.Format("\"{0}\" \"{1}\"", Path.Combine(RepositoryRoot, "stubs", "server", "prepare.sh"), ServerDirectory))
                 {

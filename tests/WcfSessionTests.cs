@@ -18,20 +18,9 @@ namespace PrisaRix.Tests
     /// </summary>
     public class WcfSessionTests
     {
-        private static readonly object StartLock = new object();
-
-        /// <summary>Controller.Initialize subscribes the session's delegates, so it runs once per test process.</summary>
         private static Controller StartedController()
         {
-            lock (StartLock)
-            {
-                if (!DownloadManager.Instance.Initialized)
-                {
-                    if (AppConfigUtil.GetAppConfig() == null)
-                        TestEnvironment.Prepare();
-                    Assert.True(Controller.Instance.Initialize());
-                }
-            }
+            TestEnvironment.StartService();
             return Controller.Instance;
         }
 

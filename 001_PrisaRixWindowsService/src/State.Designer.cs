@@ -125,6 +125,7 @@ namespace PrisaRix.WindowsService {
         [global::System.Configuration.UserScopedSettingAttribute()]
         [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
         [global::System.Configuration.DefaultSettingValueAttribute("0")]
+        [global::System.Configuration.SettingsProviderAttribute(typeof(global::PrisaRix.Core.UserlessSettingsProviderPersistent))]
         public int NumUpgradesCompleted {
             get {
                 return ((int)(this["NumUpgradesCompleted"]));
@@ -136,6 +137,7 @@ namespace PrisaRix.WindowsService {
         
         [global::System.Configuration.UserScopedSettingAttribute()]
         [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.SettingsProviderAttribute(typeof(global::PrisaRix.Core.UserlessSettingsProviderPersistent))]
         public global::System.DateTime LastUpgradeTime {
             get {
                 if ((this["LastUpgradeTime"] == null)) {

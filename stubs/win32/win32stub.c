@@ -333,7 +333,7 @@ EXPORT int32_t CoInitializeSecurity(void *sd, int32_t authSvcCount, void *authSv
 #define SPDRP_DEVICE_STATUS 0x22 /* SPDRP_INSTALL_STATE: DWORD, 0 = installed and working */
 #define REG_DWORD 4
 #define REG_MULTI_SZ 7
-#define MAX_DEVICE_SETS 4096
+#define DEVICE_SET_SLOTS 64
 
 typedef struct {
     uint32_t cbSize;
@@ -343,23 +343,35 @@ typedef struct {
 } SP_DEVINFO_DATA;
 
 typedef struct { WCHAR16 *hardwareIds; uint32_t hardwareIdsBytes; uint32_t status; } device_t;
-typedef struct { device_t *devices; int count; } device_set_t;
+typedef struct { intptr_t handle; device_t *devices; int count; } device_set_t;
 
-static device_set_t g_sets[MAX_DEVICE_SETS];
-static int g_set_count;
+/* The caller never destroys its sets (one per WMI row), so the last DEVICE_SET_SLOTS sets are kept and the
+ * oldest is dropped; a handle is a counter, so a dropped set's handle is refused. */
+static device_set_t g_sets[DEVICE_SET_SLOTS];
+static intptr_t g_last_handle;
 
 static device_set_t *device_set(void *handle)
 {
-    intptr_t index = (intptr_t)handle;
-    return (index >= 1 && index <= g_set_count) ? &g_sets[index - 1] : NULL;
+    intptr_t h = (intptr_t)handle;
+    device_set_t *set = h >= 1 ? &g_sets[h % DEVICE_SET_SLOTS] : NULL;
+    return (set && set->handle == h) ? set : NULL;
 }
 
-/* The handle is a small index (the scanner checks it with IntPtr.ToInt32()); sets live for the process. */
+static void device_set_free(device_set_t *set)
+{
+    int i;
+    for (i = 0; i < set->count; i++)
+        free(set->devices[i].hardwareIds);
+    free(set->devices);
+    memset(set, 0, sizeof *set);
+}
+
+/* The handle is a small number (the scanner checks it with IntPtr.ToInt32()). */
 EXPORT void *SetupDiGetClassDevsW(const void *classGuid, const WCHAR16 *enumerator, void *hwndParent, DWORD flags)
 {
     machine_t m;
     const section_t *s;
-    device_set_t set = { NULL, 0 };
+    device_set_t set = { 0, NULL, 0 };
     void *handle;
     int err = machine_load(&m), i;
 
@@ -395,13 +407,12 @@ EXPORT void *SetupDiGetClassDevsW(const void *classGuid, const WCHAR16 *enumerat
     machine_free(&m);
 
     pthread_mutex_lock(&g_lock);
-    if (g_set_count >= MAX_DEVICE_SETS) {
-        pthread_mutex_unlock(&g_lock);
-        errno = ERROR_NOT_SUPPORTED;
-        return INVALID_HANDLE_VALUE;
-    }
-    g_sets[g_set_count++] = set;
-    handle = (void *)(intptr_t)g_set_count;
+    if (g_last_handle == INT32_MAX)
+        g_last_handle = 0;
+    set.handle = ++g_last_handle;
+    device_set_free(&g_sets[set.handle % DEVICE_SET_SLOTS]);
+    g_sets[set.handle % DEVICE_SET_SLOTS] = set;
+    handle = (void *)set.handle;
     pthread_mutex_unlock(&g_lock);
     errno = ERROR_SUCCESS;
     return handle;

@@ -25,8 +25,10 @@ namespace PrisaRix.Core.Utilities {
                 default: throw new ArgumentException("Unknown registry hive: " + hiveName, "keyName");
             }
 
-            var baseKey = RegistryKey.OpenBaseKey(hive, view == RegistryView.Registry64 ? Microsoft.Win32.RegistryView.Registry64 : Microsoft.Win32.RegistryView.Registry32);
-            return baseKey.OpenSubKey(subKeyName, writable);
+            // The 32-bit view of SOFTWARE is its WOW6432Node subkey seen from the 64-bit view (Mono keeps one view only).
+            if (view == RegistryView.Registry32 && subKeyName.StartsWith(@"SOFTWARE\", StringComparison.OrdinalIgnoreCase))
+                subKeyName = @"SOFTWARE\WOW6432Node\" + subKeyName.Substring(@"SOFTWARE\".Length);
+            return RegistryKey.OpenBaseKey(hive, Microsoft.Win32.RegistryView.Registry64).OpenSubKey(subKeyName, writable);
         }
     }
 }

@@ -52,7 +52,7 @@ namespace PrisaRix.Core.Drivers.Models {
             public List<SystemInformation.OSIdentification> OSInfo;
             public List<string> LOBInfo;
             public List<string> SystemIDInfo;
-            public string pnpIdString;
+            private string _pnpIdString;
             public string display;
             public string packageID;
             public string packageType;
@@ -99,6 +99,15 @@ namespace PrisaRix.Core.Drivers.Models {
                 catalogPosition = other.catalogPosition;
                 status = other.status;
                 Installed = other.Installed;
+            }
+
+            /// <summary>
+            /// The ID of the scanned device a driver is for; an app or BIOS package has none, so its package ID stands
+            /// in (the Controller and the tray tell the updates apart by it: Update.UniqueID).
+            /// </summary>
+            public string pnpIdString {
+                get { return _pnpIdString ?? packageID; }
+                set { _pnpIdString = value; }
             }
 
             /// <summary>
