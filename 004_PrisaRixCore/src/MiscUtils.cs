@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using System.Management;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Xml;
@@ -45,14 +44,14 @@ namespace PrisaRix.Core {
         #region System
 
         public static bool SystemIsTorritix {
-            get { return QueryFirst("SELECT Manufacturer FROM Win32_ComputerSystem", "Manufacturer").IndexOf("Torritix", StringComparison.OrdinalIgnoreCase) >= 0; }
+            get { return WMIUtils.QueryFirst(WMIUtils.CimV2Namespace, "SELECT Manufacturer FROM Win32_ComputerSystem", "Manufacturer").IndexOf("Torritix", StringComparison.OrdinalIgnoreCase) >= 0; }
         }
 
         /// <summary>
         /// The catalogs' OS code of this system: W7/W8/WB for Windows 7/8/8.1, then 32 or 64.
         /// </summary>
         public static string GetTorritixOsVersion() {
-            var version = new Version(QueryFirst("SELECT Version FROM Win32_OperatingSystem", "Version"));
+            var version = new Version(WMIUtils.QueryFirst(WMIUtils.CimV2Namespace, "SELECT Version FROM Win32_OperatingSystem", "Version"));
             string family;
             switch (version.Major + "." + version.Minor) {
                 case "6.1": family = "W7"; break;
@@ -60,14 +59,14 @@ namespace PrisaRix.Core {
                 case "6.3": family = "WB"; break;
                 default: family = "W" + version.Major; break;
             }
-            return family + (QueryFirst("SELECT SystemType FROM Win32_ComputerSystem", "SystemType").StartsWith("x64", StringComparison.OrdinalIgnoreCase) ? "64" : "32");
+            return family + (WMIUtils.QueryFirst(WMIUtils.CimV2Namespace, "SELECT SystemType FROM Win32_ComputerSystem", "SystemType").StartsWith("x64", StringComparison.OrdinalIgnoreCase) ? "64" : "32");
         }
 
         /// <summary>
         /// The line of business (product line) of this system: its model.
         /// </summary>
         public static string GetTorritixLob() {
-            return QueryFirst("SELECT Model FROM Win32_ComputerSystem", "Model");
+            return WMIUtils.QueryFirst(WMIUtils.CimV2Namespace, "SELECT Model FROM Win32_ComputerSystem", "Model");
         }
 
         /// <summary>
@@ -80,16 +79,6 @@ namespace PrisaRix.Core {
             using (var sessionManager = Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Control\Session Manager")) {
                 return cbs != null || wu != null || (sessionManager != null && sessionManager.GetValue("PendingFileRenameOperations") != null);
             }
-        }
-
-        private static string QueryFirst(string query, string property) {
-            using (var searcher = new ManagementObjectSearcher(query)) {
-                foreach (ManagementBaseObject queryObj in searcher.Get()) {
-                    if (queryObj[property] != null)
-                        return queryObj[property].ToString().Trim();
-                }
-            }
-            return string.Empty;
         }
 
         #endregion

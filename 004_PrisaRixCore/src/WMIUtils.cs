@@ -10,7 +10,7 @@ namespace PrisaRix.Core {
     public static class WMIUtils {
         private static readonly ILog Log = Logging.GetWinServiceLogger();
 
-        private const string CimV2Namespace = @"root\CIMV2";
+        internal const string CimV2Namespace = @"root\CIMV2";
         private const int MonitorRunning = 3;
         /// <summary>The BIOS vendor's WMI provider (BIOS passwords).</summary>
         private const string BiosVendorNamespace = @"root\Torritix\BIOS";
