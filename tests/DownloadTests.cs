@@ -134,6 +134,33 @@ namespace PrisaRix.Tests
         }
 
         [Fact]
+        public void PauseAll_StopsTheJob_AndResumeAllRevivesIt()
+        {
+            var controller = StartedController();
+            var server = new TcpListener(IPAddress.Loopback, 0);
+            server.Start();
+            try
+            {
+                var pnp = Package("R9601", 1000, "http://localhost:" + ((IPEndPoint)server.LocalEndpoint).Port + "/R9601.exe");
+                Download(controller, pnp);
+                Func<bool> connecting = () => State.Default.Downloads.WorkingList.Any(i =>
+                    i.State == GenericDownloadState.Connecting || i.State == GenericDownloadState.TemporaryError);
+                Assert.True(WaitFor(connecting));
+
+                UiPrisaRixWcfSession.OnPauseAllOperations();
+                Assert.True(WaitFor(() => State.Default.Downloads.WorkingList.Single().State == GenericDownloadState.Stopped));
+
+                UiPrisaRixWcfSession.OnResumeAllOperations();
+                Assert.True(WaitFor(connecting));
+                UiPrisaRixWcfSession.OnCancelDownloads();
+            }
+            finally
+            {
+                server.Stop();
+            }
+        }
+
+        [Fact]
         public void Download_OfAMissingFileDeletesTheJobAndLeavesTheUpdatePending()
         {
             var controller = StartedController();
