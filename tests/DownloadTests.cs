@@ -22,6 +22,7 @@ namespace PrisaRix.Tests
     /// Downloads as the tray asks for them: the session's Download/CancelDownloads go to the Controller, which queues
     /// them on the DownloadManager, whose MsBitsWrapper jobs download file: and http: URIs.
     /// </summary>
+    [Collection("Service")]
     public class DownloadTests
     {
         private static readonly string Dir = Path.Combine(Path.GetTempPath(), "prisarix-download-tests");

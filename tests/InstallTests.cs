@@ -21,6 +21,7 @@ namespace PrisaRix.Tests
     /// the DUPs (stubs/server/tools/Dup.cs: each logs its arguments to PRISARIX_DUP_LOG and exits with its code); the
     /// native stand-in records restore points and reboot requests in the machine state file (PRISARIX_MACHINE_STATE).
     /// </summary>
+    [Collection("Service")]
     public class InstallTests : IDisposable
     {
         private static readonly string Dups = Path.Combine(TestEnvironment.BinDirectory, "install-dups");

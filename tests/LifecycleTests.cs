@@ -24,6 +24,7 @@ namespace PrisaRix.Tests
     /// The service's lifecycle jobs: heartbeat telemetry (DAWS stand-in file), power events, self-upgrade at a poll
     /// (the stand-in server's test app config names client 1.0.1.0), State settings kept across starts, event log.
     /// </summary>
+    [Collection("Service")]
     public class LifecycleTests
     {
         private static readonly string OneTimePing = k.ConfigKey.LoggedOneTimePing + "_" + typeof(UpdateService).Assembly.GetName().Version;

@@ -19,6 +19,7 @@ namespace PrisaRix.Tests
     /// Check for updates: the stand-in machine (stubs/machine/sample.machine, or a variant named by PRISARIX_MACHINE)
     /// scanned by the service and matched against the prepared stand-in update server (stubs/server).
     /// </summary>
+    [Collection("Service")]
     public class ScanTests : IDisposable
     {
         private const string PowerManagerKey = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\{6F1B3C2A-7E4D-4B7A-9C11-2D5E8F0A4B31}";

@@ -14,6 +14,7 @@ namespace PrisaRix.Tests
     /// <summary>
     /// The service starts (OnStart → Controller.Initialize: session host, app config, working thread) and stops.
     /// </summary>
+    [Collection("Service")]
     public class ServiceTests
     {
         [Fact]

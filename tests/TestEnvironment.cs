@@ -7,7 +7,9 @@ using log4net;
 using log4net.Appender;
 using log4net.Repository.Hierarchy;
 using PrisaRix.Core;
+using PrisaRix.Core.WCF;
 using PrisaRix.WindowsService;
+using Xunit;
 
 namespace PrisaRix.Tests
 {
@@ -99,6 +101,31 @@ namespace PrisaRix.Tests
                 if (!log.GetEvents().Any(e => e.RenderedMessage == "Receiver Started"))
                     throw new InvalidOperationException("The service did not start its receiver.");
                 _serviceStarted = true;
+            }
+        }
+    }
+
+    /// <summary>
+    /// The tests that use the service run in one collection; at its end the service is shut down as on a stop, so
+    /// no working thread is left when the test domain unloads.
+    /// </summary>
+    [CollectionDefinition("Service")]
+    public class ServiceCollection : ICollectionFixture<ServiceCollection.Shutdown>
+    {
+        public class Shutdown : IDisposable
+        {
+            public void Dispose()
+            {
+                PrisaRixWcfClient.CloseConnection();
+                try
+                {
+                    Controller.Instance.ShutDownService();
+                }
+                catch (NullReferenceException)
+                {
+                    // After a BIOS install InstallationManager.Dispose finds its install flag set with no package
+                    // (InstallBIOS raises InstallStarted only; the machine reboots); its thread is stopped by then.
+                }
             }
         }
     }

@@ -16,6 +16,7 @@ namespace PrisaRix.Tests
     /// The tray's session with the service: the Controller hosts UiPrisaRixWcfSession on its net.pipe endpoint and a
     /// real PrisaRixWcfClient (or a bare channel of the contract) connects to it through the stand-in transport.
     /// </summary>
+    [Collection("Service")]
     public class WcfSessionTests
     {
         private static Controller StartedController()
