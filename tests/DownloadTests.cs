@@ -14,6 +14,7 @@ using PrisaRix.Core.WCF;
 using PrisaRix.WindowsService;
 using PrisaRix.WindowsService.DownloadManagerImpl;
 using Xunit;
+using static PrisaRix.Tests.TestEnvironment;
 using static PrisaRix.Core.Drivers.Models.SystemUpdateInfo;
 
 namespace PrisaRix.Tests
@@ -57,12 +58,6 @@ namespace PrisaRix.Tests
         {
             controller.DriverUpdatesFoundState = new PnpDeviceList { PnPDeviceList = packages.ToList() };
             UiPrisaRixWcfSession.OnDownload(packages.Select(p => new Update { UniqueID = p.pnpIdString }).ToList());
-        }
-
-        private static bool WaitFor(Func<bool> condition)
-        {
-            for (var i = 0; i < 300 && !condition(); i++) Thread.Sleep(100);
-            return condition();
         }
 
         private static List<IBackgroundCopyJob> BitsJobs()

@@ -12,6 +12,7 @@ using PrisaRix.Core.WCF;
 using PrisaRix.WindowsService;
 using PrisaRix.WindowsService.DownloadManagerImpl;
 using Xunit;
+using static PrisaRix.Tests.TestEnvironment;
 using static PrisaRix.Core.Drivers.Models.SystemUpdateInfo;
 
 namespace PrisaRix.Tests
@@ -63,12 +64,6 @@ namespace PrisaRix.Tests
         {
             TestEnvironment.StartService();
             return Controller.Instance;
-        }
-
-        private static bool WaitFor(Func<bool> condition, int seconds = 30)
-        {
-            for (var i = 0; i < seconds * 20 && !condition(); i++) Thread.Sleep(50);
-            return condition();
         }
 
         private static string Md5(string file)

@@ -17,6 +17,7 @@ using PrisaRix.Core.Localization;
 using PrisaRix.Core.WCF;
 using PrisaRix.WindowsService;
 using Xunit;
+using static PrisaRix.Tests.TestEnvironment;
 
 namespace PrisaRix.Tests
 {
@@ -52,12 +53,6 @@ namespace PrisaRix.Tests
             public string Text { get { return string.Join("\n", _log.GetEvents().Select(e => e.RenderedMessage + " " + e.ExceptionObject)); } }
             public void Dispose() { Root.RemoveAppender(_log); }
             private static Logger Root { get { return ((Hierarchy)LogManager.GetRepository()).Root; } }
-        }
-
-        private static bool WaitFor(Func<bool> condition, int seconds = 10)
-        {
-            for (var i = 0; i < seconds * 10 && !condition(); i++) Thread.Sleep(100);
-            return condition();
         }
 
         /// <summary>The registry values now (null: absent), to put back with Restore.</summary>

@@ -11,6 +11,7 @@ using PrisaRix.Core.WCF;
 using PrisaRix.WindowsService;
 using PrisaRix.WindowsService.DownloadManagerImpl;
 using Xunit;
+using static PrisaRix.Tests.TestEnvironment;
 using static PrisaRix.Core.Drivers.Models.SystemUpdateInfo;
 
 namespace PrisaRix.Tests
@@ -143,12 +144,6 @@ namespace PrisaRix.Tests
                 RemoteFilePath = NetworkDup, pciInfo = ids.ToList(), LOBInfo = new List<string>(), SystemIDInfo = new List<string>(),
                 OSInfo = new List<SystemInformation.OSIdentification> { new SystemInformation.OSIdentification { OSCode = "WB64" } }
             };
-        }
-
-        private static bool WaitFor(Func<bool> condition, int seconds)
-        {
-            for (var i = 0; i < seconds * 20 && !condition(); i++) Thread.Sleep(50);
-            return condition();
         }
 
         #endregion

@@ -57,6 +57,13 @@ namespace PrisaRix.Tests
             }
         }
 
+        public static bool WaitFor(Func<bool> condition, int seconds = 30)
+        {
+            for (var i = 0; i < seconds * 20 && !condition(); i++)
+                Thread.Sleep(50);
+            return condition();
+        }
+
         public static void Prepare()
         {
             lock (Sync)

@@ -9,6 +9,7 @@ using PrisaRix.Core.WCF;
 using PrisaRix.WindowsService;
 using PrisaRix.WindowsService.DownloadManagerImpl;
 using Xunit;
+using static PrisaRix.Tests.TestEnvironment;
 
 namespace PrisaRix.Tests
 {
@@ -23,12 +24,6 @@ namespace PrisaRix.Tests
         {
             TestEnvironment.StartService();
             return Controller.Instance;
-        }
-
-        private static bool WaitFor(Func<bool> condition)
-        {
-            for (var i = 0; i < 100 && !condition(); i++) Thread.Sleep(50);
-            return condition();
         }
 
         /// <summary>A tray app that connected and introduced itself with the tray's key.</summary>
