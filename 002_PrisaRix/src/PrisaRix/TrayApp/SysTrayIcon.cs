@@ -49,17 +49,20 @@ namespace PrisaRix.TrayApp
 
         /// <summary>
         /// The base property is a dependency property; the tray code also sets it from timer threads
-        /// (icon animation), so the value is handed to the icon's own thread.
+        /// (icon animation), so the value is handed to the icon's own thread. The base disposes the icon it
+        /// held whenever the property changes, and the tray code sets its shared icons again and again, so
+        /// the base is given a copy.
         /// </summary>
         public new Icon Icon
         {
             get { return base.Icon; }
             set
             {
+                Icon copy = value == null ? null : (Icon)value.Clone();
                 if (Dispatcher.CheckAccess())
-                    base.Icon = value;
+                    base.Icon = copy;
                 else
-                    Dispatcher.Invoke(() => base.Icon = value);
+                    Dispatcher.Invoke(() => base.Icon = copy);
             }
         }
 
