@@ -14,6 +14,7 @@
  *      GetSystemPowerStatus  = [Power]          WTSGetActiveConsoleSessionId / WTSQueryUserToken = [Session]
  *      EnumDisplayDevices    = [Win32_VideoController] adapters, [Win32_DesktopMonitor] monitors (on adapter 1)
  *      SRSetRestorePointW    = [SystemRestore] (Enabled=0 disables it)
+ *      cdciapi               = [TouchController] (without it CDCI_Connect reports no device)
  *  - What the machine is asked to do is recorded, one tab-separated line each, in the state file (env var
  *    PRISARIX_MACHINE_STATE, else "<machine file>.state"); nothing is really done to this machine:
  *      REBOOT <time> <flags> <reason>                         (ExitWindowsEx; needs SeShutdownPrivilege enabled)
@@ -22,7 +23,6 @@
  *  - Errors are reported as Win32 error codes in errno: Mono's Marshal.GetLastWin32Error reads errno after a
  *    DllImport declared SetLastError=true.
  *  - Tokens are uids and process handles are pids (Mono's WindowsIdentity(IntPtr) reads a token as a uid).
- *  - The touch-controller SDK initializes, but no controller is attached: CDCI_Connect reports no device.
  */
 #define _GNU_SOURCE
 #include <ctype.h>
@@ -918,7 +918,9 @@ EXPORT BOOL SRSetRestorePointW(const RESTOREPOINTINFOW *info, STATEMGRSTATUS *st
 }
 
 /* ------------------------------------------------------------------------------------------------------------
- * cdciapi: touch-controller SDK; no controller is attached to this machine
+ * cdciapi: touch-controller SDK; the controller is the [TouchController] section (Vendor, Product, Revision,
+ * ProjectName, and its EEPROM image as "EEPROM=<address>: <bytes>" lines in hex; bytes not given read 0xFF, as
+ * erased). Without the section no controller is attached. Writes change the image of that connection only.
  * ------------------------------------------------------------------------------------------------------------ */
 
 #define CDCI_SUCCESS 0
@@ -926,9 +928,16 @@ EXPORT BOOL SRSetRestorePointW(const RESTOREPOINTINFOW *info, STATEMGRSTATUS *st
 #define CDCI_ERROR_INVALID_TYPE (-2)
 #define CDCI_ERROR_NO_DEVICE (-3)
 #define CDCI_ERROR_NOT_CONNECTED (-4)
+#define CDCI_ERROR_INVALID_PARAMETER (-5)
 #define CDCI_TYPE_GTHID 3
+#define CDCI_EEPROM_SIZE 256
 
-typedef struct { uint32_t magic; uint32_t type; int connected; } cdci_t;
+typedef struct {
+    uint32_t magic; uint32_t type; int connected;
+    uint32_t vendor, product, revision;
+    char projectName[256];
+    uint8_t eeprom[CDCI_EEPROM_SIZE];
+} cdci_t;
 #define CDCI_MAGIC 0x43444349u
 
 static cdci_t *cdci(void *handle)
@@ -962,12 +971,45 @@ EXPORT int32_t CDCI_CreateByCdciType(uint32_t type, void *handle)
     return CDCI_SUCCESS;
 }
 
+/* Connects to the described controller and reads its EEPROM image. */
 EXPORT int32_t CDCI_Connect(void *handle)
 {
     cdci_t *c = cdci(handle);
+    machine_t m;
+    const section_t *s;
+    const char *name;
+    int i;
     if (!c) return CDCI_ERROR_INVALID_HANDLE;
     if (c->type != CDCI_TYPE_GTHID) return CDCI_ERROR_INVALID_TYPE;
-    return CDCI_ERROR_NO_DEVICE;
+    if (machine_load(&m)) return CDCI_ERROR_NO_DEVICE;
+    if (!(s = machine_section(&m, "TouchController", 0))) {
+        machine_free(&m);
+        return CDCI_ERROR_NO_DEVICE;
+    }
+    c->vendor = (uint32_t)section_long(s, "Vendor", 0);
+    c->product = (uint32_t)section_long(s, "Product", 0);
+    c->revision = (uint32_t)section_long(s, "Revision", 0);
+    name = section_get(s, "ProjectName");
+    snprintf(c->projectName, sizeof c->projectName, "%s", name ? name : "");
+    memset(c->eeprom, 0xFF, sizeof c->eeprom);
+    for (i = 0; i < s->nkv; i++) {
+        char *p, *end;
+        long address, value;
+        if (strcasecmp(s->kv[i].key, "EEPROM") != 0)
+            continue;
+        address = strtol(s->kv[i].value, &p, 16);
+        if (*p != ':')
+            continue;
+        for (p++; address < CDCI_EEPROM_SIZE; p = end) {
+            value = strtol(p, &end, 16);
+            if (end == p)
+                break;
+            c->eeprom[address++] = (uint8_t)value;
+        }
+    }
+    machine_free(&m);
+    c->connected = 1;
+    return CDCI_SUCCESS;
 }
 
 /* Every device operation needs a connected controller. */
@@ -999,23 +1041,46 @@ EXPORT int32_t CDCI_SetTargetOptionAsUInteger32(void *handle, uint32_t port, uin
     return cdci_device_op(handle);
 }
 
+/* The EEPROM bytes reg .. reg + size - 1 of a connected controller, or NULL (*result says why). */
+static uint8_t *cdci_eeprom(void *handle, uint16_t reg, uint8_t *buffer, uint32_t size, int32_t *result)
+{
+    *result = cdci_device_op(handle);
+    if (*result == CDCI_SUCCESS && (!buffer || (uint32_t)reg + size > CDCI_EEPROM_SIZE))
+        *result = CDCI_ERROR_INVALID_PARAMETER;
+    return *result == CDCI_SUCCESS ? cdci(handle)->eeprom + reg : NULL;
+}
+
 EXPORT int32_t CDCI_WriteRegister8DataAddressMode(void *handle, uint32_t port, uint32_t bus, uint32_t target, uint16_t reg,
                                                   uint8_t *buffer, uint32_t size, uint32_t *sizeWritten, uint32_t timeout)
 {
-    if (sizeWritten) *sizeWritten = 0;
-    return cdci_device_op(handle);
+    int32_t result;
+    uint8_t *eeprom = cdci_eeprom(handle, reg, buffer, size, &result);
+    if (eeprom) memcpy(eeprom, buffer, size);
+    if (sizeWritten) *sizeWritten = eeprom ? size : 0;
+    return result;
 }
 
 EXPORT int32_t CDCI_ReadRegister8DataAddressMode(void *handle, uint32_t port, uint32_t bus, uint32_t target, uint16_t reg,
                                                  uint8_t *buffer, uint32_t size, uint32_t *sizeRead, uint32_t timeout)
 {
-    if (sizeRead) *sizeRead = 0;
-    return cdci_device_op(handle);
+    int32_t result;
+    uint8_t *eeprom = cdci_eeprom(handle, reg, buffer, size, &result);
+    if (eeprom) memcpy(buffer, eeprom, size);
+    if (sizeRead) *sizeRead = eeprom ? size : 0;
+    return result;
 }
 
+/* The controller's IDs and project name; the certificate fields are not described and are left as they are. */
 EXPORT int32_t CDCI_GetControllerInfoHid(void *handle, uint16_t *certificateKey, uint32_t *length, uint32_t *payload,
                                          uint32_t *components, uint32_t *oemId, char *projectName, uint32_t *certType,
                                          uint32_t *certVersionFormat, uint32_t *vendor, uint32_t *product, uint32_t *revision)
 {
-    return cdci_device_op(handle);
+    cdci_t *c = cdci(handle);
+    int32_t result = cdci_device_op(handle);
+    if (result != CDCI_SUCCESS) return result;
+    if (projectName) strcpy(projectName, c->projectName);
+    if (vendor) *vendor = c->vendor;
+    if (product) *product = c->product;
+    if (revision) *revision = c->revision;
+    return CDCI_SUCCESS;
 }
