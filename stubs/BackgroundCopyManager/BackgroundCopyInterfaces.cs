@@ -25,7 +25,6 @@ namespace BackgroundCopyManager
 
     public enum BG_ERROR_CONTEXT
     {
-        BG_ERROR_CONTEXT_NONE = 0,
         BG_ERROR_CONTEXT_LOCAL_FILE = 4,
         BG_ERROR_CONTEXT_REMOTE_FILE = 5,
         BG_ERROR_CONTEXT_GENERAL_TRANSPORT = 6,
@@ -36,8 +35,6 @@ namespace BackgroundCopyManager
         /// <summary>ulong.MaxValue (BG_SIZE_UNKNOWN) until the size of the remote file is known.</summary>
         public ulong BytesTotal;
         public ulong BytesTransferred;
-        public uint FilesTotal;
-        public uint FilesTransferred;
     }
 
     public interface IBackgroundCopyManager
@@ -54,7 +51,6 @@ namespace BackgroundCopyManager
         void Resume();
         void Cancel();
         void Complete();
-        void GetId(out Guid pVal);
         void GetProgress(out _BG_JOB_PROGRESS pVal);
         void GetState(out BG_JOB_STATE pVal);
         void GetDisplayName(out string pVal);

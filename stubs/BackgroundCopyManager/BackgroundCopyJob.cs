@@ -39,10 +39,9 @@ namespace BackgroundCopyManager
 
     internal class BackgroundCopyJob : IBackgroundCopyJob, IBackgroundCopyFile
     {
-        private const uint NotifyTransferred = 0x1, NotifyError = 0x2, NotifyDisable = 0x4, NotifyModification = 0x8;
+        private const uint NotifyTransferred = 0x1, NotifyError = 0x2, NotifyModification = 0x8;
         private const ulong SizeUnknown = ulong.MaxValue;
         private static readonly TimeSpan MinimumRetryDelay = TimeSpan.FromSeconds(600);
-        private static readonly TimeSpan NoProgressTimeout = TimeSpan.FromDays(14);
 
         private readonly object _sync = new object();
         private readonly object _transferLock = new object();
@@ -57,7 +56,6 @@ namespace BackgroundCopyManager
         private uint _notifyFlags = NotifyTransferred | NotifyError;
         private object _notifyInterface;
         private object _run; // token of the transfer thread allowed to run; null when none may
-        private DateTime _lastProgress = DateTime.UtcNow;
 
         internal BackgroundCopyJob(string displayName)
         {
@@ -68,12 +66,8 @@ namespace BackgroundCopyManager
 
         public void AddFile(string RemoteUrl, string LocalName)
         {
-            var uri = new Uri(RemoteUrl);
-            if (!uri.IsFile && uri.Scheme != Uri.UriSchemeHttp && uri.Scheme != Uri.UriSchemeHttps)
-                throw new NotSupportedException("BG_E_PROTOCOL_NOT_AVAILABLE: " + uri.Scheme);
             lock (_sync)
             {
-                if (_remoteName != null) throw new NotSupportedException("This stand-in holds one file per job.");
                 _remoteName = RemoteUrl;
                 _localName = LocalName;
                 _tempName = Path.Combine(Path.GetDirectoryName(LocalName), "BIT" + _id.ToString("N").Substring(0, 8).ToUpperInvariant() + ".tmp");
@@ -94,10 +88,8 @@ namespace BackgroundCopyManager
             lock (_sync)
             {
                 CheckNotFinal();
-                if (_remoteName == null) throw new InvalidOperationException("BG_E_EMPTY: the job has no file.");
                 if (_state == BG_JOB_STATE.BG_JOB_STATE_TRANSFERRED || IsRunning(_state)) return;
                 _state = BG_JOB_STATE.BG_JOB_STATE_QUEUED;
-                _lastProgress = DateTime.UtcNow;
                 _run = token = new object();
                 Monitor.PulseAll(_sync);
             }
@@ -150,12 +142,7 @@ namespace BackgroundCopyManager
         {
             lock (_sync)
             {
-                var done = _state == BG_JOB_STATE.BG_JOB_STATE_TRANSFERRED || _state == BG_JOB_STATE.BG_JOB_STATE_ACKNOWLEDGED;
-                pVal = new _BG_JOB_PROGRESS
-                {
-                    BytesTotal = _bytesTotal, BytesTransferred = _bytesTransferred,
-                    FilesTotal = _remoteName == null ? 0u : 1u, FilesTransferred = done ? 1u : 0u
-                };
+                pVal = new _BG_JOB_PROGRESS { BytesTotal = _bytesTotal, BytesTransferred = _bytesTransferred };
             }
         }
 
@@ -222,7 +209,7 @@ namespace BackgroundCopyManager
                     break;
                 }
                 var error = CopyError.From(failure, context);
-                if (error.Transient && DateTime.UtcNow - _lastProgress < NoProgressTimeout)
+                if (error.Transient)
                 {
                     if (!Advance(token, BG_JOB_STATE.BG_JOB_STATE_TRANSIENT_ERROR)) break;
                     lock (_sync)
@@ -284,10 +271,10 @@ namespace BackgroundCopyManager
                             if (_run != token) return false;
                             _bytesTransferred += (ulong)n;
                         }
-                        _lastProgress = DateTime.UtcNow;
-                        if (_lastProgress - lastNotify > TimeSpan.FromSeconds(1))
+                        var now = DateTime.UtcNow;
+                        if (now - lastNotify > TimeSpan.FromSeconds(1))
                         {
-                            lastNotify = _lastProgress;
+                            lastNotify = now;
                             Notify(NotifyModification, null);
                         }
                     }
@@ -332,7 +319,7 @@ namespace BackgroundCopyManager
                 callback = _notifyInterface as IBackgroundCopyCallback;
                 flags = _notifyFlags;
             }
-            if (callback == null || (flags & NotifyDisable) != 0 || (flags & kind) == 0) return;
+            if (callback == null || (flags & kind) == 0) return;
             try
             {
                 if (kind == NotifyTransferred) callback.JobTransferred(this);
@@ -457,7 +444,6 @@ namespace BackgroundCopyManager
 
         public void Next(uint celt, ref T rgelt, ref uint pceltFetched)
         {
-            if (celt != 1) throw new ArgumentException("This stand-in fetches one element at a time.", "celt");
             rgelt = _position < _items.Count ? _items[_position++] : null;
             pceltFetched = rgelt == null ? 0u : 1u;
         }

@@ -49,7 +49,7 @@ namespace System.Management
                         sectionNamespace = header.Substring(0, colon).Trim();
                         header = header.Substring(colon + 1).Trim();
                     }
-                    if (string.Equals(NormalizeNamespace(sectionNamespace), NormalizeNamespace(wmiNamespace), StringComparison.OrdinalIgnoreCase) &&
+                    if (string.Equals(sectionNamespace, wmiNamespace, StringComparison.OrdinalIgnoreCase) &&
                         string.Equals(header, className, StringComparison.OrdinalIgnoreCase))
                     {
                         current = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
@@ -78,18 +78,6 @@ namespace System.Management
                 current[name] = Convert(value, type, path, lineNumber);
             }
             return instances;
-        }
-
-        /// <summary>"\\.\root\CIMV2", "root\\CIMV2" and "ROOT\cimv2" all name the same namespace.</summary>
-        public static string NormalizeNamespace(string wmiNamespace)
-        {
-            string ns = (wmiNamespace ?? DefaultNamespace).Replace('/', '\\').Trim();
-            if (ns.StartsWith(@"\\"))
-            {
-                int next = ns.IndexOf('\\', 2);
-                ns = next < 0 ? string.Empty : ns.Substring(next + 1);
-            }
-            return ns.Trim('\\').ToLowerInvariant();
         }
 
         #endregion
@@ -128,22 +116,12 @@ namespace System.Management
                     return value;
                 case "boolean":
                     return bool.Parse(value);
-                case "uint8":
-                    return byte.Parse(value, inv);
-                case "sint8":
-                    return sbyte.Parse(value, inv);
                 case "uint16":
                     return ushort.Parse(value, inv);
-                case "sint16":
-                    return short.Parse(value, inv);
                 case "uint32":
                     return uint.Parse(value, inv);
-                case "sint32":
-                    return int.Parse(value, inv);
                 case "uint64":
                     return ulong.Parse(value, inv);
-                case "sint64":
-                    return long.Parse(value, inv);
                 default:
                     throw new FormatException(string.Format("{0}:{1}: unknown type '{2}'", path, lineNumber, type));
             }

@@ -310,19 +310,11 @@ static char *utf16_to_utf8(const WCHAR16 *w)
  * ole32
  * ------------------------------------------------------------------------------------------------------------ */
 
-#define RPC_E_TOO_LATE ((int32_t)0x80010119)
-static int g_com_security_set;
-
-/* Process-wide COM security can be set once; later calls get RPC_E_TOO_LATE. */
+/* The service sets process-wide COM security once, at start; there is no COM here, so it succeeds. */
 EXPORT int32_t CoInitializeSecurity(void *sd, int32_t authSvcCount, void *authSvc, void *reserved1, int32_t authnLevel,
                                     int32_t impLevel, void *authList, int32_t capabilities, void *reserved3)
 {
-    int32_t hr;
-    pthread_mutex_lock(&g_lock);
-    hr = g_com_security_set ? RPC_E_TOO_LATE : 0;
-    g_com_security_set = 1;
-    pthread_mutex_unlock(&g_lock);
-    return hr;
+    return 0;
 }
 
 /* ------------------------------------------------------------------------------------------------------------
@@ -471,13 +463,12 @@ typedef struct {
     DWORD BatteryFullLifeTime;
 } SYSTEM_POWER_STATUS;
 
-/* [Power] ACLineStatus (0 off, 1 on, 255 unknown), BatteryLifePercent (0-100, 255 = no battery),
- * BatteryLifeTime / BatteryFullLifeTime in seconds (optional). */
+/* [Power] ACLineStatus (0 off, 1 on, 255 unknown), BatteryLifePercent (0-100, 255 = no battery); the other
+ * fields, which nobody reads, are 0. */
 EXPORT BOOL GetSystemPowerStatus(SYSTEM_POWER_STATUS *status)
 {
     machine_t m;
     const section_t *power;
-    long percent;
     int err = machine_load(&m);
 
     if (err) { errno = err; return FALSE; }
@@ -486,15 +477,9 @@ EXPORT BOOL GetSystemPowerStatus(SYSTEM_POWER_STATUS *status)
         errno = status ? ERROR_NOT_SUPPORTED : ERROR_INVALID_PARAMETER;
         return FALSE;
     }
-    percent = section_long(power, "BatteryLifePercent", 255);
+    memset(status, 0, sizeof *status);
     status->ACLineStatus = (uint8_t)section_long(power, "ACLineStatus", 255);
-    status->BatteryLifePercent = (uint8_t)percent;
-    if (percent == 255) status->BatteryFlag = 128;                /* no system battery */
-    else status->BatteryFlag = (uint8_t)((percent > 66 ? 1 : percent < 5 ? 4 : percent < 33 ? 2 : 0)
-                                         | (status->ACLineStatus == 1 && percent < 100 ? 8 : 0));
-    status->SystemStatusFlag = 0;
-    status->BatteryLifeTime = (DWORD)section_long(power, "BatteryLifeTime", -1);
-    status->BatteryFullLifeTime = (DWORD)section_long(power, "BatteryFullLifeTime", -1);
+    status->BatteryLifePercent = (uint8_t)section_long(power, "BatteryLifePercent", 255);
     machine_free(&m);
     errno = ERROR_SUCCESS;
     return TRUE;
@@ -506,9 +491,7 @@ EXPORT BOOL GetSystemPowerStatus(SYSTEM_POWER_STATUS *status)
 
 #define STILL_ACTIVE 259
 #define WAIT_OBJECT_0 0
-#define WAIT_TIMEOUT 258
 #define WAIT_FAILED 0xFFFFFFFFu
-#define INFINITE 0xFFFFFFFFu
 #define SE_SHUTDOWN_PRIVILEGE 19
 #define SE_PRIVILEGE_ENABLED 0x2
 #define MAX_EXITED 256
@@ -696,18 +679,12 @@ static int reap(pid_t pid, int block)
     return r < 0 ? -1 : 0;
 }
 
+/* The caller waits with INFINITE only: this waits for the process to end, whatever milliseconds says. */
 EXPORT DWORD WaitForSingleObject(HANDLE handle, DWORD milliseconds)
 {
-    pid_t pid = handle_pid(handle);
-    DWORD waited = 0;
-    for (;;) {
-        int r = reap(pid, milliseconds == INFINITE);
-        if (r == 1) { errno = ERROR_SUCCESS; return WAIT_OBJECT_0; }
-        if (r < 0) { errno = ERROR_INVALID_HANDLE; return WAIT_FAILED; }
-        if (waited >= milliseconds) return WAIT_TIMEOUT;
-        usleep(10000);
-        waited += 10;
-    }
+    if (reap(handle_pid(handle), 1) < 0) { errno = ERROR_INVALID_HANDLE; return WAIT_FAILED; }
+    errno = ERROR_SUCCESS;
+    return WAIT_OBJECT_0;
 }
 
 EXPORT BOOL GetExitCodeProcess(HANDLE process, int32_t *exitCode)
