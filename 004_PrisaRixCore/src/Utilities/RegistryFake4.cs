@@ -3,7 +3,7 @@ using Microsoft.Win32;
 
 namespace PrisaRix.Core.Utilities {
     /// <summary>
-    /// Opens a registry key by its full name ("HKEY_LOCAL_MACHINE\...") in the 64-bit or the 32-bit registry view.
+    /// Opens an HKEY_LOCAL_MACHINE key by its full name ("HKEY_LOCAL_MACHINE\...") in the 64-bit or the 32-bit registry view.
     /// </summary>
     public static class RegistryFake4 {
         public enum RegistryView {
@@ -19,9 +19,6 @@ namespace PrisaRix.Core.Utilities {
             RegistryHive hive;
             switch (hiveName.ToUpperInvariant()) {
                 case "HKEY_LOCAL_MACHINE": hive = RegistryHive.LocalMachine; break;
-                case "HKEY_CURRENT_USER": hive = RegistryHive.CurrentUser; break;
-                case "HKEY_CLASSES_ROOT": hive = RegistryHive.ClassesRoot; break;
-                case "HKEY_USERS": hive = RegistryHive.Users; break;
                 default: throw new ArgumentException("Unknown registry hive: " + hiveName, "keyName");
             }
 

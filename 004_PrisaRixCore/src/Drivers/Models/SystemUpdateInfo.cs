@@ -76,10 +76,10 @@ namespace PrisaRix.Core.Drivers.Models {
             }
 
             public UpdateInfo(UpdateInfo other) {
-                pciInfo = other.pciInfo == null ? null : other.pciInfo.Select(p => new PciInfo(p)).ToList();
-                OSInfo = other.OSInfo == null ? null : new List<SystemInformation.OSIdentification>(other.OSInfo);
-                LOBInfo = other.LOBInfo == null ? null : new List<string>(other.LOBInfo);
-                SystemIDInfo = other.SystemIDInfo == null ? null : new List<string>(other.SystemIDInfo);
+                pciInfo = other.pciInfo;
+                OSInfo = other.OSInfo;
+                LOBInfo = other.LOBInfo;
+                SystemIDInfo = other.SystemIDInfo;
                 pnpIdString = other.pnpIdString;
                 display = other.display;
                 packageID = other.packageID;
@@ -172,17 +172,6 @@ namespace PrisaRix.Core.Drivers.Models {
                 public string subDeviceId;
                 public string subVendorId;
                 public string driverVersion;
-
-                public PciInfo() {
-                }
-
-                public PciInfo(PciInfo other) {
-                    vendorId = other.vendorId;
-                    deviceId = other.deviceId;
-                    subDeviceId = other.subDeviceId;
-                    subVendorId = other.subVendorId;
-                    driverVersion = other.driverVersion;
-                }
             }
         }
 
