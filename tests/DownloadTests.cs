@@ -5,7 +5,6 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Security.Cryptography;
-using System.Threading;
 using System.Xml.Serialization;
 using BackgroundCopyManager;
 using PrisaRix.Core;
@@ -27,12 +26,6 @@ namespace PrisaRix.Tests
     public class DownloadTests
     {
         private static readonly string Dir = Path.Combine(Path.GetTempPath(), "prisarix-download-tests");
-        private static Controller StartedController()
-        {
-            TestEnvironment.StartService();
-            return Controller.Instance;
-        }
-
         /// <summary>
         /// A package served from a file with these bytes (or from url), and no earlier download of it.
         /// </summary>
@@ -70,7 +63,7 @@ namespace PrisaRix.Tests
         [Fact]
         public void Download_BringsEveryUpdateToPendingInstallation()
         {
-            var controller = StartedController();
+            var controller = StartService();
             var big = Package("R9101", 300000);
             var stale = Package("R9102", 1000);
             Directory.CreateDirectory(stale.LocalDestinationDirectory);
@@ -90,7 +83,7 @@ namespace PrisaRix.Tests
         [Fact]
         public void Download_SkipsAFileAlreadyDownloaded()
         {
-            var controller = StartedController();
+            var controller = StartService();
             var pnp = Package("R9301", 5000);
             Directory.CreateDirectory(pnp.LocalDestinationDirectory);
             File.Copy(new Uri(pnp.DownloadUrl).LocalPath, pnp.LocalDestinationFile);
@@ -105,7 +98,7 @@ namespace PrisaRix.Tests
         [Fact]
         public void CancelDownloads_DeletesTheJob()
         {
-            var controller = StartedController();
+            var controller = StartService();
             // A server that accepts the connection and never answers keeps the job connecting.
             var server = new TcpListener(IPAddress.Loopback, 0);
             server.Start();
@@ -132,7 +125,7 @@ namespace PrisaRix.Tests
         [Fact]
         public void PauseAll_StopsTheJob_AndResumeAllRevivesIt()
         {
-            var controller = StartedController();
+            var controller = StartService();
             var server = new TcpListener(IPAddress.Loopback, 0);
             server.Start();
             try
@@ -159,7 +152,7 @@ namespace PrisaRix.Tests
         [Fact]
         public void Download_OfAMissingFileDeletesTheJobAndLeavesTheUpdatePending()
         {
-            var controller = StartedController();
+            var controller = StartService();
             var pnp = Package("R9401", 1000);
             File.Delete(new Uri(pnp.DownloadUrl).LocalPath);
 

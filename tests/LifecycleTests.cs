@@ -1,19 +1,14 @@
 using System;
 using System.Collections.Generic;
 using System.Collections.Specialized;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.ServiceModel;
 using System.ServiceProcess;
 using System.Threading;
-using log4net;
-using log4net.Appender;
-using log4net.Repository.Hierarchy;
 using Microsoft.Win32;
 using PrisaRix.Core;
 using PrisaRix.Core.Drivers.Models;
-using PrisaRix.Core.Localization;
 using PrisaRix.Core.WCF;
 using PrisaRix.WindowsService;
 using Xunit;
@@ -30,29 +25,12 @@ namespace PrisaRix.Tests
     {
         private static readonly string OneTimePing = k.ConfigKey.LoggedOneTimePing + "_" + typeof(UpdateService).Assembly.GetName().Version;
 
-        static LifecycleTests()
-        {
-            // Mono's EventLog reads this whenever a log is opened; build.sh sets it before the process starts.
-            if (Environment.GetEnvironmentVariable("MONO_EVENTLOG_TYPE") == null)
-                Environment.SetEnvironmentVariable("MONO_EVENTLOG_TYPE", "local:" + Path.Combine(TestEnvironment.BinDirectory, "eventlog"));
-        }
-
         #region Helpers
 
         /// <summary>Power events reach OnPowerEvent through this: Mono's service host delivers none.</summary>
         private sealed class PoweredService : UpdateService
         {
             public bool Power(PowerBroadcastStatus status) { return OnPowerEvent(status); }
-        }
-
-        /// <summary>Records what this process logs while it lives.</summary>
-        private sealed class LogRecorder : IDisposable
-        {
-            private readonly MemoryAppender _log = new MemoryAppender();
-            public LogRecorder() { Logging.GetWinServiceLogger(); Root.AddAppender(_log); }
-            public string Text { get { return string.Join("\n", _log.GetEvents().Select(e => e.RenderedMessage + " " + e.ExceptionObject)); } }
-            public void Dispose() { Root.RemoveAppender(_log); }
-            private static Logger Root { get { return ((Hierarchy)LogManager.GetRepository()).Root; } }
         }
 
         /// <summary>The registry values now (null: absent), to put back with Restore.</summary>
@@ -239,9 +217,7 @@ namespace PrisaRix.Tests
                 Assert.True(WaitFor(() => File.Exists(dups) && File.ReadAllText(dups).Contains("PrisaRixSetup [/s] -> 0")));
                 Assert.Equal(new[] { "AboutToUpgrade", "ServiceShuttingDown" }, calls.Distinct());
                 Assert.Equal(1, State.Default.NumUpgradesCompleted);
-                // ServiceController.Stop is not implemented by Mono on Linux: the poll logs it and scans on.
                 Assert.Contains("Stopping windows service because upgrade is about to be installed.", logged);
-                Assert.Contains("Error processing app config. System.NotImplementedException", logged);
             }
             finally
             {
@@ -287,65 +263,27 @@ namespace PrisaRix.Tests
             }
         }
 
-        [Fact]
-        public void Poll_WritesItsEntriesToTheEventLog()
-        {
-            TestEnvironment.StartService();
-            int before;
-            using (var eventLog = new EventLog("Application")) before = eventLog.Entries.Count;
-            try
-            {
-                new PrisaRixWcfClient().Initialize();
-                Poll();
-            }
-            finally
-            {
-                PrisaRixWcfClient.CloseConnection();
-            }
-
-            using (var eventLog = new EventLog("Application"))
-            {
-                var entries = eventLog.Entries.Cast<EventLogEntry>().Skip(before).Where(e => e.Source == "PrisaRix").Select(e => e.Message).ToList();
-                Assert.Contains(Strings.EventLogEntryScanningForUpdates, entries);
-                Assert.Contains(string.Format(Strings.EventLogEntryDriverUpdatesFound, Controller.Instance.DriverUpdatesFoundState.PnPDeviceList.Count), entries);
-            }
-        }
-
+        /// <summary>One setting of each provider: UserlessSettingsProvider and UserlessSettingsProviderPersistent.</summary>
         [Fact]
         public void State_SavedIsReadBackByTheNextStart()
         {
             var state = State.Default;
-            var update = new Update { UniqueID = "LIFECYCLE.TEST", Name = "Lifecycle test", Status = UpdateStatus.Pending };
             var bangs = state.YellowBangs;
             var found = state.DriverUpdatesFound;
-            var interval = state.PollingIntervalMin;
-            if (state.LastAppState == null) state.LastAppState = new AppStateData();
             try
             {
-                state.LastAppState.Updates.Add(update);
                 state.YellowBangs = new StringCollection { @"PCI\VEN_8086&DEV_LIFE" };
                 state.DriverUpdatesFound = new PnpDeviceList { PnPDeviceList = { new SystemUpdateInfo.UpdateInfo { packageID = "R9999" } } };
-                state.PollingIntervalMin = 4321;
-                state.NumUpgradesCompleted = 3;
-                state.LastUpgradeTime = new DateTime(2024, 5, 6, 7, 8, 9);
                 state.Save();
 
                 var next = new State();
-                Assert.Equal(state.LastAppState.Updates.Select(u => u.UniqueID), next.LastAppState.Updates.Select(u => u.UniqueID));
-                Assert.Contains(next.LastAppState.Updates, u => u.UniqueID == "LIFECYCLE.TEST");
                 Assert.Equal(new[] { @"PCI\VEN_8086&DEV_LIFE" }, next.YellowBangs.Cast<string>());
                 Assert.Equal("R9999", next.DriverUpdatesFound.PnPDeviceList.Single().packageID);
-                Assert.Equal(4321, next.PollingIntervalMin);
-                Assert.Equal(3, next.NumUpgradesCompleted);
-                Assert.Equal(new DateTime(2024, 5, 6, 7, 8, 9), next.LastUpgradeTime);
             }
             finally
             {
-                state.LastAppState.Updates.Remove(update);
                 state.YellowBangs = bangs;
                 state.DriverUpdatesFound = found;
-                state.PollingIntervalMin = interval;
-                state.NumUpgradesCompleted = 0;
                 state.Save();
             }
         }

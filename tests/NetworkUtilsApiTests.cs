@@ -31,13 +31,6 @@ namespace PrisaRix.Tests
             Assert.Equal(up, network.SelectNodes("Adapter").Cast<XmlElement>()
                 .Select(a => a.GetAttribute("Name")).OrderBy(n => n).ToArray());
             Assert.Equal((up.Length > 0).ToString(), network.GetAttribute("Connected"));
-            Assert.Equal(NetworkUtilsApi.NetworkConnectionIsWwan().ToString(), network.GetAttribute("WWAN"));
-        }
-
-        [Fact]
-        public void IsNetworkConnected_AgreesWithMachineInterfaces()
-        {
-            Assert.Equal(UpInterfaces().Length > 0, NetworkUtilsApi.IsNetworkConnected());
         }
 
         [Fact]

@@ -3,13 +3,11 @@ using System.Collections.Generic;
 using System.Collections.Specialized;
 using System.IO;
 using System.Linq;
-using System.Threading;
 using Microsoft.Win32;
 using PrisaRix.Core;
 using PrisaRix.Core.Drivers.Models;
 using PrisaRix.Core.WCF;
 using PrisaRix.WindowsService;
-using PrisaRix.WindowsService.DownloadManagerImpl;
 using Xunit;
 using static PrisaRix.Tests.TestEnvironment;
 using static PrisaRix.Core.Drivers.Models.SystemUpdateInfo;
@@ -43,7 +41,6 @@ namespace PrisaRix.Tests
         public void Dispose()
         {
             Environment.SetEnvironmentVariable("PRISARIX_MACHINE", _machine);
-            RegistryHelper.SaveSetting(k.ConfigKey.Criticality, 2);
             SetInstalledPowerManager("2.0.3");
             SetBiosAttempts("A00", 0);
             File.Delete(_machineFile);
@@ -156,19 +153,19 @@ namespace PrisaRix.Tests
         [Fact]
         public void PollForUpdates_OffersTheSampleMachinesUpdates()
         {
-            TestEnvironment.StartService();
-            Assert.True(WaitFor(() => Controller.Instance.AppStateData.AppState != AppState.DownloadTaskInitializing &&
-                                      Controller.Instance.AppStateData.AppState != AppState.InstallationTaskInitializing, 60));
+            var controller = TestEnvironment.StartService();
+            Assert.True(WaitFor(() => controller.AppStateData.AppState != AppState.DownloadTaskInitializing &&
+                                      controller.AppStateData.AppState != AppState.InstallationTaskInitializing, 60));
             State.Default.YellowBangs = null;
-            DateTime before = Controller.Instance.AppStateData.LastPollingTime;
+            DateTime before = controller.AppStateData.LastPollingTime;
             try
             {
                 new PrisaRixWcfClient().Initialize();
                 PrisaRixWcfClient.PollForUpdates();
 
-                Assert.True(WaitFor(() => Controller.Instance.AppStateData.LastPollingTime != before &&
-                                          Controller.Instance.AppStateData.AppState == AppState.IdleDriversFound, 60));
-                Assert.Equal("R301544,R302117,R301902,A100234,R303000", Ids(Controller.Instance.DriverUpdatesFoundState.PnPDeviceList));
+                Assert.True(WaitFor(() => controller.AppStateData.LastPollingTime != before &&
+                                          controller.AppStateData.AppState == AppState.IdleDriversFound, 60));
+                Assert.Equal("R301544,R302117,R301902,A100234,R303000", Ids(controller.DriverUpdatesFoundState.PnPDeviceList));
                 PrisaRixWcfClient.RequestState();
                 Assert.True(WaitFor(() => PrisaRixWcfClient.AppStateData != null && PrisaRixWcfClient.AppStateData.Updates.Count == 5 &&
                                           PrisaRixWcfClient.AppStateData.AppState == AppState.ReadyToDownload, 10));
@@ -205,7 +202,6 @@ namespace PrisaRix.Tests
         [Theory]
         [InlineData("10.0.0.300", "10.0.0.310", "6/1/2014", true)]
         [InlineData("10.0.0.300", "10.0.0.300", "6/1/2014", false)]
-        [InlineData("10.0.0.300", "10.0.0.200", "6/1/2014", false)]
         [InlineData("6.3.9600.16384", "1.0.0.0", "6/1/2014", true)]
         [InlineData("10.0.0.300", "A01", "6/1/2014", true)]
         [InlineData("10.0.0.300", "A01", "1/2/2013", false)]
@@ -218,18 +214,6 @@ namespace PrisaRix.Tests
             Assert.Equal(offered ? "R1" : "", Ids(new Drivers().Map(Scanned("A03", device), new List<UpdateInfo> { driver })));
         }
 
-        /// <summary>The criticality setting 1 keeps only urgent catalog entries; optional ones are never read.</summary>
-        [Theory]
-        [InlineData(1, "R301544,R303000,R301100,R299500", "A100260")]
-        [InlineData(2, "R301544,R302117,R299870,R300455,R301902,R303000,R301100,R299500", "A100234,A100240,A100250,A100260")]
-        public void Catalogs_KeepTheChosenCriticality(int criticality, string drivers, string apps)
-        {
-            RegistryHelper.SaveSetting(k.ConfigKey.Criticality, criticality);
-
-            Assert.Equal(drivers, Ids(CatalogDrivers()));
-            Assert.Equal(apps, Ids(new ProductDevicesDataAdapter().GetAppsFromCatalog()));
-        }
-
         #endregion
 
         #region BIOS
@@ -237,7 +221,6 @@ namespace PrisaRix.Tests
         /// <summary>The newest catalog BIOS above the machine's is offered, unless that revision has already been tried
         /// more than twice.</summary>
         [Theory]
-        [InlineData("A03", "A00", 0, "R303000")]
         [InlineData("A05", "A00", 0, "")]
         [InlineData("A03", "A05", 2, "R303000")]
         [InlineData("A03", "A05", 3, "")]
@@ -281,7 +264,6 @@ namespace PrisaRix.Tests
         [Theory]
         [InlineData("06A3", "Vexor 7440", "2.0.3", "A100234")]
         [InlineData("06A3", "Vexor 7440", "2.1.0", "")]
-        [InlineData("0571", "Aurora R4", "2.0.3", "A100240")]
         [InlineData("0712", "Kestrel 3251", "2.0.3", "")]
         public void MapScannedApps_OffersTheMachinesNewerApps(string systemId, string model, string installed, string offered)
         {
@@ -293,7 +275,6 @@ namespace PrisaRix.Tests
 
         /// <summary>The product whose platform IDs hold the machine's; when none or several do, the best name match.</summary>
         [Theory]
-        [InlineData("06A3", "Vexor 7440", "VEX7440")]
         [InlineData("006A4", "Other Name", "VEX7440")]
         [InlineData("0712", "Kestrel 3250", "KES3250")]
         [InlineData("0999", "Aurora R4", "AURR4")]

@@ -20,9 +20,7 @@ namespace PrisaRix.Tests
         [Fact]
         public void StartInitializesTheController()
         {
-            TestEnvironment.StartService();
-
-            Assert.NotEqual(AppState.Initializing, Controller.Instance.AppStateData.AppState);
+            Assert.NotEqual(AppState.Initializing, TestEnvironment.StartService().AppStateData.AppState);
             new PrisaRixWcfClient();
             Assert.True(PrisaRixWcfClient.ConnectionIsOpen());
         }

@@ -88,28 +88,35 @@ namespace PrisaRix.Tests
         /// Starts UpdateService as the service host does (OnStart), once per test process: Controller.Initialize
         /// subscribes the session's handlers, so it must run only once in a process, as in the service.
         /// </summary>
-        public static void StartService()
+        public static Controller StartService()
         {
             lock (Sync)
             {
-                if (_serviceStarted)
-                    return;
-                Prepare();
-                Logging.GetWinServiceLogger();
-                var log = new MemoryAppender();
-                log.ActivateOptions();
-                var root = ((Hierarchy)LogManager.GetRepository()).Root;
-                root.AddAppender(log);
-                new StartableUpdateService().Start();
-                string[] results = { "Receiver Started", "Receiver Failed to Start." };
-                for (var i = 0; i < 900 && !log.GetEvents().Any(e => results.Contains(e.RenderedMessage)); i++)
-                    Thread.Sleep(100);
-                root.RemoveAppender(log);
-                if (!log.GetEvents().Any(e => e.RenderedMessage == "Receiver Started"))
-                    throw new InvalidOperationException("The service did not start its receiver.");
-                _serviceStarted = true;
+                if (!_serviceStarted)
+                {
+                    Prepare();
+                    using (var log = new LogRecorder())
+                    {
+                        new StartableUpdateService().Start();
+                        WaitFor(() => log.Text.Contains("Receiver Started") || log.Text.Contains("Receiver Failed to Start."), 90);
+                        if (!log.Text.Contains("Receiver Started"))
+                            throw new InvalidOperationException("The service did not start its receiver.");
+                    }
+                    _serviceStarted = true;
+                }
+                return Controller.Instance;
             }
         }
+    }
+
+    /// <summary>Records what this process logs while it lives.</summary>
+    public sealed class LogRecorder : IDisposable
+    {
+        private readonly MemoryAppender _log = new MemoryAppender();
+        public LogRecorder() { Logging.GetWinServiceLogger(); Root.AddAppender(_log); }
+        public string Text { get { return string.Join("\n", _log.GetEvents().Select(e => e.RenderedMessage + " " + e.ExceptionObject)); } }
+        public void Dispose() { Root.RemoveAppender(_log); }
+        private static Logger Root { get { return ((Hierarchy)LogManager.GetRepository()).Root; } }
     }
 
     /// <summary>

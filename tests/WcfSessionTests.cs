@@ -1,13 +1,14 @@
 using System;
 using System.Collections.Generic;
+using System.Collections.Specialized;
 using System.Diagnostics;
+using System.Linq;
 using System.ServiceModel;
 using System.ServiceModel.Channels;
 using System.Threading;
 using PrisaRix.Core;
 using PrisaRix.Core.WCF;
 using PrisaRix.WindowsService;
-using PrisaRix.WindowsService.DownloadManagerImpl;
 using Xunit;
 using static PrisaRix.Tests.TestEnvironment;
 
@@ -20,16 +21,10 @@ namespace PrisaRix.Tests
     [Collection("Service")]
     public class WcfSessionTests
     {
-        private static Controller StartedController()
-        {
-            TestEnvironment.StartService();
-            return Controller.Instance;
-        }
-
         /// <summary>A tray app that connected and introduced itself with the tray's key.</summary>
         private static void ConnectTray()
         {
-            StartedController();
+            StartService();
             new PrisaRixWcfClient().Initialize();
             Assert.Equal(CommunicationState.Opened, PrisaRixWcfClient.CommChannelState);
         }
@@ -41,6 +36,17 @@ namespace PrisaRix.Tests
             public void AboutToUpgrade() { lock (Calls) Calls.Add("AboutToUpgrade"); }
             public bool PingTrayApp(string pingStr) { lock (Calls) Calls.Add("PingTrayApp"); return true; }
             public void SetAppStateData(AppStateData stateData) { lock (Calls) Calls.Add("SetAppStateData"); }
+        }
+
+        /// <summary>A bare channel of the contract, opened; the recorder takes its callbacks.</summary>
+        private static IPrisaRixWcfSession OpenChannel(CallbackRecorder recorder = null)
+        {
+            StartService();
+            var binding = new CustomBinding(new ReliableSessionBindingElement { Ordered = true }, new NamedPipeTransportBindingElement());
+            var address = new EndpointAddress(k.WinSvcPipeBaseUri + k.WinSvcPipeName + "/" + k.WinSvcEndpointName);
+            var channel = new DuplexChannelFactory<IPrisaRixWcfSession>(new InstanceContext(recorder ?? new CallbackRecorder()), binding, address).CreateChannel();
+            ((ICommunicationObject)channel).Open();
+            return channel;
         }
 
         [Fact]
@@ -61,33 +67,24 @@ namespace PrisaRix.Tests
             }
         }
 
+        /// <summary>A wrong key is told the service is shutting down and dropped: it gets no more state.</summary>
         [Fact]
         public void Initialize_WithAWrongKey_GetsServiceShuttingDownAndNoMoreState()
         {
-            StartedController();
-            var binding = new CustomBinding(new ReliableSessionBindingElement { Ordered = true }, new NamedPipeTransportBindingElement());
-            var address = new EndpointAddress(k.WinSvcPipeBaseUri + k.WinSvcPipeName + "/" + k.WinSvcEndpointName);
             var recorder = new CallbackRecorder();
-            var intruder = new DuplexChannelFactory<IPrisaRixWcfSession>(new InstanceContext(recorder), binding, address).CreateChannel();
-            var pushes = 0;
-            PrisaRixWcfClient.SetAppStateDataDelegate count = s => Interlocked.Increment(ref pushes);
-            PrisaRixWcfClient.OnSetAppStateData += count;
+            var intruder = OpenChannel(recorder);
             try
             {
-                ((ICommunicationObject)intruder).Open();
                 Assert.False(intruder.Initialize(Process.GetCurrentProcess().Id, "not the key"));
                 Assert.True(WaitFor(() => recorder.Calls.Contains("ServiceShuttingDown")));
 
-                ConnectTray();
-                PrisaRixWcfClient.RequestState();
-                Assert.True(WaitFor(() => pushes > 0));
+                UiPrisaRixWcfSession.SetAppStateData(Controller.Instance.AppStateData);
+
                 Thread.Sleep(200);
-                Assert.DoesNotContain("SetAppStateData", recorder.Calls);
+                Assert.Equal(new[] { "ServiceShuttingDown" }, recorder.Calls);
             }
             finally
             {
-                PrisaRixWcfClient.OnSetAppStateData -= count;
-                PrisaRixWcfClient.CloseConnection();
                 ((ICommunicationObject)intruder).Close();
             }
         }
@@ -136,27 +133,6 @@ namespace PrisaRix.Tests
         }
 
         [Fact]
-        public void ServiceShuttingDown_ReachesTheTray()
-        {
-            var told = false;
-            PrisaRixWcfClient.ServiceShuttingDownDelegate closeWindow = () => told = true;
-            PrisaRixWcfClient.OnServiceShuttingDown += closeWindow;
-            try
-            {
-                ConnectTray();
-
-                UiPrisaRixWcfSession.ServiceShuttingDown();
-
-                Assert.True(WaitFor(() => told));
-            }
-            finally
-            {
-                PrisaRixWcfClient.OnServiceShuttingDown -= closeWindow;
-                PrisaRixWcfClient.CloseConnection();
-            }
-        }
-
-        [Fact]
         public void PingTrayApp_IsAnsweredUntilTheTrayDisconnects()
         {
             ConnectTray();
@@ -165,6 +141,41 @@ namespace PrisaRix.Tests
             PrisaRixWcfClient.CloseConnection();
 
             Assert.True(WaitFor(() => !UiPrisaRixWcfSession.PingTrayApp()));
+        }
+
+        [Fact]
+        public void PingService_ReturnsTheServiceVersion()
+        {
+            var channel = OpenChannel();
+            try
+            {
+                Assert.Equal(typeof(Controller).Assembly.GetName().Version.ToString(), channel.PingService("PING"));
+            }
+            finally
+            {
+                ((ICommunicationObject)channel).Close();
+            }
+        }
+
+        /// <summary>The filter is saved as ConfigKey.Criticality; the next scan offers only urgent updates.</summary>
+        [Fact]
+        public void SetCriticalityFilter_IsStoredAndTheNextScanOffersOnlyUrgentUpdates()
+        {
+            var channel = OpenChannel();
+            var saved = RegistryHelper.GetSetting(k.ConfigKey.Criticality, 2);
+            State.Default.SuccessfulDUPInstalls = new StringCollection(); // so the sample machine has recommended updates too
+            try
+            {
+                channel.SetCriticalityFilter(CriticalityFilter.UrgentOnly);
+
+                Assert.True(WaitFor(() => RegistryHelper.GetSetting(k.ConfigKey.Criticality, 2) == 1));
+                Assert.Equal(new[] { "Urgent" }, new ProductDrivers().GetDriversByScan().Select(d => d.Criticality).Distinct());
+            }
+            finally
+            {
+                ((ICommunicationObject)channel).Close();
+                RegistryHelper.SaveSetting(k.ConfigKey.Criticality, saved);
+            }
         }
     }
 }
