@@ -193,7 +193,7 @@ namespace PrisaRix.Tests
                     return WaitFor(() => controller.AppStateData.LastPollingTime != before && controller.AppStateData.AppState == AppState.IdleDriversFound, 60) &&
                            found == string.Join(",", controller.DriverUpdatesFoundState.PnPDeviceList.Select(p => p.packageID));
                 };
-                Assert.True(poll("R301544,R302117,R301902,A100234,R303000"));
+                Assert.True(poll("R301544,R302117,R301902,R304210,A100234,R303000"));
                 var packages = controller.DriverUpdatesFoundState.PnPDeviceList;
                 bluetooth = packages[2];
                 PrisaRixWcfClient.RequestState();
@@ -206,7 +206,8 @@ namespace PrisaRix.Tests
                 Assert.True(WaitFor(() => PrisaRixWcfClient.AppStateData.AppState == AppState.UpdatesComplete && InstallationManager.Instance.PendingEventsCount == 1, 60));
                 Assert.Equal(new[] { packages[1].pnpIdString },
                     PrisaRixWcfClient.AppStateData.Updates.Where(u => u.Status == UpdateStatus.PendingReboot).Select(u => u.UniqueID));
-                Assert.Equal(new[] { "drivers/network/Network_Driver_R301544.exe", "drivers/video/Video_Driver_R302117.exe", "apps/PowerManager_A100234.exe" },
+                Assert.Equal(new[] { "drivers/network/Network_Driver_R301544.exe", "drivers/video/Video_Driver_R302117.exe", "firmware/Touch_Firmware_R304210.exe",
+                    "apps/PowerManager_A100234.exe" },
                     State.Default.SuccessfulDUPInstalls.Cast<string>());
 
                 Assert.True(poll("R301902,R303000"));

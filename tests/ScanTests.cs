@@ -8,6 +8,7 @@ using PrisaRix.Core;
 using PrisaRix.Core.Drivers.Models;
 using PrisaRix.Core.WCF;
 using PrisaRix.WindowsService;
+using PrisaRix.WindowsService.Scanning;
 using Xunit;
 using static PrisaRix.Tests.TestEnvironment;
 using static PrisaRix.Core.Drivers.Models.SystemUpdateInfo;
@@ -147,7 +148,7 @@ namespace PrisaRix.Tests
 
         /// <summary>
         /// The tray asks for a poll; the Controller scans the sample machine and offers the wireless, graphics and
-        /// Bluetooth drivers, the Power Manager app and BIOS A05, but not the current touchpad driver, the chipset driver
+        /// Bluetooth drivers, the touch controller's firmware, the Power Manager app and BIOS A05, but not the current touchpad driver, the chipset driver
         /// whose package is missing or the optional audio driver; the graphics device's failed install is reported.
         /// </summary>
         [Fact]
@@ -165,9 +166,9 @@ namespace PrisaRix.Tests
 
                 Assert.True(WaitFor(() => controller.AppStateData.LastPollingTime != before &&
                                           controller.AppStateData.AppState == AppState.IdleDriversFound, 60));
-                Assert.Equal("R301544,R302117,R301902,A100234,R303000", Ids(controller.DriverUpdatesFoundState.PnPDeviceList));
+                Assert.Equal("R301544,R302117,R301902,R304210,A100234,R303000", Ids(controller.DriverUpdatesFoundState.PnPDeviceList));
                 PrisaRixWcfClient.RequestState();
-                Assert.True(WaitFor(() => PrisaRixWcfClient.AppStateData != null && PrisaRixWcfClient.AppStateData.Updates.Count == 5 &&
+                Assert.True(WaitFor(() => PrisaRixWcfClient.AppStateData != null && PrisaRixWcfClient.AppStateData.Updates.Count == 6 &&
                                           PrisaRixWcfClient.AppStateData.AppState == AppState.ReadyToDownload, 10));
                 Assert.Contains(File.ReadAllLines(TestEnvironment.DawsLog),
                     l => l.StartsWith("ScanAddedYellowBang\tTorritix HD Graphics 4400\t") && l.Contains(@"PCI\VEN_8086&DEV_0A16&SUBSYS_05FE1028&REV_09"));
@@ -253,7 +254,27 @@ namespace PrisaRix.Tests
         {
             UseSampleWith(line, replacement);
 
-            Assert.Equal("R301544,R302117,R301902,A100234", Ids(new ProductDrivers().GetDriversByScan()));
+            Assert.Equal("R301544,R302117,R301902,R304210,A100234", Ids(new ProductDrivers().GetDriversByScan()));
+        }
+
+        #endregion
+
+        #region Firmware
+
+        /// <summary>The touch controller's firmware version is the pack-rat ID in its EEPROM's service section, and the
+        /// catalog's firmware is offered only when its ID is higher; without a controller there is no firmware entry.</summary>
+        [Theory]
+        [InlineData("EEPROM=72: D2 04 00", "EEPROM=72: D2 04 00", "1234.0", "R304210")]
+        [InlineData("EEPROM=72: D2 04 00", "EEPROM=72: 14 05 00", "1300.0", "")]
+        [InlineData("[TouchController]", "[NoTouchController]", null, "")]
+        public void GetDriversByScan_OffersNewerTouchFirmware(string line, string replacement, string scanned, string offered)
+        {
+            UseSampleWith(line, replacement);
+
+            var firmware = DeviceDriversScanner.GetDeviceDrivers().pnpDevices.SingleOrDefault(d => d.display == "Vexor 7440 Touch");
+
+            Assert.Equal(scanned, firmware == null ? null : firmware.driverVersion);
+            Assert.Equal(offered, Ids(new ProductDrivers().GetDriversByScan().Where(d => d.ComponentType == "FRMW")));
         }
 
         #endregion
