@@ -193,6 +193,13 @@ namespace PrisaRix.Tests
             Assert.Equal(GenericDownloadState.Cancelled, unknownJob.State);
             item.Delete();
             Assert.Empty(BitsJobs());
+
+            // A job's progress snapshot is read back as it was written.
+            var stateSerializer = new XmlSerializer(typeof(DownloadState));
+            text = new StringWriter();
+            stateSerializer.Serialize(text, new DownloadState(GenericDownloadState.Transferring, 5, 10));
+            var state = (DownloadState)stateSerializer.Deserialize(new StringReader(text.ToString()));
+            Assert.Equal(new object[] { GenericDownloadState.Transferring, 5UL, 10UL }, new object[] { state.State, state.BytesTransferred, state.BytesTotal });
         }
     }
 }

@@ -5,6 +5,8 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
+using System.Threading;
+using System.Threading.Tasks;
 using PrisaRix.Core;
 using PrisaRix.Core.Drivers.Models;
 using PrisaRix.Core.WCF;
@@ -298,11 +300,50 @@ namespace PrisaRix.Tests
             Assert.Empty(Lines(_state));
             Assert.Equal("-1", Sent("InstallationFailed", pnp).Single());
             Assert.Empty(State.Default.SuccessfulDUPInstalls);
+            // Asked again while it waits, the package is still queued once.
+            Install(Offer(pnp), 1);
 
             Environment.SetEnvironmentVariable("PRISARIX_MACHINE", null);
             RetryWithWorkingInstallers(pnp);
             Assert.Equal(new[] { "Exit0 [/s] -> 0" }, Lines(_dupLog));
             Assert.Equal("RESTORE-END", RestorePoint(pnp));
+        }
+
+        /// <summary>A stop during a run ends it after the package in hand; the rest stay queued for the next start.</summary>
+        [Fact]
+        public void Install_StoppedDuringARun_LeavesTheRestQueued()
+        {
+            var packages = new[] { 1, 2, 3 }.Select(i => Package("R990" + i, Dup(0))).ToArray();
+            var manager = InstallationManager.Instance;
+            var first = new ManualResetEventSlim();
+            EventHandler<OnInstallEventArgs> completed = (sender, e) => { first.Set(); Thread.Sleep(1000); };
+            manager.InstallCompleted += completed;
+            try
+            {
+                UiPrisaRixWcfSession.OnInstall(Offer(packages));
+                Assert.True(first.Wait(30000));
+                manager.Dispose();
+            }
+            finally
+            {
+                manager.InstallCompleted -= completed;
+                manager.Initialize();
+            }
+            Assert.Equal(2, manager.PendingEventsCount);
+
+            RetryWithWorkingInstallers();
+            Assert.Equal(3, Lines(_dupLog).Length);
+        }
+
+        /// <summary>An installer's output is read while it runs, so a long output cannot block it.</summary>
+        [Fact]
+        public void RunAppFromService_ReadsALongOutput()
+        {
+            int exitCode = -1;
+            var run = Task.Run(() => ((InstallationManager)InstallationManager.Instance).RunAppFromService(new ProcessStartInfo("seq", "200000"), true, out exitCode));
+
+            Assert.True(run.Wait(30000));
+            Assert.True(run.Result);
         }
 
         #endregion
@@ -343,6 +384,8 @@ namespace PrisaRix.Tests
             Assert.Equal(new[] { bios.DownloadUrl }, State.Default.SuccessfulDUPInstalls.Cast<string>());
             Assert.Equal("REBOOT", Lines(_state).Single().Split('\t')[0]);
             Assert.Single(Sent("BiosInstallInitiated", bios));
+            // The service may stop (and start again) before the reboot.
+            InstallationManager.Instance.Initialize();
         }
 
         /// <summary>A missing, altered, wrongly sized or unsigned BIOS is refused: recorded (so not offered again), not run,

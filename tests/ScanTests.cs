@@ -1,8 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.Collections.Specialized;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Xml.Linq;
 using Microsoft.Win32;
 using PrisaRix.Core;
 using PrisaRix.Core.Drivers.Models;
@@ -203,6 +205,7 @@ namespace PrisaRix.Tests
         [Theory]
         [InlineData("10.0.0.300", "10.0.0.310", "6/1/2014", true)]
         [InlineData("10.0.0.300", "10.0.0.300", "6/1/2014", false)]
+        [InlineData("10.0.0", "10.0.0.310", "6/1/2014", true)]
         [InlineData("6.3.9600.16384", "1.0.0.0", "6/1/2014", true)]
         [InlineData("10.0.0.300", "A01", "6/1/2014", true)]
         [InlineData("10.0.0.300", "A01", "1/2/2013", false)]
@@ -299,12 +302,37 @@ namespace PrisaRix.Tests
         [InlineData("006A4", "Other Name", "VEX7440")]
         [InlineData("0712", "Kestrel 3250", "KES3250")]
         [InlineData("0999", "Aurora R4", "AURR4")]
+        [InlineData("0712", "Model 3250", "KES3250")]
         [InlineData("0999", "Zephyr 100", "")]
         public void GetProductCandidate_MatchesPlatformThenName(string systemId, string productName, string product)
         {
             UseMachine(Machine(systemId, productName));
 
             Assert.Equal(product, new ProductDevicesDataAdapter().GetProductCandidate(productName));
+        }
+
+        #endregion
+
+        #region System snapshot
+
+        /// <summary>Each physical disk is paired with the logical disk on its partitions; a signed driver without a
+        /// date is still listed.</summary>
+        [Fact]
+        public void GetSystemSnapShot_PairsDisksWithTheirDrivesAndListsDrivers()
+        {
+            foreach (string log in new[] { "System", "Security" })
+                if (!EventLog.Exists(log))
+                    EventLog.CreateEventSource("PrisaRix.Tests." + log, log);
+            Directory.CreateDirectory("C:"); // the snapshot writes C:\snapshot.txt: under Mono, C:/snapshot.txt in the working folder
+            UseMachine(File.ReadAllText(SampleMachine).Replace("DriverDate:datetime=20060621000000.******+000", "") +
+                "\n[Win32_DiskDrive]\nCaption=Disk A\nIndex:uint32=0\n[Win32_DiskDrive]\nCaption=Disk B\nIndex:uint32=1\n[Win32_LogicalDiskToPartition]\n" +
+                @"Antecedent=\\VEXOR-7XK2Q42\root\cimv2:Win32_DiskPartition.DeviceID=""Disk #1, Partition #0""" + "\n" +
+                @"Dependent=\\VEXOR-7XK2Q42\root\cimv2:Win32_LogicalDisk.DeviceID=""/""" + "\n");
+
+            var snapshot = XDocument.Parse(SystemSnapShot.GetSystemSnapShot());
+
+            Assert.Equal("Disk B /", string.Join(",", snapshot.Descendants("Drive").Select(d => d.Attribute("Name").Value + " " + d.Attribute("MappedDrive").Value)));
+            Assert.Contains(snapshot.Descendants("Driver"), d => d.Attribute("Name").Value == "High Definition Audio Device");
         }
 
         #endregion

@@ -486,7 +486,7 @@ namespace PrisaRix.WindowsService
                                         // old design had * listed in the system file if it was an ACPI based device,
                                         // don't have * listed means different processing of matches
 
-                                        if ((id.vendorId[0] == '*' || id.vendorId.ToUpper().StartsWith("ACPI")) && (catID.vendorId[0] == '*' || catID.vendorId.ToUpper().StartsWith("ACPI")))
+                                        if (!string.IsNullOrEmpty(id.vendorId) && !string.IsNullOrEmpty(catID.vendorId) && (id.vendorId[0] == '*' || id.vendorId.ToUpper().StartsWith("ACPI")) && (catID.vendorId[0] == '*' || catID.vendorId.ToUpper().StartsWith("ACPI")))
                                         {
                                             //Both catalog vendorID and scanned vendorID start with '*' or ACPI; do they match?
                                             if (catID.vendorId.ToUpper() == id.vendorId.ToUpper())
@@ -891,14 +891,14 @@ namespace PrisaRix.WindowsService
                 {
                     // Dates at or before this cutoff count as unset. A release is chosen only if
                     // its date is strictly later.
-                    DateTime greaterRelDate = Convert.ToDateTime("6/21/2010 12:00:00 AM");
+                    DateTime greaterRelDate = Convert.ToDateTime("6/21/2010 12:00:00 AM", System.Globalization.CultureInfo.InvariantCulture);
                     ProductDevice release = null;
 
                     // Find the device with the latest release date
                     foreach (ProductDevice matches in devices)
                     {
                         ProductDevice device = matches;
-                        DateTime rel = Convert.ToDateTime(device.PnpDevice.releaseDate);
+                        DateTime rel = Convert.ToDateTime(device.PnpDevice.releaseDate, System.Globalization.CultureInfo.InvariantCulture);
                         if (rel > greaterRelDate)
                         {
                             // Release found
@@ -913,10 +913,10 @@ namespace PrisaRix.WindowsService
                         // The scanned date is in the WMI DMTF format, while the catalog date is a
                         // plain date string, so the two are parsed differently.
                         DateTime scannedRelDate = ManagementDateTimeConverter.ToDateTime(release.ScannedPnpDevice.releaseDate);
-                        DateTime catalogRelDate = Convert.ToDateTime(release.PnpDevice.releaseDate);
+                        DateTime catalogRelDate = Convert.ToDateTime(release.PnpDevice.releaseDate, System.Globalization.CultureInfo.InvariantCulture);
                         Log.InfoFormat("Possible problem with rev numbers - scanned rev: {0}, catalog rev: {1}", release.scannedVersion, release.PnpDevice.driverVersion);
                         Log.InfoFormat("   Checking release dates - scanned rel date: {0}, catalog rel date: {1}", scannedRelDate.ToLongDateString(), catalogRelDate.ToLongDateString());
-                        DateTime badRelDate = Convert.ToDateTime("6/21/2010 12:00:00 AM");
+                        DateTime badRelDate = Convert.ToDateTime("6/21/2010 12:00:00 AM", System.Globalization.CultureInfo.InvariantCulture);
                         // Compare release dates
                         // Check to make sure both are not the default
                         if (scannedRelDate > badRelDate && catalogRelDate > badRelDate)
@@ -1065,6 +1065,7 @@ namespace PrisaRix.WindowsService
                     catch (Exception ex)
                     {
                         Log.ErrorFormat("Unable to get display name from uninstall registry.{0}", ex.Message);
+                        productKey?.Close();
                         continue;
                     }
 
@@ -1075,6 +1076,7 @@ namespace PrisaRix.WindowsService
                     catch (Exception ex)
                     {
                         Log.ErrorFormat("Unable to get version from uninstall registry.{0}", ex.Message);
+                        productKey.Close();
                         continue;
                     }
 
@@ -1087,6 +1089,9 @@ namespace PrisaRix.WindowsService
                             if (new AppVersionInfo(regDisplayVersion).IsLessThan(ApplicationVersion))
                             {
                                 Log.InfoFormat("Found update needed for app: {0} from version {1} to version {2} ", DisplayName, regDisplayVersion, ApplicationVersion);
+                                productKey.Close();
+                                localKeyX64?.Close();
+                                localKeyX86?.Close();
                                 return true;
                             }
                         }

@@ -208,8 +208,8 @@ namespace PrisaRix.WindowsService {
                         {
                             UiPrisaRixWcfSession.ServiceShuttingDown();
                             Log.InfoFormat("Stopping windows service because upgrade is about to be installed.");
-                            var sc = new ServiceController("PrisaRix");
-                            sc.Stop();
+                            using (var sc = new ServiceController("PrisaRix"))
+                                sc.Stop();
                             //Let SCM respawn the service once the upgrade is complete.
                             return true;
                         }
@@ -466,7 +466,11 @@ namespace PrisaRix.WindowsService {
                         }
                     }
                 }
-                catch {}
+                catch (Exception ex)
+                {
+                    Log.Error("BIOS install failed.", ex);
+                    AppStateData.AppState = AppState.ScanCanceled;
+                }
             }
         }
 
@@ -598,8 +602,8 @@ namespace PrisaRix.WindowsService {
                                             {
                                                 UiPrisaRixWcfSession.ServiceShuttingDown();
                                                 Log.InfoFormat("Stopping windows service because upgrade is about to be installed.");
-                                                var sc = new ServiceController("PrisaRix");
-                                                sc.Stop();
+                                                using (var sc = new ServiceController("PrisaRix"))
+                                                    sc.Stop();
                                                 //Let SCM respawn the service once the upgrade is complete.
                                                 break;
                                             }
@@ -744,10 +748,11 @@ namespace PrisaRix.WindowsService {
             OnDownloadCompleted(arg.DownloadObject);
         }
         public void OnDownloadCompleted(IDownloadObject iDownload) {
-            AppStateData.DownloadsCompleted += 1;
+            if (iDownload.State != GenericDownloadState.Error)
+                AppStateData.DownloadsCompleted += 1;
             var pnpDevice = iDownload.LinkedPnpDevice;
 
-            pnpDevice.status = UpdateStatus.Downloaded;
+            pnpDevice.status = iDownload.State == GenericDownloadState.Error ? UpdateStatus.Failed : UpdateStatus.Downloaded;
 
             var ads = AppStateData;
             foreach (var updateInList in AppStateData.Updates) {
@@ -764,6 +769,8 @@ namespace PrisaRix.WindowsService {
                 }
             }
             AppStateData = ads;
+            if (iDownload.State == GenericDownloadState.Error)
+                return;
             Log.InfoFormat("PID:{0} download complete.", pnpDevice.packageID);
 
             var e = new DawsClient.Event

@@ -45,27 +45,20 @@ namespace PrisaRix.WindowsService
         }
 
         /// <summary>
-        /// Any exception while reading is swallowed. Fields assigned before the failure keep their
-        /// new values and the rest keep the old ones. For example, a bad "total" leaves State and
-        /// BytesTransferred updated.
+        /// An exception while reading is thrown to the caller.
         /// </summary>
         public void ReadXml(XmlReader reader)
         {
-            try
+            if (reader.Read())
             {
-                if (reader.Read())
-                {
-                    reader.ReadStartElement("DownloadState");
-                    // Enum.Parse expects the member name that WriteXml stores, so renaming enum
-                    // members breaks saved snapshots.
-                    this.State = (DownloadManagerImpl.GenericDownloadState)Enum.Parse(typeof(DownloadManagerImpl.GenericDownloadState), reader.GetAttribute("state"));
-                    this.BytesTransferred = UInt64.Parse(reader.GetAttribute("trnsf"));
-                    this.BytesTotal = UInt64.Parse(reader.GetAttribute("total"));
-                    reader.ReadEndElement();
-                }
+                // Enum.Parse expects the member name that WriteXml stores, so renaming enum
+                // members breaks saved snapshots.
+                this.State = (DownloadManagerImpl.GenericDownloadState)Enum.Parse(typeof(DownloadManagerImpl.GenericDownloadState), reader.GetAttribute("state"));
+                this.BytesTransferred = UInt64.Parse(reader.GetAttribute("trnsf"));
+                this.BytesTotal = UInt64.Parse(reader.GetAttribute("total"));
+                reader.ReadStartElement("DownloadState");
+                reader.ReadEndElement();
             }
-            catch (Exception)
-            { }
         }
 
         public void WriteXml(XmlWriter writer)

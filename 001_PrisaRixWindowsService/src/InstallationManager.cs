@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Collections.Specialized;
 using System.Diagnostics;
+using System.Linq;
 using System.IO;
 using System.Security.AccessControl;
 using System.Security.Principal;
@@ -114,10 +115,8 @@ namespace PrisaRix.WindowsService
             lock (_pendingInstallations)
             {
                 var newInstallJob = new InstallJob(pnpDevice);
-                // InstallJob does not override Equals, so a fresh instance never matches a queued
-                // one. The duplicate warning therefore never fires, and the same device can be
-                // queued twice.
-                if (_pendingInstallations.Contains(newInstallJob))
+                // A queued job for the same update (same pnpIdString) counts as a duplicate.
+                if (_pendingInstallations.Any(job => job.PnpDevice.pnpIdString == pnpDevice.pnpIdString))
                     Log.WarnFormat("{0} already queued for installation!", newInstallJob.PnpDevice.packageID);
                 else
                     _pendingInstallations.Enqueue(new InstallJob(pnpDevice));
@@ -179,13 +178,13 @@ namespace PrisaRix.WindowsService
                 }
 
                 string localDestinationDirectory = pnpDevice.LocalDestinationDirectory;
-                // Grants the client user full control of the package folder before running, but
-                // only when a client identity has been set.
+                // Grants the client user read and execute rights on the package folder before
+                // running, but only when a client identity has been set.
                 if (_clientIdentity != null)
                     FileUtils.SetNtfsPermissions(
                         _clientIdentity.Name,
                         localDestinationDirectory,
-                        FileSystemRights.FullControl,
+                        FileSystemRights.ReadAndExecute,
                         AccessControlType.Allow);
 
                 if (!FileUtils.FileExistsAndIsValid(pnpDevice))
@@ -288,9 +287,10 @@ namespace PrisaRix.WindowsService
                     _thread.Abort();
                 _thread = null;
 
-                // _packageInstalling is still set while an install is in progress, so listeners
-                // are told that the install was cut short.
-                if (_installationInProgress)
+                // _packageInstalling is still set while a worker install is in progress, so
+                // listeners are told that the install was cut short. InstallBIOS raises the
+                // started event without a worker job.
+                if (_installationInProgress && _packageInstalling != null)
                 {
                     InvokeInstallInterrupted(_packageInstalling.PnpDevice);
                     Log.InfoFormat("Installation Interrupted by service shutdown for '{0}'",
@@ -308,9 +308,9 @@ namespace PrisaRix.WindowsService
 
         #region Public Static Function
         /// <summary>
-        /// Output is redirected but never read. An installer that writes a lot of output could
-        /// block once the pipe buffer fills. Exit codes 0 and 3010 count as success, and a run
-        /// without waiting always reports 0.
+        /// Output is redirected and read in the background, so an installer that writes a lot of
+        /// output cannot block. Exit codes 0 and 3010 count as success, and a run without waiting
+        /// always reports 0.
         /// </summary>
         public bool RunAppFromService(ProcessStartInfo startInfo, bool waitForExit, out int exitCode)
         {
@@ -321,6 +321,8 @@ namespace PrisaRix.WindowsService
             // not null here.
             using (var process = Process.Start(startInfo))
             {
+                process.BeginOutputReadLine();
+                process.BeginErrorReadLine();
                 if (waitForExit)
                 {
                     process.WaitForExit();
@@ -429,7 +431,7 @@ namespace PrisaRix.WindowsService
                     FileUtils.SetNtfsPermissions(
                         _clientIdentity.Name,
                         localDestinationDirectory,
-                        FileSystemRights.FullControl,
+                        FileSystemRights.ReadAndExecute,
                         AccessControlType.Allow);
 
                 string exe = pnpDevice.LocalDestinationFile;
@@ -581,7 +583,7 @@ namespace PrisaRix.WindowsService
                     continue;
 
                 failedInstallations.Clear();
-                while (true)
+                while (_threadIsRunning)
                 {
                     lock (_pendingInstallations)
                     {

@@ -104,7 +104,7 @@ namespace PrisaRix.WindowsService
                     var searchName = biosName;
                     var stringParts = new[] { "" };
                     string regexNumber = "";
-                    if (biosName.ToUpper()[0]=='M' || biosName.ToUpper().Contains("AURORA"))
+                    if ((biosName.ToUpper()[0]=='M' || biosName.ToUpper().Contains("AURORA")) && biosName.ToUpper().Contains("R"))
                     {
                         var pos = biosName.ToUpper().IndexOf('R');
                         stringParts = new[] { biosName.ToUpper().Substring(0, pos), biosName.ToUpper().Substring(pos) };
@@ -222,7 +222,7 @@ namespace PrisaRix.WindowsService
                         stream = torritixClient.OpenRead(downloadPath);
                     }
 
-                    using (var unzip = new System.IO.Compression.GZipStream(stream, System.IO.Compression.CompressionMode.Decompress, true))
+                    using (var unzip = new System.IO.Compression.GZipStream(stream, System.IO.Compression.CompressionMode.Decompress))
                     {
                         xmlDoc.Load(unzip);
                     }
@@ -398,9 +398,10 @@ namespace PrisaRix.WindowsService
                         stream = torritixClient.OpenRead(downloadPath);
                     }
 
-                    var ogStream = new System.IO.Compression.GZipStream(stream, System.IO.Compression.CompressionMode.Decompress);
-                    xmlDoc.Load(ogStream);
-                    ogStream.Close();
+                    using (var ogStream = new System.IO.Compression.GZipStream(stream, System.IO.Compression.CompressionMode.Decompress))
+                    {
+                        xmlDoc.Load(ogStream);
+                    }
                 }
 
                 try
@@ -732,7 +733,10 @@ namespace PrisaRix.WindowsService
                         stream = torritixClient.OpenRead(downloadPath);
                     }
 
-                    xmlDoc.Load(stream);
+                    using (stream)
+                    {
+                        xmlDoc.Load(stream);
+                    }
                 }
 
                 try

@@ -25,7 +25,7 @@ namespace PrisaRix.WindowsService
         /// <param name="dwFlags">Flags.</param>
         /// <param name="iDevNum">The device number.</param>
         /// <param name="lpDisplayDevice">Reference to a display device instance.</param>
-        [DllImport("user32.dll")]
+        [DllImport("user32.dll", CharSet = CharSet.Auto)]
         public static extern bool EnumDisplayDevices(string lpDevice, uint iDevNum, ref DISPLAY_DEVICE lpDisplayDevice, uint dwFlags);
 
         /// <summary>
@@ -65,7 +65,7 @@ namespace PrisaRix.WindowsService
             MultiDriver = 0x2,
             PrimaryDevice = 0x4,
             MirroringDriver = 0x8,
-            VGACompatible = 0x16,
+            VGACompatible = 0x10,
             Removable = 0x20,
             ModesPruned = 0x8000000,
             Remote = 0x4000000,
@@ -200,7 +200,7 @@ namespace PrisaRix.WindowsService
             try
             {
                 System.Xml.XmlElement DrivesNode = dom.CreateElement("Drives");
-                // The drive array is read once and then indexed by the WMI Index value of each
+                // The drive array is read once and then searched for the logical disk of each
                 // physical disk.
                 System.IO.DriveInfo[] drives = System.IO.DriveInfo.GetDrives();           
                 ManagementObjectSearcher query;
@@ -219,14 +219,20 @@ namespace PrisaRix.WindowsService
                         // A missing Index falls back to 0.
                         uint index = (mo["Index"] != null) ? (uint)mo["Index"] : 0;
                         if (attValue != "") DriveNode.SetAttribute("InterfaceType", attValue);
-                        // An index past the end of the array, or a drive that is not ready when
-                        // its size or format is read, throws. The inner catch then drops only that
-                        // Drive element, and the other drives are still processed.
-                        DriveNode.SetAttribute("MappedDrive", drives[index].Name);
-                        DriveNode.SetAttribute("TotalSize", Convert.ToString(drives[index].TotalSize));                    
-                        DriveNode.SetAttribute("AvailableFreeSpace", Convert.ToString(drives[index].AvailableFreeSpace));
-                        DriveNode.SetAttribute("DriveFormat", drives[index].DriveFormat);
-                        DriveNode.SetAttribute("DriveType", drives[index].DriveType.ToString());
+                        // The mapped drive is the first logical disk on a partition of this disk,
+                        // whose WMI ID is "Disk #<index>, Partition #<n>".
+                        System.IO.DriveInfo drive = null;
+                        foreach (ManagementObject link in new ManagementObjectSearcher(@"root\CIMV2", "SELECT * FROM Win32_LogicalDiskToPartition").Get())
+                            if (drive == null && link["Antecedent"].ToString().Contains("\"Disk #" + index + ","))
+                                drive = Array.Find(drives, d => d.Name.TrimEnd('\\') == link["Dependent"].ToString().Split('"')[1]);
+                        // A disk with no logical disk, or a drive that is not ready when its size
+                        // or format is read, throws. The inner catch then drops only that Drive
+                        // element, and the other drives are still processed.
+                        DriveNode.SetAttribute("MappedDrive", drive.Name);
+                        DriveNode.SetAttribute("TotalSize", Convert.ToString(drive.TotalSize));                    
+                        DriveNode.SetAttribute("AvailableFreeSpace", Convert.ToString(drive.AvailableFreeSpace));
+                        DriveNode.SetAttribute("DriveFormat", drive.DriveFormat);
+                        DriveNode.SetAttribute("DriveType", drive.DriveType.ToString());
                         DrivesNode.AppendChild(DriveNode);
                     }
                     catch { }
@@ -385,12 +391,9 @@ namespace PrisaRix.WindowsService
                     DriverNode.SetAttribute("Name", DriverName);
                     DriverNode.SetAttribute("PnPID", PnPID);
                     DriverNode.SetAttribute("Version", Version);
-                    // DriverDate is cut to its first eight characters, the date part. This
-                    // statement sits outside the per-entry try, so a shorter non-empty date throws
-                    // out of the loop and the whole Drivers node is dropped. An empty date throws
-                    // as well, because a driver with a version and a description but no date
-                    // reaches this line.
-                    DriverNode.SetAttribute("ReleaseDate", Date.Substring(0, 8));
+                    // DriverDate is cut to its first eight characters, the date part; a shorter or
+                    // empty date is kept as it is.
+                    DriverNode.SetAttribute("ReleaseDate", Date.Length > 8 ? Date.Substring(0, 8) : Date);
                     DriversNode.AppendChild(DriverNode);
                 }
                 SnapShotNode.AppendChild(DriversNode);
@@ -466,6 +469,7 @@ namespace PrisaRix.WindowsService
                     SystemErrors.AppendChild(SystemErrorNode);
                 }
             }
+            myNewLog.Dispose();
             errors.AppendChild(SystemErrors);
             #endregion
             #region ApplicationErrors
@@ -484,19 +488,18 @@ namespace PrisaRix.WindowsService
                     ApplicationErrors.AppendChild(SystemErrorNode);
                 }
             }
+            myNewLog.Dispose();
             errors.AppendChild(ApplicationErrors);
             #endregion
             #region SecurityErrors
-            // This element is created with the same name as the system section's element, so the
-            // two cannot be told apart by name alone, only by order.
-            System.Xml.XmlElement SecurityErrors = xmlDoc.CreateElement("SystemEventErrors");
+            System.Xml.XmlElement SecurityErrors = xmlDoc.CreateElement("SecurityEventErrors");
             myNewLog = new EventLog("security", ".");
             logEntryCollection = myNewLog.Entries;
             foreach (EventLogEntry entry in logEntryCollection)
             {
                 if (entry.EntryType == EventLogEntryType.Error)
                 {
-                    System.Xml.XmlElement SystemErrorNode = xmlDoc.CreateElement("SystemEventError");
+                    System.Xml.XmlElement SystemErrorNode = xmlDoc.CreateElement("SecurityEventError");
                     SystemErrorNode.SetAttribute("EventID", entry.InstanceId.ToString());
                     SystemErrorNode.SetAttribute("Source", entry.Source);
                     SystemErrorNode.SetAttribute("TimeGenerated", entry.TimeGenerated.ToShortDateString() + " " + entry.TimeGenerated.ToShortTimeString());
@@ -504,6 +507,7 @@ namespace PrisaRix.WindowsService
                     SecurityErrors.AppendChild(SystemErrorNode);
                 }
             }
+            myNewLog.Dispose();
             errors.AppendChild(SecurityErrors);
             #endregion
             SnapShotNode.AppendChild(errors);

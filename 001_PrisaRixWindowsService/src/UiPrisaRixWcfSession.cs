@@ -108,6 +108,7 @@ namespace PrisaRix.WindowsService
 			Key = key;
 			if (key == k.WcfAuthKey || key == "TRAY_APP_AUTH_KEY_PLACEHOLDER")
 			{
+				lock (ClientsSync)
 				if (Clients.Count > 1)
 				{
 					if (key == k.WcfAuthKey)
@@ -259,7 +260,7 @@ namespace PrisaRix.WindowsService
 		{
 			lock (ClientsSync)
 			{
-				foreach (var client in Clients)
+				foreach (var client in Clients.ToArray())
 				{
 					if (client._callbackChanel == null)
 						continue;
@@ -271,7 +272,6 @@ namespace PrisaRix.WindowsService
 					{
 						Log.ErrorFormat("Error in client callback (ServiceShuttingDown); disposing of client reference: {0}", ex.Message);
 						client.Dispose();
-						return;
 					}
 				}
 			}
@@ -281,7 +281,7 @@ namespace PrisaRix.WindowsService
 		{
 			lock (ClientsSync)
 			{
-				foreach (var client in Clients)
+				foreach (var client in Clients.ToArray())
 				{
 					if (client._callbackChanel == null)
 						continue;
@@ -293,7 +293,6 @@ namespace PrisaRix.WindowsService
 					{
 						Log.ErrorFormat("Error in client callback (AboutToUpgrade); disposing of client reference: {0}", ex.Message);
 						client.Dispose();
-						return;
 					}
 				}
 			}
@@ -307,7 +306,7 @@ namespace PrisaRix.WindowsService
 			Log.Debug("starting ping tray");
 			lock (ClientsSync)
 			{
-				foreach (var client in Clients)
+				foreach (var client in Clients.ToArray())
 				{
 					if (client._callbackChanel == null)
 						continue;
@@ -322,7 +321,6 @@ namespace PrisaRix.WindowsService
 					{
 						Log.ErrorFormat("Error in client callback (PingTrayApp); disposing of client reference: {0}", ex.Message);
 						client.Dispose();
-						break;
 					}
 				}
 			}
@@ -335,7 +333,7 @@ namespace PrisaRix.WindowsService
 			Log.InfoFormat("Setting AppStateData to '{0}' ({1} clients).", stateData, Clients.Count);
 			lock (ClientsSync)
 			{
-				foreach (var client in Clients)
+				foreach (var client in Clients.ToArray())
 				{
 					if (client._callbackChanel == null)
 						continue;
@@ -347,7 +345,6 @@ namespace PrisaRix.WindowsService
 					{
 						Log.ErrorFormat("Error in client callback (SetAppStateData); disposing of client reference: {0}", ex.Message);
 						client.Dispose();
-						return;
 					}
 				}
 			}

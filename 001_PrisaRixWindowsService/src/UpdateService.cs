@@ -203,9 +203,7 @@ namespace PrisaRix.WindowsService
                     if (_stopEventReceived)
                     {
                         Log.Info("Stop event received while waiting for system to exit audit mode.");
-                        // Stop() raises OnStop, which runs the controller shutdown callback even
-                        // though Initialize was not called on this path.
-                        Stop();
+                        // OnStop has already run the controller shutdown callback.
                         return false;
                     }
                 }
@@ -229,7 +227,6 @@ namespace PrisaRix.WindowsService
                     if (_stopEventReceived)
                     {
                         Log.Info("Stop event received while waiting for system to complete OOBE.");
-                        Stop();
                         return false;
                     }
                 }

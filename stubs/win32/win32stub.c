@@ -337,8 +337,8 @@ typedef struct {
 typedef struct { WCHAR16 *hardwareIds; uint32_t hardwareIdsBytes; uint32_t status; } device_t;
 typedef struct { intptr_t handle; device_t *devices; int count; } device_set_t;
 
-/* The caller never destroys its sets (one per WMI row), so the last DEVICE_SET_SLOTS sets are kept and the
- * oldest is dropped; a handle is a counter, so a dropped set's handle is refused. */
+/* The last DEVICE_SET_SLOTS sets not destroyed are kept and the oldest is dropped; a handle is a counter, so a
+ * destroyed or dropped set's handle is refused. */
 static device_set_t g_sets[DEVICE_SET_SLOTS];
 static intptr_t g_last_handle;
 
@@ -358,7 +358,7 @@ static void device_set_free(device_set_t *set)
     memset(set, 0, sizeof *set);
 }
 
-/* The handle is a small number (the scanner checks it with IntPtr.ToInt32()). */
+/* The handle is a small number. */
 EXPORT void *SetupDiGetClassDevsW(const void *classGuid, const WCHAR16 *enumerator, void *hwndParent, DWORD flags)
 {
     machine_t m;
@@ -408,6 +408,17 @@ EXPORT void *SetupDiGetClassDevsW(const void *classGuid, const WCHAR16 *enumerat
     pthread_mutex_unlock(&g_lock);
     errno = ERROR_SUCCESS;
     return handle;
+}
+
+EXPORT BOOL SetupDiDestroyDeviceInfoList(void *deviceInfoSet)
+{
+    device_set_t *set;
+    pthread_mutex_lock(&g_lock);
+    if ((set = device_set(deviceInfoSet)) != NULL)
+        device_set_free(set);
+    pthread_mutex_unlock(&g_lock);
+    errno = set ? ERROR_SUCCESS : ERROR_INVALID_HANDLE;
+    return set ? TRUE : FALSE;
 }
 
 EXPORT BOOL SetupDiEnumDeviceInfo(void *deviceInfoSet, DWORD memberIndex, SP_DEVINFO_DATA *data)

@@ -71,18 +71,19 @@ namespace PrisaRix.WindowsService.DownloadManagerImpl
                 foreach (var pnp in _pnpDeviceMap) Log.InfoFormat("\tPID:{0} {1}", pnp.Value.packageID, pnp.Value.display);
             }
             Log.DebugFormat("AddRecoveredItems({0} items)", list.Count);
-            // Any exception ends the loop silently, so items after a failing one are not added.
-            // The read lock is still released.
+            // An item that fails to link or delete is logged and skipped; the items after it are
+            // still added. The lock is always released.
             try
             {
-                // Take a lock
-                _pnpDeviceMapSync.EnterReadLock();
+                // Take a write lock, so that deleting an unmatched job may remove it (Remove)
+                _pnpDeviceMapSync.EnterWriteLock();
 
                 // Jobs whose BigId is already in _map are skipped, so recovering the same job
                 // twice adds it once.
                 foreach (var item in list)
                     // We should only add it back if it doesn't already exist in the map.
                     if (!_map.ContainsKey(item.BigId))
+                    try
                     {
                         var add = true;
                         if (item.LinkedPnpDevice == null)
@@ -103,13 +104,17 @@ namespace PrisaRix.WindowsService.DownloadManagerImpl
                         // the saved map.
                         if (add) _map.Add(item.BigId, item);
                     }
+                    catch (Exception ex)
+                    {
+                        Log.Error(string.Format("Failed to recover job {0}.", item.BigId), ex);
+                    }
             }
             catch
             {
             }
             finally
             {
-                _pnpDeviceMapSync.ExitReadLock();
+                _pnpDeviceMapSync.ExitWriteLock();
             }
         }
 
@@ -215,8 +220,8 @@ namespace PrisaRix.WindowsService.DownloadManagerImpl
             try
             {
                 _pnpDeviceMapSync.EnterWriteLock();
-                // A failed read leaves _pnpDeviceMap as it was, which is null on a fresh wrapper,
-                // because exceptions are swallowed.
+                // A failed read is logged and leaves _pnpDeviceMap as it was, which is null on a
+                // fresh wrapper.
                 if (reader.Read())
                 {
                     // Only deserialize the device map
@@ -226,8 +231,9 @@ namespace PrisaRix.WindowsService.DownloadManagerImpl
                     reader.ReadEndElement();
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                Log.Error("Failed to read the saved download list.", ex);
             }
             finally
             {
@@ -241,9 +247,17 @@ namespace PrisaRix.WindowsService.DownloadManagerImpl
         /// <param name="item">The item to remove</param>
         public void Remove(IDownloadObject item)
         {
-            // Only the live map is touched. The saved UpdateInfo entry stays and is written out
-            // again.
             if (_map.ContainsKey(item.BigId)) _map.Remove(item.BigId);
+            // The saved UpdateInfo entry goes too, so it is not written out again.
+            try
+            {
+                _pnpDeviceMapSync.EnterWriteLock();
+                if (_pnpDeviceMap != null) _pnpDeviceMap.Remove(item.BigId);
+            }
+            finally
+            {
+                _pnpDeviceMapSync.ExitWriteLock();
+            }
         }
 
         /// <summary>

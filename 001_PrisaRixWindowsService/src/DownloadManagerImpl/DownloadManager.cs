@@ -67,10 +67,10 @@ namespace PrisaRix.WindowsService.DownloadManagerImpl
             if (item.State == GenericDownloadState.Pending)
                 if (!checkLimit || _activeTransfers < _maxSimultaneousDownloads)
                 {
-                    // The counter is incremented before Resume, so a throwing Resume leaves it one
-                    // too high.
-                    _activeTransfers++;
+                    // The counter is incremented after Resume, so a throwing Resume leaves it as
+                    // it was.
                     item.Resume();
+                    _activeTransfers++;
                     Log.InfoFormat("Starting download of PID:{0} from {1}", item.LinkedPnpDevice.packageID, item.Url);
                     // Log this event to DAWS
                     MiscUtils.LogEventToDaws(new DawsClient.Event
@@ -372,9 +372,10 @@ namespace PrisaRix.WindowsService.DownloadManagerImpl
                     case GenericDownloadState.Connecting:
                     case GenericDownloadState.Transferring:
                     case GenericDownloadState.TemporaryError:
-                        // This decrement has no lower bound, unlike the other handlers. Pending
-                        // items are stopped without decrementing, because they never held a slot.
-                        _activeTransfers--;
+                        // Pending items are stopped without decrementing, because they never held
+                        // a slot.
+                        if (_activeTransfers > 0)
+                            _activeTransfers--;
                         item.Stop();
                         break;
                     case GenericDownloadState.Pending:

@@ -173,9 +173,9 @@ namespace PrisaRix.WindowsService.Scanning
                             // afresh for each WMI row.
                             IntPtr HDEVINFO = Win32Helper.SetupDiGetClassDevs(IntPtr.Zero, IntPtr.Zero, IntPtr.Zero, (uint)(Win32Helper.DiGetClassFlags.DIGCF_ALLCLASSES | Win32Helper.DiGetClassFlags.DIGCF_PRESENT));
 
-                            // -1 is INVALID_HANDLE_VALUE; ToInt32 throws on a 64-bit process if
-                            // the pointer does not fit, which the surrounding catch absorbs.
-                            if (HDEVINFO.ToInt32() != -1)
+                            // -1 is INVALID_HANDLE_VALUE; ToInt64 holds a handle of a 32-bit or
+                            // 64-bit process.
+                            if (HDEVINFO.ToInt64() != -1)
                             {
                                 devInfo = new Win32Helper.SP_DEVINFO_DATA();
                                 devInfo.cbSize = (uint)Marshal.SizeOf(devInfo);
@@ -412,6 +412,7 @@ namespace PrisaRix.WindowsService.Scanning
                                     }
                                     i++;
                                 } // While(succeeded)
+                                Win32Helper.SetupDiDestroyDeviceInfoList(HDEVINFO);
                             }
 
                         }
@@ -513,11 +514,14 @@ namespace PrisaRix.WindowsService.Scanning
                 //create session
                 int result = Win32Helper.CDCI_CreateByCdciType(Win32Helper.CDCI_TYPE_GTHID, handle);
                 // Connect is attempted only if the session was created; either failure returns
-                // false through the cleanup below.
+                // false after releasing the handle.
                 if (result == Win32Helper.CDCI_SUCCESS)
                     result = Win32Helper.CDCI_Connect(handle);
                 if (result != Win32Helper.CDCI_SUCCESS)
+                {
+                    Win32Helper.CDCI_Uninitialize(handle);
                     return false;
+                }
 
                 // The power-cycle sequence's results are not checked; the 500 ms sleeps give the
                 // controller time to settle after power off and after power on.

@@ -64,9 +64,8 @@ namespace PrisaRix.WindowsService.Scanning
         }
 
         /// <summary>
-        /// A longer version wins when the shared prefix is equal, so "1.0.0" is greater than "1.0";
-        /// when this one is shorter and equal it returns 0, making "1.0" equal to "1.0.0" one way
-        /// round only.
+        /// A longer version wins when the shared prefix is equal, so "1.0.0" is greater than "1.0"
+        /// and "1.0" is less than "1.0.0".
         /// </summary>
         public int CompareTo(Version other)
         {
@@ -84,7 +83,7 @@ namespace PrisaRix.WindowsService.Scanning
                     return 1;
                 }
             }
-            return 0;
+            return VersionParts.Count < other.VersionParts.Count ? -1 : 0;
         }
 
         private void Parse(string version)

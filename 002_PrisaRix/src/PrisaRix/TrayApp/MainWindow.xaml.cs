@@ -76,6 +76,7 @@ namespace PrisaRix.TrayApp
         private Timer _biosReminderTimer;
         private Timer _installUpdatesReminderTimer;
         private Timer _downloadUpdatesReminderTimer;
+        private static Timer _selfDestructTimer;
 
         private bool _installReminderTimerIsSet = false;
         private bool _downloadReminderTimerIsSet = false;
@@ -181,6 +182,11 @@ namespace PrisaRix.TrayApp
             else
                 Log.InfoFormat("Last poll was {0}, {1:0.#} minutes ago.", dt, totalMinutes);
 
+            // The pending timer is disposed first, so a manual check does not leave it to fire and
+            // start a second chain.
+            if (_pollingTimer != null)
+                _pollingTimer.Dispose();
+
             // Example: with a 60-minute interval and a last poll 45 minutes ago, the next poll is
             // scheduled 15 minutes from now. A reference time of DateTime.MinValue gives a huge
             // elapsed value and falls to the else branch.
@@ -189,8 +195,7 @@ namespace PrisaRix.TrayApp
                 double minutes = _pollingIntervalMinutes - totalMinutes;
                 Log.InfoFormat("Scheduling next poll for {0:0.#} minutes from now.", minutes); 
                 // A period of -1 ms makes every polling timer one-shot; repetition only comes from
-                // PollingTimerExpired calling SetPollingTimer. The previous timer reference is
-                // overwritten without disposal.
+                // PollingTimerExpired calling SetPollingTimer.
                 _pollingTimer = new Timer(
                     PollingTimerExpired,
                     String.Format("Scheduled for {0} minutes by SetPollingTimer", minutes),
@@ -424,13 +429,14 @@ namespace PrisaRix.TrayApp
                 SysTrayMenuCheckForUpdates.IsEnabled = false;
                 SysTrayMenuAutoCheck.IsEnabled = true;
                 SysTrayMenuLaunchSupportUrl.IsEnabled = true;
+                SysTrayMenuAbout.IsEnabled = true;
                 SysTrayMenuCheckForUpdates.Visibility = Visibility.Visible;
                 SysTrayMenuStop.Visibility = Visibility.Collapsed;
                 SysTrayMenuInstallUpdates.Visibility = Visibility.Collapsed;
                 SysTrayMenuDownloadUpdates.Visibility = Visibility.Collapsed;
 
-                // While the BIOS is installing, About is disabled too, and nothing here re-enables
-                // it; it stays disabled after the state changes.
+                // While the BIOS is installing, About is disabled too; the reset above re-enables it
+                // once the state changes.
                 if (appState == AppState.InstallingBios)
                 {
                     SysTrayMenuCheckForUpdates.IsEnabled = false;
@@ -838,6 +844,8 @@ namespace PrisaRix.TrayApp
                     _biosReminderTimer.Dispose();
                 if (_installUpdatesReminderTimer != null)
                     _installUpdatesReminderTimer.Dispose();
+                if (_downloadUpdatesReminderTimer != null)
+                    _downloadUpdatesReminderTimer.Dispose();
 
                 PrisaRixWcfClient.PollForUpdates();
                 return;
@@ -1185,6 +1193,10 @@ namespace PrisaRix.TrayApp
                 PrisaRixWcfClient.SetAppSetting(ConfigKey.AutoCheckEnabled, 1);
                 SysTrayMenuAutoCheck.IsChecked = true;
                 _autoCheckEnabled = true;
+                // Re-arms the poll paused when auto-check was turned off; before the first state
+                // from the service, AppStateDataChanged sets it instead.
+                if (_pollingTimer != null)
+                    SetPollingTimer();
             }
             else if(autoCheckTurnedOn == true)
             {
@@ -1192,10 +1204,10 @@ namespace PrisaRix.TrayApp
                 SysTrayMenuAutoCheck.IsChecked = false;
                 _autoCheckEnabled = false;
                 Log.Info("Resetting polling timer to never expire.");
-                // Pauses the pending poll without disposing the timer. Turning auto-check back on
-                // does not re-arm it, so the next poll must come from another path. Throws if no
-                // polling timer has been created yet.
-                _pollingTimer.Change(-1, -1);
+                // Pauses the pending poll without disposing the timer; turning auto-check back on
+                // re-arms it. Skipped if no polling timer has been created yet.
+                if (_pollingTimer != null)
+                    _pollingTimer.Change(-1, -1);
             }
         }
 
@@ -1277,8 +1289,10 @@ namespace PrisaRix.TrayApp
             _iconAnimationCounter = 0;
             TrayIconAnimationIsActive = true;
             // Ticks every second on a thread-pool thread. Stopping only clears the flag, and the
-            // timer disposes itself on its next tick; starting again before that replaces the
-            // reference.
+            // timer disposes itself on its next tick; starting again before that disposes the old
+            // timer here.
+            if (_animationTimer != null)
+                _animationTimer.Dispose();
             _animationTimer = new Timer(ChangeIconForAnimation, null, 0, 1000);
         }
 
@@ -1379,7 +1393,7 @@ namespace PrisaRix.TrayApp
             }
             Log.Info("Setting app killer timer...");
             //If app doesn't kill itself off within 5 sec, kill it off anyway
-            new Timer(SelfDestruct, null, TimeSpan.FromSeconds(5), TimeSpan.FromMilliseconds(-1));
+            _selfDestructTimer = new Timer(SelfDestruct, null, TimeSpan.FromSeconds(5), TimeSpan.FromMilliseconds(-1));
         }
 
         private static void CloseWcfConnection()

@@ -18,11 +18,14 @@ using PrisaRix.Core.WCF;
 using System.Threading;
 using DawsClient;
 using DawsClient.WCF;
+using log4net;
 
 namespace PrisaRix.TrayApp
 {
     public partial class ToasterUpdatesReady : UserControl
     {
+        private static readonly ILog Log = Logging.GetClientLogger();
+
         #region Delegates
 
         public delegate void CancelClickedDelegate();
@@ -218,7 +221,8 @@ namespace PrisaRix.TrayApp
             {
                 tempupdates = new List<Update>();
                 // Power and display state are checked again here, since they may have changed
-                // after the details were shown. If this throws, the earlier Updates is sent.
+                // after the details were shown. If this throws, the earlier Updates is sent without
+                // its BIOS updates, or an empty list if Updates is null.
                 foreach (Update a in Updates)
                 {
                     if (a.Type == "BIOS")
@@ -234,8 +238,11 @@ namespace PrisaRix.TrayApp
                 }
                 Updates = tempupdates;
             }
-            catch
-            { }
+            catch (Exception ex)
+            {
+                Log.Error("Error filtering updates; sending them without BIOS updates.", ex);
+                Updates = Updates == null ? new List<Update>() : Updates.FindAll(a => a.Type != "BIOS");
+            }
 
 
             //send click
