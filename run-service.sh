@@ -3,7 +3,7 @@
 # `bash run-service.sh stop` stops the service (SIGTERM, which runs OnStop) and the server.
 set -euo pipefail
 root="$(cd "$(dirname "$0")" && pwd)"
-bin="$root/001_PrisaRixWindowsService/bin/Debug/net48"
+bin="$root/PrisaRix.WindowsService/bin/Debug/net48"
 run="${PRISARIX_RUN:-/tmp/prisarix}"
 mkdir -p "$run"
 export MONO_IOMAP=all
