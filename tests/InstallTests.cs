@@ -40,9 +40,9 @@ namespace PrisaRix.Tests
             TestEnvironment.Prepare();
             Environment.SetEnvironmentVariable("PRISARIX_MACHINE_STATE", _state);
             Environment.SetEnvironmentVariable("PRISARIX_DUP_LOG", _dupLog);
-            RegistryHelper.SaveSetting(k.ConfigKey.Criticality, 2);
-            RegistryHelper.SaveSetting(k.ConfigKey.LastBiosRevInstalled, "A00");
-            RegistryHelper.SaveSetting(k.ConfigKey.BiosInstallAttempts, 0);
+            RegistryHelper.SaveSetting(Constants.ConfigKey.Criticality, 2);
+            RegistryHelper.SaveSetting(Constants.ConfigKey.LastBiosRevInstalled, "A00");
+            RegistryHelper.SaveSetting(Constants.ConfigKey.BiosInstallAttempts, 0);
             State.Default.SuccessfulDUPInstalls = new StringCollection();
             _dawsStart = File.Exists(TestEnvironment.DawsLog) ? new FileInfo(TestEnvironment.DawsLog).Length : 0;
         }
@@ -52,9 +52,9 @@ namespace PrisaRix.Tests
             Environment.SetEnvironmentVariable("PRISARIX_MACHINE_STATE", _previousState);
             Environment.SetEnvironmentVariable("PRISARIX_DUP_LOG", null);
             Environment.SetEnvironmentVariable("PRISARIX_MACHINE", null);
-            RegistryHelper.SaveSetting(k.ConfigKey.BiosInstallAttempted, 0);
-            RegistryHelper.SaveSetting(k.ConfigKey.LastBiosRevInstalled, "A00");
-            RegistryHelper.SaveSetting(k.ConfigKey.BiosInstallAttempts, 0);
+            RegistryHelper.SaveSetting(Constants.ConfigKey.BiosInstallAttempted, 0);
+            RegistryHelper.SaveSetting(Constants.ConfigKey.LastBiosRevInstalled, "A00");
+            RegistryHelper.SaveSetting(Constants.ConfigKey.BiosInstallAttempts, 0);
             foreach (var file in new[] { _state, _dupLog, _machine })
                 File.Delete(file);
         }
@@ -275,7 +275,7 @@ namespace PrisaRix.Tests
                 Install(Offer(pnp), session ? 0 : 1);
 
                 Assert.Equal(run == null ? new string[0] : new[] { run }, Lines(_dupLog));
-                Assert.Equal(pnp.LocalDestinationFile, File.ReadAllText(Path.Combine(pnp.LocalDestinationDirectory, k.File.ManualInstallBatchFileName)).Trim());
+                Assert.Equal(pnp.LocalDestinationFile, File.ReadAllText(Path.Combine(pnp.LocalDestinationDirectory, Constants.File.ManualInstallBatchFileName)).Trim());
                 Assert.Equal(restorePoint, RestorePoint(pnp));
             }
             finally
@@ -368,19 +368,19 @@ namespace PrisaRix.Tests
         [InlineData("A05", 1, 2)]
         public void InstallBios_RunsTheSignedBiosAndReboots(string lastRev, int attempts, int counted)
         {
-            RegistryHelper.SaveSetting(k.ConfigKey.LastBiosRevInstalled, lastRev);
-            RegistryHelper.SaveSetting(k.ConfigKey.BiosInstallAttempts, attempts);
+            RegistryHelper.SaveSetting(Constants.ConfigKey.LastBiosRevInstalled, lastRev);
+            RegistryHelper.SaveSetting(Constants.ConfigKey.BiosInstallAttempts, attempts);
             var bios = SampleBios();
-            string biosLog = Path.Combine(k.File.LogPath, "BIOSInstall(A05).log");
+            string biosLog = Path.Combine(Constants.File.LogPath, "BIOSInstall(A05).log");
             File.Delete(biosLog);
 
             InstallBios(bios);
 
             Assert.Equal(new[] { "R303000 [/s /r /l=" + biosLog + "] -> 0" }, Lines(_dupLog));
             Assert.Equal(Lines(_dupLog), Lines(biosLog));
-            Assert.Equal(counted, RegistryHelper.GetSetting(k.ConfigKey.BiosInstallAttempts, 0));
-            Assert.Equal("A05", RegistryHelper.GetSetting(k.ConfigKey.LastBiosRevInstalled, ""));
-            Assert.Equal(1, RegistryHelper.GetSetting(k.ConfigKey.BiosInstallAttempted, 0));
+            Assert.Equal(counted, RegistryHelper.GetSetting(Constants.ConfigKey.BiosInstallAttempts, 0));
+            Assert.Equal("A05", RegistryHelper.GetSetting(Constants.ConfigKey.LastBiosRevInstalled, ""));
+            Assert.Equal(1, RegistryHelper.GetSetting(Constants.ConfigKey.BiosInstallAttempted, 0));
             Assert.Equal(new[] { bios.DownloadUrl }, State.Default.SuccessfulDUPInstalls.Cast<string>());
             Assert.Equal("REBOOT", Lines(_state).Single().Split('\t')[0]);
             Assert.Single(Sent("BiosInstallInitiated", bios));
@@ -409,7 +409,7 @@ namespace PrisaRix.Tests
 
             Assert.Empty(Lines(_dupLog));
             Assert.Empty(Lines(_state));
-            Assert.Equal(0, RegistryHelper.GetSetting(k.ConfigKey.BiosInstallAttempts, -1));
+            Assert.Equal(0, RegistryHelper.GetSetting(Constants.ConfigKey.BiosInstallAttempts, -1));
             Assert.Equal(new[] { bios.DownloadUrl }, State.Default.SuccessfulDUPInstalls.Cast<string>());
             Assert.Equal(fault != "size" && fault != "missing", File.Exists(bios.LocalDestinationFile));
         }

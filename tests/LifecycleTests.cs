@@ -23,7 +23,7 @@ namespace PrisaRix.Tests
     [Collection("Service")]
     public class LifecycleTests
     {
-        private static readonly string OneTimePing = k.ConfigKey.LoggedOneTimePing + "_" + typeof(UpdateService).Assembly.GetName().Version;
+        private static readonly string OneTimePing = Constants.ConfigKey.LoggedOneTimePing + "_" + typeof(UpdateService).Assembly.GetName().Version;
 
         #region Helpers
 
@@ -36,13 +36,13 @@ namespace PrisaRix.Tests
         /// <summary>The registry values now (null: absent), to put back with Restore.</summary>
         private static Dictionary<string, object> Remember(params string[] names)
         {
-            using (var key = Registry.LocalMachine.CreateSubKey(k.RegistryKeyPath))
+            using (var key = Registry.LocalMachine.CreateSubKey(Constants.RegistryKeyPath))
                 return names.ToDictionary(n => n, n => key.GetValue(n));
         }
 
         private static void Restore(Dictionary<string, object> values)
         {
-            using (var key = Registry.LocalMachine.CreateSubKey(k.RegistryKeyPath))
+            using (var key = Registry.LocalMachine.CreateSubKey(Constants.RegistryKeyPath))
                 foreach (var value in values)
                 {
                     if (value.Value == null) key.DeleteValue(value.Key, false);
@@ -81,13 +81,13 @@ namespace PrisaRix.Tests
             var calls = new List<string>();
             PrisaRixWcfClient.AboutToUpgradeDelegate aboutToUpgrade = () => { lock (calls) calls.Add("AboutToUpgrade"); };
             PrisaRixWcfClient.ServiceShuttingDownDelegate shuttingDown = () => { lock (calls) calls.Add("ServiceShuttingDown"); };
-            var saved = Remember(k.ConfigKey.Debug_UseTestServerAppConfig, k.ConfigKey.Debug_ForceSelfUpdateInstallerFailure);
+            var saved = Remember(Constants.ConfigKey.Debug_UseTestServerAppConfig, Constants.ConfigKey.Debug_ForceSelfUpdateInstallerFailure);
             PrisaRixWcfClient.OnAboutToUpgrade += aboutToUpgrade;
             PrisaRixWcfClient.OnServiceShuttingDown += shuttingDown;
             try
             {
-                RegistryHelper.SaveSetting(k.ConfigKey.Debug_UseTestServerAppConfig, 1);
-                RegistryHelper.SaveSetting(k.ConfigKey.Debug_ForceSelfUpdateInstallerFailure, forceInstallerFailure);
+                RegistryHelper.SaveSetting(Constants.ConfigKey.Debug_UseTestServerAppConfig, 1);
+                RegistryHelper.SaveSetting(Constants.ConfigKey.Debug_ForceSelfUpdateInstallerFailure, forceInstallerFailure);
                 new PrisaRixWcfClient().Initialize();
                 Poll();
                 lock (calls) return calls.ToList();
@@ -107,24 +107,24 @@ namespace PrisaRix.Tests
         public void Heartbeat_SendsTheOneTimePingOncePerVersion_AndTheRollingPingAfter14Days()
         {
             TestEnvironment.Prepare();
-            var saved = Remember(OneTimePing, k.ConfigKey.LastPingDate, k.ConfigKey.LogEventsToDaws, k.ConfigKey.Debug_EnableDebugLogging);
+            var saved = Remember(OneTimePing, Constants.ConfigKey.LastPingDate, Constants.ConfigKey.LogEventsToDaws, Constants.ConfigKey.Debug_EnableDebugLogging);
             try
             {
-                Restore(new Dictionary<string, object> { { OneTimePing, null }, { k.ConfigKey.LastPingDate, null }, { k.ConfigKey.LogEventsToDaws, 1 }, { k.ConfigKey.Debug_EnableDebugLogging, 0 } });
+                Restore(new Dictionary<string, object> { { OneTimePing, null }, { Constants.ConfigKey.LastPingDate, null }, { Constants.ConfigKey.LogEventsToDaws, 1 }, { Constants.ConfigKey.Debug_EnableDebugLogging, 0 } });
                 var daws = Length(TestEnvironment.DawsLog);
 
                 UpdateService.Heartbeat(); // first start: LastPingDate is seeded a year back
                 Assert.True(WaitFor(() => Sent(daws, DawsClient.EventType.RollingWeeklyPingWindowsService).Count == 1));
                 Assert.Equal("", Sent(daws, DawsClient.EventType.RollingWeeklyPingWindowsService)[0][8]);
                 Assert.Equal(1, RegistryHelper.GetSetting(OneTimePing, 0));
-                Assert.Equal(DateTime.Today, RegistryHelper.GetSetting(k.ConfigKey.LastPingDate, DateTime.MinValue));
+                Assert.Equal(DateTime.Today, RegistryHelper.GetSetting(Constants.ConfigKey.LastPingDate, DateTime.MinValue));
 
-                RegistryHelper.SaveSetting(k.ConfigKey.LastPingDate, DateTime.Today.AddDays(-13));
+                RegistryHelper.SaveSetting(Constants.ConfigKey.LastPingDate, DateTime.Today.AddDays(-13));
                 UpdateService.Heartbeat();
-                Assert.Equal(DateTime.Today.AddDays(-13), RegistryHelper.GetSetting(k.ConfigKey.LastPingDate, DateTime.MinValue));
+                Assert.Equal(DateTime.Today.AddDays(-13), RegistryHelper.GetSetting(Constants.ConfigKey.LastPingDate, DateTime.MinValue));
 
-                RegistryHelper.SaveSetting(k.ConfigKey.LastPingDate, DateTime.Today.AddDays(-14));
-                RegistryHelper.SaveSetting(k.ConfigKey.Debug_EnableDebugLogging, 1);
+                RegistryHelper.SaveSetting(Constants.ConfigKey.LastPingDate, DateTime.Today.AddDays(-14));
+                RegistryHelper.SaveSetting(Constants.ConfigKey.Debug_EnableDebugLogging, 1);
                 UpdateService.Heartbeat();
                 Assert.True(WaitFor(() => Sent(daws, DawsClient.EventType.RollingWeeklyPingWindowsService).Count == 2));
                 Assert.Contains("Debug_EnableDebugLogging: 1;", Sent(daws, DawsClient.EventType.RollingWeeklyPingWindowsService)[1][8]);
@@ -140,10 +140,10 @@ namespace PrisaRix.Tests
         public void Heartbeat_WhileLogEventsToDawsIs0_SendsNothingAndKeepsTheOneTimePingForLater()
         {
             TestEnvironment.Prepare();
-            var saved = Remember(OneTimePing, k.ConfigKey.LastPingDate, k.ConfigKey.LogEventsToDaws);
+            var saved = Remember(OneTimePing, Constants.ConfigKey.LastPingDate, Constants.ConfigKey.LogEventsToDaws);
             try
             {
-                Restore(new Dictionary<string, object> { { OneTimePing, null }, { k.ConfigKey.LastPingDate, null }, { k.ConfigKey.LogEventsToDaws, 0 } });
+                Restore(new Dictionary<string, object> { { OneTimePing, null }, { Constants.ConfigKey.LastPingDate, null }, { Constants.ConfigKey.LogEventsToDaws, 0 } });
                 var daws = Length(TestEnvironment.DawsLog);
                 using (var log = new LogRecorder())
                 {

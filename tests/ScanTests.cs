@@ -34,8 +34,8 @@ namespace PrisaRix.Tests
         {
             TestEnvironment.Prepare();
             Environment.SetEnvironmentVariable("PRISARIX_MACHINE", SampleMachine);
-            RegistryHelper.SaveSetting(k.ConfigKey.Criticality, 2);
-            RegistryHelper.SaveSetting(k.ConfigKey.Debug_UseTestServerCatalogs, 0);
+            RegistryHelper.SaveSetting(Constants.ConfigKey.Criticality, 2);
+            RegistryHelper.SaveSetting(Constants.ConfigKey.Debug_UseTestServerCatalogs, 0);
             SetBiosAttempts("A00", 0);
             SetInstalledPowerManager("2.0.3");
             State.Default.SuccessfulDUPInstalls = new StringCollection();
@@ -69,8 +69,8 @@ namespace PrisaRix.Tests
 
         private static void SetBiosAttempts(string lastRev, int attempts)
         {
-            RegistryHelper.SaveSetting(k.ConfigKey.LastBiosRevInstalled, lastRev);
-            RegistryHelper.SaveSetting(k.ConfigKey.BiosInstallAttempts, attempts);
+            RegistryHelper.SaveSetting(Constants.ConfigKey.LastBiosRevInstalled, lastRev);
+            RegistryHelper.SaveSetting(Constants.ConfigKey.BiosInstallAttempts, attempts);
         }
 
         /// <summary>Scans a variant of the sample machine with one line of its description replaced.</summary>

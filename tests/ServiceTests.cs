@@ -32,7 +32,7 @@ namespace PrisaRix.Tests
             if (Directory.Exists(run))
                 Directory.Delete(run, true);
             Directory.CreateDirectory(run);
-            var logFile = Path.Combine(k.File.LogPath, "PrisaRixService.log");
+            var logFile = Path.Combine(Constants.File.LogPath, "PrisaRixService.log");
             var logStart = File.Exists(logFile) ? new FileInfo(logFile).Length : 0;
             var eventLogType = "local:" + Path.Combine(run, "eventlog");
             var exe = Path.Combine(TestEnvironment.BinDirectory, "PrisaRixWindowsService.exe");

@@ -43,7 +43,7 @@ namespace PrisaRix.Tests
         {
             StartService();
             var binding = new CustomBinding(new ReliableSessionBindingElement { Ordered = true }, new NamedPipeTransportBindingElement());
-            var address = new EndpointAddress(k.WinSvcPipeBaseUri + k.WinSvcPipeName + "/" + k.WinSvcEndpointName);
+            var address = new EndpointAddress(Constants.WinSvcPipeBaseUri + Constants.WinSvcPipeName + "/" + Constants.WinSvcEndpointName);
             var channel = new DuplexChannelFactory<IPrisaRixWcfSession>(new InstanceContext(recorder ?? new CallbackRecorder()), binding, address).CreateChannel();
             ((ICommunicationObject)channel).Open();
             return channel;
@@ -120,11 +120,11 @@ namespace PrisaRix.Tests
             try
             {
                 ConnectTray();
-                var value = RegistryHelper.GetSetting(k.ConfigKey.IntroBalloonShown, 0) == 1 ? 0 : 1;
+                var value = RegistryHelper.GetSetting(Constants.ConfigKey.IntroBalloonShown, 0) == 1 ? 0 : 1;
 
-                PrisaRixWcfClient.SetAppSetting(k.ConfigKey.IntroBalloonShown, value);
+                PrisaRixWcfClient.SetAppSetting(Constants.ConfigKey.IntroBalloonShown, value);
 
-                Assert.True(WaitFor(() => RegistryHelper.GetSetting(k.ConfigKey.IntroBalloonShown, -1) == value));
+                Assert.True(WaitFor(() => RegistryHelper.GetSetting(Constants.ConfigKey.IntroBalloonShown, -1) == value));
             }
             finally
             {
@@ -162,19 +162,19 @@ namespace PrisaRix.Tests
         public void SetCriticalityFilter_IsStoredAndTheNextScanOffersOnlyUrgentUpdates()
         {
             var channel = OpenChannel();
-            var saved = RegistryHelper.GetSetting(k.ConfigKey.Criticality, 2);
+            var saved = RegistryHelper.GetSetting(Constants.ConfigKey.Criticality, 2);
             State.Default.SuccessfulDUPInstalls = new StringCollection(); // so the sample machine has recommended updates too
             try
             {
                 channel.SetCriticalityFilter(CriticalityFilter.UrgentOnly);
 
-                Assert.True(WaitFor(() => RegistryHelper.GetSetting(k.ConfigKey.Criticality, 2) == 1));
+                Assert.True(WaitFor(() => RegistryHelper.GetSetting(Constants.ConfigKey.Criticality, 2) == 1));
                 Assert.Equal(new[] { "Urgent" }, new ProductDrivers().GetDriversByScan().Select(d => d.Criticality).Distinct());
             }
             finally
             {
                 ((ICommunicationObject)channel).Close();
-                RegistryHelper.SaveSetting(k.ConfigKey.Criticality, saved);
+                RegistryHelper.SaveSetting(Constants.ConfigKey.Criticality, saved);
             }
         }
     }

@@ -24,9 +24,9 @@ namespace PrisaRix.Core {
         /// null when it cannot be read.
         /// </summary>
         public static AppConfig GetAppConfig() {
-            string uri = RegistryHelper.GetSetting(k.ConfigKey.Debug_UseTestServerAppConfig, 0) == 1
-                ? k.File.UpdateServerUri + "test/appconfig/AppConfig.xml"
-                : k.File.AppConfigUri;
+            string uri = RegistryHelper.GetSetting(Constants.ConfigKey.Debug_UseTestServerAppConfig, 0) == 1
+                ? Constants.File.UpdateServerUri + "test/appconfig/AppConfig.xml"
+                : Constants.File.AppConfigUri;
             try {
                 Log.InfoFormat("Reading app config: {0}", uri);
                 string path = FileUtils.DownloadToTempFile(uri);
@@ -39,7 +39,7 @@ namespace PrisaRix.Core {
                     ClientVersion = doc.SelectSingleNode("/AppConfig/ClientVersion").InnerText,
                     InstallerUrl = doc.SelectSingleNode("/AppConfig/InstallerUrl").InnerText
                 };
-                RegistryHelper.SaveSetting(k.ConfigKey.LastAppConfigRetrievalDate, DateTime.Now);
+                RegistryHelper.SaveSetting(Constants.ConfigKey.LastAppConfigRetrievalDate, DateTime.Now);
                 return appConfig;
             }
             catch (Exception ex) {
@@ -65,9 +65,9 @@ namespace PrisaRix.Core {
         /// </summary>
         public static bool UpgradeClient(AppConfig appConfig) {
             try {
-                if (RegistryHelper.GetSetting(k.ConfigKey.Debug_ForceSelfUpdateInstallerFailure, 0) == 1)
+                if (RegistryHelper.GetSetting(Constants.ConfigKey.Debug_ForceSelfUpdateInstallerFailure, 0) == 1)
                     throw new InvalidOperationException("Debug_ForceSelfUpdateInstallerFailure is set.");
-                string downloaded = FileUtils.DownloadToTempFile(new Uri(new Uri(k.File.UpdateServerUri), appConfig.InstallerUrl));
+                string downloaded = FileUtils.DownloadToTempFile(new Uri(new Uri(Constants.File.UpdateServerUri), appConfig.InstallerUrl));
                 string installer = Path.ChangeExtension(downloaded, ".exe");
                 File.Move(downloaded, installer);
                 Log.InfoFormat("Starting client installer {0}", installer);

@@ -84,12 +84,6 @@ namespace PrisaRix.Core {
         #endregion
     }
 
-    /// <summary>
-    /// The short name of <see cref="Constants"/>.
-    /// </summary>
-    public class k : Constants {
-    }
-
     public enum AppInstallTypes {
         Primary = 0
     }

@@ -45,7 +45,7 @@ namespace PrisaRix.Core {
                 var layout = new PatternLayout("%date [%thread] %-5level %logger - %message%newline");
                 layout.ActivateOptions();
                 var appender = new RollingFileAppender {
-                    File = Path.Combine(k.File.LogPath, fileName),
+                    File = Path.Combine(Constants.File.LogPath, fileName),
                     AppendToFile = true,
                     MaxSizeRollBackups = 5,
                     MaximumFileSize = "10MB",

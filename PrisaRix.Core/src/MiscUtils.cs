@@ -20,7 +20,7 @@ namespace PrisaRix.Core {
         /// </summary>
         public static bool LogEventToDawsAndWait(Event evt, bool fromWindowsService) {
             var log = fromWindowsService ? Log : Logging.GetClientLogger();
-            if (RegistryHelper.GetSetting(k.ConfigKey.LogEventsToDaws, 1) == 0) {
+            if (RegistryHelper.GetSetting(Constants.ConfigKey.LogEventsToDaws, 1) == 0) {
                 log.DebugFormat("Logging events to DAWS is off; not sending {0}.", evt.EventType);
                 return false;
             }

@@ -17,7 +17,7 @@ namespace PrisaRix.Core {
 
         public static T GetSetting<T>(string name, T defaultValue) {
             try {
-                using (var key = Registry.LocalMachine.OpenSubKey(k.RegistryKeyPath)) {
+                using (var key = Registry.LocalMachine.OpenSubKey(Constants.RegistryKeyPath)) {
                     object value = key == null ? null : key.GetValue(name);
                     if (value == null)
                         return defaultValue;
@@ -33,7 +33,7 @@ namespace PrisaRix.Core {
         }
 
         public static void SaveSetting<T>(string name, T value) {
-            using (var key = Registry.LocalMachine.CreateSubKey(k.RegistryKeyPath)) {
+            using (var key = Registry.LocalMachine.CreateSubKey(Constants.RegistryKeyPath)) {
                 if (value is int)
                     key.SetValue(name, value, RegistryValueKind.DWord);
                 else if (value is DateTime)
@@ -44,7 +44,7 @@ namespace PrisaRix.Core {
         }
 
         public static bool SettingExists(string name) {
-            using (var key = Registry.LocalMachine.OpenSubKey(k.RegistryKeyPath)) {
+            using (var key = Registry.LocalMachine.OpenSubKey(Constants.RegistryKeyPath)) {
                 return key != null && key.GetValue(name) != null;
             }
         }

@@ -13,8 +13,8 @@ using PrisaRix.WindowsService.DownloadManagerImpl;
 using log4net;
 using System.ServiceProcess;
 using PrisaRix.Core.Localization;
-using ConfigKey = PrisaRix.Core.k.ConfigKey;
-using ConfigDefault = PrisaRix.Core.k.ConfigDefault;
+using ConfigKey = PrisaRix.Core.Constants.ConfigKey;
+using ConfigDefault = PrisaRix.Core.Constants.ConfigDefault;
 
 namespace PrisaRix.WindowsService {
     public partial class Controller : IDisposable {
@@ -119,13 +119,13 @@ namespace PrisaRix.WindowsService {
                 UiPrisaRixWcfSession.OnPauseAllOperations += _downloadManager.PauseAll;
                 UiPrisaRixWcfSession.OnResumeAllOperations += OnResumeAllOperations;
 
-                _host = new ServiceHost(typeof(UiPrisaRixWcfSession), new Uri(string.Format("{0}{1}", k.WinSvcPipeBaseUri, k.WinSvcPipeName)));
+                _host = new ServiceHost(typeof(UiPrisaRixWcfSession), new Uri(string.Format("{0}{1}", Constants.WinSvcPipeBaseUri, Constants.WinSvcPipeName)));
                 var reliableSessionBinding = new ReliableSessionBindingElement {Ordered = true, InactivityTimeout = TimeSpan.MaxValue};
                 var binding = new CustomBinding(
                     reliableSessionBinding,
                     new NamedPipeTransportBindingElement()
                 ) {ReceiveTimeout = TimeSpan.MaxValue};
-                _host.AddServiceEndpoint(typeof(IPrisaRixWcfSession), binding, k.WinSvcEndpointName);
+                _host.AddServiceEndpoint(typeof(IPrisaRixWcfSession), binding, Constants.WinSvcEndpointName);
                 _host.Open();
 
 
@@ -484,13 +484,13 @@ namespace PrisaRix.WindowsService {
             _host.Close();
 
             Log.Debug("Opening WCF connections");
-            _host = new ServiceHost(typeof(UiPrisaRixWcfSession), new Uri(string.Format("{0}{1}", k.WinSvcPipeBaseUri, k.WinSvcPipeName)));
+            _host = new ServiceHost(typeof(UiPrisaRixWcfSession), new Uri(string.Format("{0}{1}", Constants.WinSvcPipeBaseUri, Constants.WinSvcPipeName)));
             var reliableSessionBinding = new ReliableSessionBindingElement {Ordered = true, InactivityTimeout = TimeSpan.MaxValue};
             var binding = new CustomBinding(
                 reliableSessionBinding,
                 new NamedPipeTransportBindingElement()
             ) {ReceiveTimeout = TimeSpan.MaxValue};
-            _host.AddServiceEndpoint(typeof(IPrisaRixWcfSession), binding, k.WinSvcEndpointName);
+            _host.AddServiceEndpoint(typeof(IPrisaRixWcfSession), binding, Constants.WinSvcEndpointName);
             _host.Open();
         }
 
@@ -937,7 +937,7 @@ namespace PrisaRix.WindowsService {
                 _uiAppConnected = true;
                 _installationManager.ClientIdentity = ImpersonationHelper.GetIdentityOfProcess(uiProcessId);
                 _installationManager.PingWorkingThread();//This is here because we need to wait until the service knows what user is logged in before starting installations.
-                if (key != k.WcfAuthKey){
+                if (key != Constants.WcfAuthKey){
                     UiSuppressed = true;
                 }
 

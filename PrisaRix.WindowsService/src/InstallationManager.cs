@@ -208,25 +208,25 @@ namespace PrisaRix.WindowsService
                 // A repeat attempt at the same revision increments the counter. A new revision
                 // resets the counter to 1 and records that revision. For example, installing A05
                 // twice in a row leaves the counter at 2.
-                var installAttempts = RegistryHelper.GetSetting<int>(k.ConfigKey.BiosInstallAttempts, 0);
-                var lastInstalledRev = RegistryHelper.GetSetting<string>(k.ConfigKey.LastBiosRevInstalled, "A00");
+                var installAttempts = RegistryHelper.GetSetting<int>(Constants.ConfigKey.BiosInstallAttempts, 0);
+                var lastInstalledRev = RegistryHelper.GetSetting<string>(Constants.ConfigKey.LastBiosRevInstalled, "A00");
                 if (lastInstalledRev == pnpDevice.driverVersion)
                 {
                     installAttempts++;
-                    RegistryHelper.SaveSetting(k.ConfigKey.BiosInstallAttempts, installAttempts);
+                    RegistryHelper.SaveSetting(Constants.ConfigKey.BiosInstallAttempts, installAttempts);
                 }
                 else
                 {
-                    RegistryHelper.SaveSetting(k.ConfigKey.BiosInstallAttempts, 1);
-                    RegistryHelper.SaveSetting(k.ConfigKey.LastBiosRevInstalled, pnpDevice.driverVersion);
+                    RegistryHelper.SaveSetting(Constants.ConfigKey.BiosInstallAttempts, 1);
+                    RegistryHelper.SaveSetting(Constants.ConfigKey.LastBiosRevInstalled, pnpDevice.driverVersion);
                 }
 
                 // Set to 1 before the installer runs, and set back to 0 only when the installer
                 // fails or an exception is thrown.
-                RegistryHelper.SaveSetting(k.ConfigKey.BiosInstallAttempted, 1);
+                RegistryHelper.SaveSetting(Constants.ConfigKey.BiosInstallAttempted, 1);
 
                 string exe = pnpDevice.LocalDestinationFile;
-                string installLogPath = Path.Combine(k.File.LogPath, string.Format("BIOSInstall({0}).log", pnpDevice.driverVersion));
+                string installLogPath = Path.Combine(Constants.File.LogPath, string.Format("BIOSInstall({0}).log", pnpDevice.driverVersion));
 
                 string arg = "/s /r /l=\"" + installLogPath + "\"";
 
@@ -247,14 +247,14 @@ namespace PrisaRix.WindowsService
                 {
                     Log.InfoFormat("Installation failed for BIOS: {0} with exit code: {1}", localDestinationFile, exitCode);
                     result = false;
-                    RegistryHelper.SaveSetting(k.ConfigKey.BiosInstallAttempted, 0);
+                    RegistryHelper.SaveSetting(Constants.ConfigKey.BiosInstallAttempted, 0);
                 }
             }
             catch (Exception ex)
             {
                 Log.ErrorFormat("BIOS Installation failed {0} {1}", ex.Message, ex.StackTrace);
                 result = false;
-                RegistryHelper.SaveSetting(k.ConfigKey.BiosInstallAttempted, 0);
+                RegistryHelper.SaveSetting(Constants.ConfigKey.BiosInstallAttempted, 0);
             }
             // Runs on both the success and the failure path, so the URL is always recorded before
             // the reboot.
@@ -442,7 +442,7 @@ namespace PrisaRix.WindowsService
                 if (pnpDevice.SilentInstall == "N")
                 {
                     var batchParams = string.Empty;
-                    var batchFile = (localDestinationDirectory + "\\" + k.File.ManualInstallBatchFileName);
+                    var batchFile = (localDestinationDirectory + "\\" + Constants.File.ManualInstallBatchFileName);
                     using (StreamWriter sw = new StreamWriter(batchFile, false, Encoding.ASCII))
                     {
                         // Quotes the path only when it contains a space, so the batch line runs as

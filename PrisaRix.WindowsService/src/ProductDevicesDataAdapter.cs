@@ -21,28 +21,28 @@ namespace PrisaRix.WindowsService
                 var catalogXmlDoc = new System.Xml.XmlDocument();
                 using (var torritixClient = new PrisaRixWebClient())
                 {
-                    if (RegistryHelper.GetSetting(k.ConfigKey.Debug_UseTestServerCatalogs, 0) == 1)
+                    if (RegistryHelper.GetSetting(Constants.ConfigKey.Debug_UseTestServerCatalogs, 0) == 1)
                     {
                         // Test server
                         try
                         {
-                            Log.InfoFormat("Attempting to read TEST SERVER product catalog: {0}", k.File.CatalogTestUri);
-                            var downloadPath = FileUtils.DownloadToTempFile(k.File.CatalogTestUri);
+                            Log.InfoFormat("Attempting to read TEST SERVER product catalog: {0}", Constants.File.CatalogTestUri);
+                            var downloadPath = FileUtils.DownloadToTempFile(Constants.File.CatalogTestUri);
                             stream = torritixClient.OpenRead(downloadPath);
                         }
                         catch
                         {
                             // read from live server
-                            Log.InfoFormat("Attempting to read product catalog: {0}", k.File.CatalogUri);
-                            var downloadPath = FileUtils.DownloadToTempFile(k.File.CatalogUri);
+                            Log.InfoFormat("Attempting to read product catalog: {0}", Constants.File.CatalogUri);
+                            var downloadPath = FileUtils.DownloadToTempFile(Constants.File.CatalogUri);
                             stream = torritixClient.OpenRead(downloadPath);
                         }
                     }
                     else
                     {
                         // read from live server
-                        Log.InfoFormat("Attempting to read product catalog: {0}", k.File.CatalogUri);
-                        var downloadPath = FileUtils.DownloadToTempFile(k.File.CatalogUri);
+                        Log.InfoFormat("Attempting to read product catalog: {0}", Constants.File.CatalogUri);
+                        var downloadPath = FileUtils.DownloadToTempFile(Constants.File.CatalogUri);
                         stream = torritixClient.OpenRead(downloadPath);
                     }
 
@@ -171,8 +171,8 @@ namespace PrisaRix.WindowsService
 
         public List<Device> GetDevicesForProduct(string productCode)
         {
-            Uri uri = new Uri(string.Format(k.File.DevicesUri, productCode));
-            Uri testUri = new Uri(string.Format(k.File.DevicesTestUri, productCode));
+            Uri uri = new Uri(string.Format(Constants.File.DevicesUri, productCode));
+            Uri testUri = new Uri(string.Format(Constants.File.DevicesTestUri, productCode));
             try
             {
                 Stream stream;
@@ -184,7 +184,7 @@ namespace PrisaRix.WindowsService
                 var xmlDoc = new System.Xml.XmlDocument();
                 using (var torritixClient = new PrisaRixWebClient())
                 {
-                    if (RegistryHelper.GetSetting(k.ConfigKey.Debug_UseTestServerCatalogs, 0) == 1)
+                    if (RegistryHelper.GetSetting(Constants.ConfigKey.Debug_UseTestServerCatalogs, 0) == 1)
                     {
                         // Test server
                         try
@@ -355,8 +355,8 @@ namespace PrisaRix.WindowsService
         public List<SystemUpdateInfo.UpdateInfo> GetDevicesFromCatalog(string productCode, List<Device> catalogDevices)
         {
             var updates = new List<SystemUpdateInfo.UpdateInfo>();
-            var uri = new Uri(string.Format(k.File.DriversUri, productCode));
-            var testUri = new Uri(string.Format(k.File.DriversTestUri, productCode));
+            var uri = new Uri(string.Format(Constants.File.DriversUri, productCode));
+            var testUri = new Uri(string.Format(Constants.File.DriversTestUri, productCode));
 
             try
             {
@@ -367,7 +367,7 @@ namespace PrisaRix.WindowsService
 
                 using (var torritixClient = new PrisaRixWebClient())
                 {
-                    if (RegistryHelper.GetSetting(k.ConfigKey.Debug_UseTestServerCatalogs, 0) == 1)
+                    if (RegistryHelper.GetSetting(Constants.ConfigKey.Debug_UseTestServerCatalogs, 0) == 1)
                     {
                         // Test server
                         try
@@ -471,7 +471,7 @@ namespace PrisaRix.WindowsService
                                 driver.releaseDate = "5/19/2006";
                             }
 
-                            var arg = RegistryHelper.GetSetting(k.ConfigKey.Criticality, 2);
+                            var arg = RegistryHelper.GetSetting(Constants.ConfigKey.Criticality, 2);
                             if ((arg == 1) && (driver.Criticality.ToLower() != "urgent"))
                             {
                                 Log.InfoFormat("Skipping {0}", driver.packageID);
@@ -680,7 +680,7 @@ namespace PrisaRix.WindowsService
             }
             catch (Exception exception)
             {
-                Log.InfoFormat("Exception attempting to parse: {0}\n{1}", k.File.DevicesUri, exception);
+                Log.InfoFormat("Exception attempting to parse: {0}\n{1}", Constants.File.DevicesUri, exception);
             }
 
             return null;
@@ -689,8 +689,8 @@ namespace PrisaRix.WindowsService
         public List<SystemUpdateInfo.UpdateInfo> GetAppsFromCatalog()
         {
             var updates = new List<SystemUpdateInfo.UpdateInfo>();
-            var uri = new Uri(k.File.AppsUri);
-            var testUri = new Uri(k.File.AppsTestUri);
+            var uri = new Uri(Constants.File.AppsUri);
+            var testUri = new Uri(Constants.File.AppsTestUri);
 
             try
             {
@@ -701,7 +701,7 @@ namespace PrisaRix.WindowsService
 
                 using (var torritixClient = new PrisaRixWebClient())
                 {
-                    if (RegistryHelper.GetSetting(k.ConfigKey.Debug_UseTestServerCatalogs, 0) == 1)
+                    if (RegistryHelper.GetSetting(Constants.ConfigKey.Debug_UseTestServerCatalogs, 0) == 1)
                     {
                         // Test server
                         try
@@ -798,7 +798,7 @@ namespace PrisaRix.WindowsService
                                                 driver.releaseDate = "5/19/2006";
                                             }
 
-                                            var arg = RegistryHelper.GetSetting(k.ConfigKey.Criticality, 2);
+                                            var arg = RegistryHelper.GetSetting(Constants.ConfigKey.Criticality, 2);
                                             if ((arg == 1) && (driver.Criticality.ToLower() != "urgent"))
                                             {
                                                 Log.InfoFormat("Skipping {0}", driver.packageID);
@@ -878,7 +878,7 @@ namespace PrisaRix.WindowsService
             }
             catch (Exception exception)
             {
-                Log.InfoFormat("Exception attempting to parse: {0}\n{1}", k.File.AppsUri, exception);
+                Log.InfoFormat("Exception attempting to parse: {0}\n{1}", Constants.File.AppsUri, exception);
             }
 
             return null;

@@ -106,12 +106,12 @@ namespace PrisaRix.WindowsService
 		public bool Initialize(int uiProcessId, string key)
 		{
 			Key = key;
-			if (key == k.WcfAuthKey || key == "TRAY_APP_AUTH_KEY_PLACEHOLDER")
+			if (key == Constants.WcfAuthKey || key == "TRAY_APP_AUTH_KEY_PLACEHOLDER")
 			{
 				lock (ClientsSync)
 				if (Clients.Count > 1)
 				{
-					if (key == k.WcfAuthKey)
+					if (key == Constants.WcfAuthKey)
 					{
 						try
 						{
@@ -145,7 +145,7 @@ namespace PrisaRix.WindowsService
 						{
 							while (Clients.Count > 1)
 							{
-								if (Clients[0].Key == k.WcfAuthKey)
+								if (Clients[0].Key == Constants.WcfAuthKey)
 								{
 									if (Clients[0]._callbackChanel != null)
 										Clients[0]._callbackChanel.ServiceShuttingDown();

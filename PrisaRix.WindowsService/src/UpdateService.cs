@@ -72,7 +72,7 @@ namespace PrisaRix.WindowsService
             {
                 Log.InfoFormat("Service Started; Client Version: {0}; OS: {1}; Service Tag: {2}; BIOS SystemId: {3}; Thread UI: {4}; Installed UI: {5}", Assembly.GetExecutingAssembly().GetName().Version, Win32Helper.OS, ServiceTagWrapper.GetServiceTag(), WMIUtils.GetPlatformId(), Thread.CurrentThread.CurrentUICulture, CultureInfo.InstalledUICulture);
                 Log.InfoFormat("Network status: {0}", NetworkUtils.GetInternetStateDescription());
-                Log.InfoFormat("Debug Logging: {0} / Test Server Catalogs: {1} / Test Server App Config: {2} / Test Server DAWS: {3} / FSUIF: {4}", RegistryHelper.GetSetting(k.ConfigKey.Debug_EnableDebugLogging, 0), RegistryHelper.GetSetting(k.ConfigKey.Debug_UseTestServerCatalogs, 0), RegistryHelper.GetSetting(k.ConfigKey.Debug_UseTestServerAppConfig, 0), RegistryHelper.GetSetting(k.ConfigKey.Debug_UseTestServerDaws, 0), RegistryHelper.GetSetting(k.ConfigKey.Debug_ForceSelfUpdateInstallerFailure, 0));
+                Log.InfoFormat("Debug Logging: {0} / Test Server Catalogs: {1} / Test Server App Config: {2} / Test Server DAWS: {3} / FSUIF: {4}", RegistryHelper.GetSetting(Constants.ConfigKey.Debug_EnableDebugLogging, 0), RegistryHelper.GetSetting(Constants.ConfigKey.Debug_UseTestServerCatalogs, 0), RegistryHelper.GetSetting(Constants.ConfigKey.Debug_UseTestServerAppConfig, 0), RegistryHelper.GetSetting(Constants.ConfigKey.Debug_UseTestServerDaws, 0), RegistryHelper.GetSetting(Constants.ConfigKey.Debug_ForceSelfUpdateInstallerFailure, 0));
             }
             catch { }
 
@@ -100,7 +100,7 @@ namespace PrisaRix.WindowsService
             try
             {
                 // A failure to set permissions is ignored so it cannot block startup.
-                FileUtils.SetNtfsPermissionsForEveryone(Core.k.File.AppDataPath, FileSystemRights.ReadAndExecute, AccessControlType.Allow);
+                FileUtils.SetNtfsPermissionsForEveryone(Core.Constants.File.AppDataPath, FileSystemRights.ReadAndExecute, AccessControlType.Allow);
             }
             catch { }
 
@@ -149,13 +149,13 @@ namespace PrisaRix.WindowsService
             {
                 // If LastAppConfigRetrievalDate is missing, today's date is sent. If either read
                 // throws, any value not yet read keeps its initial value.
-                LastPollingTime = RegistryHelper.GetSetting(k.ConfigKey.LastAppConfigRetrievalDate, DateTime.Now).ToString("yyyy-MM-dd");
+                LastPollingTime = RegistryHelper.GetSetting(Constants.ConfigKey.LastAppConfigRetrievalDate, DateTime.Now).ToString("yyyy-MM-dd");
                 CheckDate = Controller.Instance.AppStateData.LastPollingTime.ToString("yyyy-MM-dd");
             }
             catch (Exception) { }
 
             string Version = Assembly.GetExecutingAssembly().GetName().Version.ToString();
-            string OTP = k.ConfigKey.LoggedOneTimePing + "_" + Version;
+            string OTP = Constants.ConfigKey.LoggedOneTimePing + "_" + Version;
 
             bool Success;
 
@@ -239,15 +239,15 @@ namespace PrisaRix.WindowsService
 
             // Written once, in UTC, on the first start that gets past audit mode and OOBE. Later
             // starts keep the existing value.
-            if (!RegistryHelper.SettingExists(k.ConfigKey.OobeDate))
+            if (!RegistryHelper.SettingExists(Constants.ConfigKey.OobeDate))
             {
                 Log.InfoFormat("Setting OOBE Date at {0}", DateTime.UtcNow);
-                RegistryHelper.SaveSetting(k.ConfigKey.OobeDate, DateTime.UtcNow);
+                RegistryHelper.SaveSetting(Constants.ConfigKey.OobeDate, DateTime.UtcNow);
             }
 
-            int RunCount = RegistryHelper.GetSetting(k.ConfigKey.RunCount, k.ConfigDefault.RunCount);
+            int RunCount = RegistryHelper.GetSetting(Constants.ConfigKey.RunCount, Constants.ConfigDefault.RunCount);
             // Counts only the starts that pass the checks above.
-            RegistryHelper.SaveSetting(k.ConfigKey.RunCount, ++RunCount);
+            RegistryHelper.SaveSetting(Constants.ConfigKey.RunCount, ++RunCount);
 
             return true;
         }
@@ -362,10 +362,10 @@ namespace PrisaRix.WindowsService
 
                 // Seeding a date 365 days back makes the first call send the periodic ping at
                 // once.
-                if (!RegistryHelper.SettingExists(k.ConfigKey.LastPingDate))
-                    RegistryHelper.SaveSetting(k.ConfigKey.LastPingDate, DateTime.Now.Subtract(TimeSpan.FromDays(365)));
+                if (!RegistryHelper.SettingExists(Constants.ConfigKey.LastPingDate))
+                    RegistryHelper.SaveSetting(Constants.ConfigKey.LastPingDate, DateTime.Now.Subtract(TimeSpan.FromDays(365)));
 
-                DateTime LastPing = RegistryHelper.GetSetting(k.ConfigKey.LastPingDate, DateTime.Now.Subtract(TimeSpan.FromDays(365)));
+                DateTime LastPing = RegistryHelper.GetSetting(Constants.ConfigKey.LastPingDate, DateTime.Now.Subtract(TimeSpan.FromDays(365)));
 
                 // TimeSpan.Days drops the remainder: 13 days 23 hours gives 13, so no ping is sent
                 // yet.
@@ -378,16 +378,16 @@ namespace PrisaRix.WindowsService
                 }
                 else
                 {
-                    int EnableDebugLogging = RegistryHelper.GetSetting(k.ConfigKey.Debug_EnableDebugLogging, 0);
-                    int UseTestServerCatalogs = RegistryHelper.GetSetting(k.ConfigKey.Debug_UseTestServerCatalogs, 0);
-                    int UseTestServerAppConfig = RegistryHelper.GetSetting(k.ConfigKey.Debug_UseTestServerAppConfig, 0);
-                    int UseTestServerDaws = RegistryHelper.GetSetting(k.ConfigKey.Debug_UseTestServerDaws, 0);
-                    int ForceSelfUpdateInstallerFailure = RegistryHelper.GetSetting(k.ConfigKey.Debug_ForceSelfUpdateInstallerFailure, 0);
+                    int EnableDebugLogging = RegistryHelper.GetSetting(Constants.ConfigKey.Debug_EnableDebugLogging, 0);
+                    int UseTestServerCatalogs = RegistryHelper.GetSetting(Constants.ConfigKey.Debug_UseTestServerCatalogs, 0);
+                    int UseTestServerAppConfig = RegistryHelper.GetSetting(Constants.ConfigKey.Debug_UseTestServerAppConfig, 0);
+                    int UseTestServerDaws = RegistryHelper.GetSetting(Constants.ConfigKey.Debug_UseTestServerDaws, 0);
+                    int ForceSelfUpdateInstallerFailure = RegistryHelper.GetSetting(Constants.ConfigKey.Debug_ForceSelfUpdateInstallerFailure, 0);
 
                     DawsClient.Event Ev = new DawsClient.Event
                     {
                         EventType = DawsClient.EventType.RollingWeeklyPingWindowsService,
-                        AdditionalData1 = string.Format("AutoCheckEnabled: {0}; InstallType: {1}; LastPingDate: {2}; OobeDate: {3}", RegistryHelper.GetSetting(k.ConfigKey.AutoCheckEnabled, 0), RegistryHelper.GetSetting(k.ConfigKey.AppInstallType, 0), RegistryHelper.GetSetting(k.ConfigKey.LastPingDate, DateTime.MinValue.ToString("yyyyMMdd")), RegistryHelper.GetSetting(k.ConfigKey.OobeDate, DateTime.MinValue.ToString("yyyyMMdd")))
+                        AdditionalData1 = string.Format("AutoCheckEnabled: {0}; InstallType: {1}; LastPingDate: {2}; OobeDate: {3}", RegistryHelper.GetSetting(Constants.ConfigKey.AutoCheckEnabled, 0), RegistryHelper.GetSetting(Constants.ConfigKey.AppInstallType, 0), RegistryHelper.GetSetting(Constants.ConfigKey.LastPingDate, DateTime.MinValue.ToString("yyyyMMdd")), RegistryHelper.GetSetting(Constants.ConfigKey.OobeDate, DateTime.MinValue.ToString("yyyyMMdd")))
                     };
 
                     // AdditionalData2 is filled only when at least one debug flag is exactly 1.
@@ -401,7 +401,7 @@ namespace PrisaRix.WindowsService
                     // The date is saved without checking a send result, so the next ping waits 14
                     // days. If LogEventToDaws throws, the old date is kept and the next call tries
                     // again.
-                    RegistryHelper.SaveSetting(k.ConfigKey.LastPingDate, DateTime.Now);
+                    RegistryHelper.SaveSetting(Constants.ConfigKey.LastPingDate, DateTime.Now);
                 }
             }
             catch (Exception ex)

@@ -75,7 +75,7 @@ namespace PrisaRix.Core
 		private static string GetAppSettingsPath()
 		{
 			return Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + '\\' +
-			       k.File.AppDataSubDirectory.TrimEnd('\\');
+			       Constants.File.AppDataSubDirectory.TrimEnd('\\');
 		}
 
 		private static string GetAppSettingsFilename(string className)
@@ -255,7 +255,7 @@ namespace PrisaRix.Core
 		private static string GetAppSettingsPath()
 		{
 			return Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + '\\' +
-				   k.File.AppDataSubDirectory.TrimEnd('\\');
+				   Constants.File.AppDataSubDirectory.TrimEnd('\\');
 		}
 
 		private static string GetAppSettingsFilename(string className)

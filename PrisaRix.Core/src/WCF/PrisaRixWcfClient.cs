@@ -49,7 +49,7 @@ namespace PrisaRix.Core.WCF {
                 new ReliableSessionBindingElement {Ordered = true, InactivityTimeout = TimeSpan.MaxValue},
                 new NamedPipeTransportBindingElement()
             ) {ReceiveTimeout = TimeSpan.MaxValue};
-            var address = string.Format("{0}{1}/{2}", k.WinSvcPipeBaseUri, k.WinSvcPipeName, k.WinSvcEndpointName);
+            var address = string.Format("{0}{1}/{2}", Constants.WinSvcPipeBaseUri, Constants.WinSvcPipeName, Constants.WinSvcEndpointName);
             var factory = new DuplexChannelFactory<IPrisaRixWcfSession>(new InstanceContext(this), binding, new EndpointAddress(address));
             _channel = factory.CreateChannel();
             try {
@@ -98,7 +98,7 @@ namespace PrisaRix.Core.WCF {
         public void Initialize() {
             var accepted = false;
             try {
-                accepted = _channel.Initialize(Process.GetCurrentProcess().Id, k.WcfAuthKey);
+                accepted = _channel.Initialize(Process.GetCurrentProcess().Id, Constants.WcfAuthKey);
                 Log.InfoFormat("Service {0} the session.", accepted ? "accepted" : "refused");
             }
             catch (Exception ex) {

@@ -114,7 +114,7 @@ namespace PrisaRix.Core.Drivers.Models {
             /// The package's download folder: one folder per package under the product's data folder.
             /// </summary>
             public string LocalDestinationDirectory {
-                get { return Path.Combine(k.File.AppDataPath, "Downloads", packageID ?? string.Empty); }
+                get { return Path.Combine(Constants.File.AppDataPath, "Downloads", packageID ?? string.Empty); }
             }
 
             public string LocalDestinationFile {

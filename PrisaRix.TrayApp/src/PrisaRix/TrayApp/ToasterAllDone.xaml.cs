@@ -40,7 +40,7 @@ namespace PrisaRix.TrayApp
             // completes.
             SysTrayIcon.AddBalloonClosingHandler(this, OnBalloonClosing);
 
-            BalloonTitle = k.AppDisplayName;
+            BalloonTitle = Constants.AppDisplayName;
         }
 
         #region Dependency Properties

@@ -65,7 +65,7 @@ namespace PrisaRix.TrayApp
 
             // Title and message are filled in at construction. Setting either property afterwards
             // replaces these values through the same bindings.
-            BalloonTitle = k.AppDisplayName;
+            BalloonTitle = Constants.AppDisplayName;
             Message = Strings.MessageInstallingBios;
         }
 

@@ -66,7 +66,7 @@ namespace PrisaRix.TrayApp
             link.Click += new RoutedEventHandler(detailsLink_Click);
             Details.Inlines.Add(link);
 
-            BalloonTitle = k.AppDisplayName;
+            BalloonTitle = Constants.AppDisplayName;
         }
 
         void detailsLink_Click(object sender, RoutedEventArgs e)
