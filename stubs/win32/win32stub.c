@@ -322,7 +322,7 @@ EXPORT int32_t CoInitializeSecurity(void *sd, int32_t authSvcCount, void *authSv
  * ------------------------------------------------------------------------------------------------------------ */
 
 #define SPDRP_HARDWAREID 0x01
-#define SPDRP_DEVICE_STATUS 0x22 /* SPDRP_INSTALL_STATE: DWORD, 0 = installed and working */
+#define SPDRP_INSTALL_STATE 0x22 /* DWORD, 0 = installed and working */
 #define REG_DWORD 4
 #define REG_MULTI_SZ 7
 #define DEVICE_SET_SLOTS 64
@@ -447,7 +447,7 @@ EXPORT BOOL SetupDiGetDeviceRegistryPropertyW(void *deviceInfoSet, SP_DEVINFO_DA
     d = &set->devices[data->DevInst - 1];
     if (property == SPDRP_HARDWAREID) {
         value = d->hardwareIds; size = d->hardwareIdsBytes; type = REG_MULTI_SZ;
-    } else if (property == SPDRP_DEVICE_STATUS) {
+    } else if (property == SPDRP_INSTALL_STATE) {
         value = &d->status; size = sizeof d->status; type = REG_DWORD;
     } else {
         errno = ERROR_INVALID_DATA;

@@ -326,8 +326,8 @@ namespace PrisaRix.WindowsService.Scanning
 
 
                                                         // Getting driver status from registry
-                                                        uint CmDeviceRegProp = (uint)Win32Helper.SetupDiGetDeviceRegistryPropertyEnum.SPDRP_DEVICE_STATUS;
-                                                        // SPDRP_DEVICE_STATUS is read as a 4-byte value; a
+                                                        uint CmDeviceRegProp = (uint)Win32Helper.SetupDiGetDeviceRegistryPropertyEnum.SPDRP_INSTALL_STATE;
+                                                        // SPDRP_INSTALL_STATE is read as a 4-byte value; a
                                                         // nonzero status is treated as a device problem,
                                                         // shown as a yellow bang.
                                                         byte[] statusBuffer = new byte[4];
