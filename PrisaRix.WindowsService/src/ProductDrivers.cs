@@ -10,7 +10,6 @@ using PrisaRix.Core.Drivers.Models;
 using DawsClient;
 using log4net;
 using PrisaRix.WindowsService.Scanning;
-using PrisaRix.WindowsService.Drivers.Models;
 
 namespace PrisaRix.WindowsService
 {

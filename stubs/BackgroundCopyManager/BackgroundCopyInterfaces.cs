@@ -91,11 +91,3 @@ namespace BackgroundCopyManager
         void Reset();
     }
 }
-
-namespace BIT
-{
-    // DownloadObjectBase.cs imports this namespace (`using BIT;`) but uses nothing from it.
-    internal static class NamespaceMarker
-    {
-    }
-}

@@ -2,7 +2,6 @@ using PrisaRix.Core;
 using PrisaRix.Core.Drivers.Models;
 using static PrisaRix.Core.Drivers.Models.SystemUpdateInfo;
 using System;
-using BIT;
 
 namespace PrisaRix.WindowsService.DownloadManagerImpl
 {

@@ -1,4 +1,3 @@
-using Torritix.Evrovex.ClientFulfillmentApp.Resources;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media.Animation;
