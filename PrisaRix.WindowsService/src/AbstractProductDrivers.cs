@@ -21,7 +21,7 @@ namespace PrisaRix.WindowsService
         /// Returns one BIOS package to install, or null when none qualifies. Only catalog entries
         /// whose ComponentType is BIOS (any case) are considered.
         /// </summary>
-        protected PrisaRix.Core.Drivers.Models.SystemUpdateInfo.UpdateInfo MapScannedBIOS(SystemUpdateInfo scannedDrivers, List<SystemUpdateInfo.UpdateInfo> catalogDrivers)
+        protected SystemUpdateInfo.UpdateInfo MapScannedBIOS(SystemUpdateInfo scannedDrivers, List<SystemUpdateInfo.UpdateInfo> catalogDrivers)
         {
             // set starting version to A99 so we know the true rev from scan (might be same as A00)
             BiosVersion greatestVersionAvailable = new BiosVersion("A99");
@@ -98,9 +98,8 @@ namespace PrisaRix.WindowsService
             string myOS = MiscUtils.GetTorritixOsVersion();
             bool foundOS = false;
 
-            foreach (SystemUpdateInfo.UpdateInfo app in catalogApps)
+            foreach (SystemUpdateInfo.UpdateInfo catApp in catalogApps)
             {
-                SystemUpdateInfo.UpdateInfo catApp = app;
                 foundOS = false;
                 foreach (var os in catApp.OSInfo)
                 {
@@ -127,10 +126,8 @@ namespace PrisaRix.WindowsService
             // apps that survived it. FilterAppListForLOB also drains its input list.
             List<SystemUpdateInfo.UpdateInfo> filteredAppList = new List<SystemUpdateInfo.UpdateInfo>(this.FilterAppListForLOB(filteredSystemIDAppList));
 
-            foreach (SystemUpdateInfo.UpdateInfo app in filteredAppList)
+            foreach (SystemUpdateInfo.UpdateInfo catApp in filteredAppList)
             {
-                SystemUpdateInfo.UpdateInfo catApp = app;
-
                 // The catalog display name is matched against installed programs' names in the
                 // uninstall registry, and the catalog version is compared with the installed
                 // version.
@@ -187,42 +184,39 @@ namespace PrisaRix.WindowsService
             // appList is consumed. Each pass removes one name group from it until it is empty.
             while (appList.Count > 0)
             {
-                List<SystemUpdateInfo.UpdateInfo> apgr = new List<SystemUpdateInfo.UpdateInfo>();
+                List<SystemUpdateInfo.UpdateInfo> appGroup = new List<SystemUpdateInfo.UpdateInfo>();
                 // The snapshot lets the loop below scan every remaining entry while removing items
                 // from appList itself.
-                List<SystemUpdateInfo.UpdateInfo> apgrCopy = new List<SystemUpdateInfo.UpdateInfo>(appList);
+                List<SystemUpdateInfo.UpdateInfo> appListCopy = new List<SystemUpdateInfo.UpdateInfo>(appList);
 
-                apgr.Add(appList[0]);
+                appGroup.Add(appList[0]);
                 appList.Remove(appList[0]);
 
                 // pick the latest in the list when we finish
-                for (int i = 1; i < apgrCopy.Count; i++)
+                for (int i = 1; i < appListCopy.Count; i++)
                 {
                     // Index 0 of the snapshot is the group head that was just removed, so every
                     // later entry with the same display name joins its group.
-                    if (apgrCopy[0].display == apgrCopy[i].display)
+                    if (appListCopy[0].display == appListCopy[i].display)
                     {
-                        apgr.Add(apgrCopy[i]);
-                        appList.Remove(apgrCopy[i]);
+                        appGroup.Add(appListCopy[i]);
+                        appList.Remove(appListCopy[i]);
                     }
                 }
 
-                if (apgr.Count > 1)
+                if (appGroup.Count > 1)
                 {
                     List<SystemUpdateInfo.UpdateInfo> SystemIDApps = new List<SystemUpdateInfo.UpdateInfo>();
 
-                    foreach (SystemUpdateInfo.UpdateInfo app in apgr)
+                    foreach (SystemUpdateInfo.UpdateInfo app in appGroup)
                     {
-                        SystemUpdateInfo.UpdateInfo scannedApp = app;
-
-                        foreach (var id in scannedApp.SystemIDInfo)
+                        foreach (var sysCatID in app.SystemIDInfo)
                         {
-                            string sysCatID = id;
                             // This is a case-insensitive substring match of the platform ID inside
                             // the catalog system ID.
                             if (sysCatID.ToUpper().Contains(sysID.ToUpper()))
                             {
-                                SystemIDApps.Add(scannedApp);
+                                SystemIDApps.Add(app);
                                 break;
                             }
                         }
@@ -230,15 +224,13 @@ namespace PrisaRix.WindowsService
 
                     if (SystemIDApps.Count == 0)
                     {
-                        foreach (SystemUpdateInfo.UpdateInfo app in apgr)
+                        foreach (SystemUpdateInfo.UpdateInfo app in appGroup)
                         {
-                            SystemUpdateInfo.UpdateInfo scannedApp = app;
-
                             // This reads only the first product line value. An entry with an empty
                             // LOBInfo throws here.
-                            if (scannedApp.LOBInfo[0].ToUpper().Contains("ALL"))
+                            if (app.LOBInfo[0].ToUpper().Contains("ALL"))
                             {
-                                SystemIDApps.Add(scannedApp);
+                                SystemIDApps.Add(app);
                                 // Only the first ALL entry is taken, so this fallback yields
                                 // exactly one app.
                                 break;
@@ -251,10 +243,10 @@ namespace PrisaRix.WindowsService
                     else if (SystemIDApps.Count > 1)
                         filteredAppList.Add(this.getLatestRev(SystemIDApps));
                     else
-                        filteredAppList.Add(this.getLatestRev(apgr));
+                        filteredAppList.Add(this.getLatestRev(appGroup));
                 }
                 else
-                    filteredAppList.Add(apgr[0]);
+                    filteredAppList.Add(appGroup[0]);
             }
 
             // This final pass also covers single-entry groups. An app is dropped unless one of its
@@ -263,9 +255,8 @@ namespace PrisaRix.WindowsService
             foreach (SystemUpdateInfo.UpdateInfo app in filteredAppList)
             {
                 bool foundMatchAll = false;
-                foreach (var id in app.SystemIDInfo)
+                foreach (var sysCatID in app.SystemIDInfo)
                 {
-                    string sysCatID = id;
                     if (sysCatID.ToUpper().Contains("ALL") || sysCatID.ToUpper().Contains(sysID.ToUpper()))
                     {
                         foundMatchAll = true;
@@ -297,41 +288,36 @@ namespace PrisaRix.WindowsService
 
             while (appList.Count > 0)
             {
-                List<SystemUpdateInfo.UpdateInfo> apgr = new List<SystemUpdateInfo.UpdateInfo>();
-                List<SystemUpdateInfo.UpdateInfo> apgrCopy = new List<SystemUpdateInfo.UpdateInfo>(appList);
+                List<SystemUpdateInfo.UpdateInfo> appGroup = new List<SystemUpdateInfo.UpdateInfo>();
+                List<SystemUpdateInfo.UpdateInfo> appListCopy = new List<SystemUpdateInfo.UpdateInfo>(appList);
 
-                SystemUpdateInfo.UpdateInfo appToMatch = appList[0];
-
-                apgr.Add(appList[0]);
+                appGroup.Add(appList[0]);
                 appList.Remove(appList[0]);
 
                 // pick the latest in the list when we finish
-                for (int i = 1; i < apgrCopy.Count; i++)
+                for (int i = 1; i < appListCopy.Count; i++)
                 {
-                    if (apgrCopy[0].display == apgrCopy[i].display)
+                    if (appListCopy[0].display == appListCopy[i].display)
                     {
-                        apgr.Add(apgrCopy[i]);
-                        appList.Remove(apgrCopy[i]);
+                        appGroup.Add(appListCopy[i]);
+                        appList.Remove(appListCopy[i]);
                     }
                 }
 
-                if (apgr.Count > 1)
+                if (appGroup.Count > 1)
                 {
                     List<SystemUpdateInfo.UpdateInfo> LOBApps = new List<SystemUpdateInfo.UpdateInfo>();
 
-                    foreach (SystemUpdateInfo.UpdateInfo app in apgr)
+                    foreach (SystemUpdateInfo.UpdateInfo app in appGroup)
                     {
-                        SystemUpdateInfo.UpdateInfo scannedApp = app;
-
-                        foreach (var lob in scannedApp.LOBInfo)
+                        foreach (var catLOB in app.LOBInfo)
                         {
-                            string catLOB = lob;
                             // Because the machine's product line string is searched for the
                             // catalog value, a short catalog value matches any product line that
                             // contains it.
                             if (LOB.ToUpper().Contains(catLOB.ToUpper()))
                             {
-                                LOBApps.Add(scannedApp);
+                                LOBApps.Add(app);
                                 break;
                             }
                         }
@@ -339,13 +325,11 @@ namespace PrisaRix.WindowsService
 
                     if (LOBApps.Count == 0)
                     {
-                        foreach (SystemUpdateInfo.UpdateInfo app in apgr)
+                        foreach (SystemUpdateInfo.UpdateInfo app in appGroup)
                         {
-                            SystemUpdateInfo.UpdateInfo scannedApp = app;
-                            
-                            if (scannedApp.LOBInfo[0].ToUpper().Contains("ALL"))
+                            if (app.LOBInfo[0].ToUpper().Contains("ALL"))
                             {
-                                LOBApps.Add(scannedApp);
+                                LOBApps.Add(app);
                                 break;
                             }
                         }
@@ -356,10 +340,10 @@ namespace PrisaRix.WindowsService
                     else if (LOBApps.Count > 1)
                         filteredAppList.Add(this.getLatestRev(LOBApps));
                     else
-                        filteredAppList.Add(this.getLatestRev(apgr));
+                        filteredAppList.Add(this.getLatestRev(appGroup));
                 }
                 else
-                    filteredAppList.Add(apgr[0]);
+                    filteredAppList.Add(appGroup[0]);
             }
 
             // Entries that name neither ALL nor a value contained in this machine's product line
@@ -368,9 +352,8 @@ namespace PrisaRix.WindowsService
             foreach (SystemUpdateInfo.UpdateInfo app in filteredAppList)
             {
                 bool foundMatchAll = false;
-                foreach (var lob in app.LOBInfo)
+                foreach (var catLOB in app.LOBInfo)
                 {
-                    string catLOB = lob;
                     if (catLOB.ToUpper().Contains("ALL") || LOB.ToUpper().Contains(catLOB.ToUpper()))
                     {
                         foundMatchAll = true;
@@ -825,9 +808,8 @@ namespace PrisaRix.WindowsService
             Version greaterRev = new Version("0.0.0.0");
 
 
-            foreach (ProductDevice matches in devices)
+            foreach (ProductDevice device in devices)
             {
-                ProductDevice device = matches;
                 string catRev = MiscUtils.removeCharactersInRev(device.PnpDevice.driverVersion);
                 if (!MiscUtils.ValidateDriverVersion(catRev))
                 {
@@ -878,8 +860,7 @@ namespace PrisaRix.WindowsService
 
 
                 Log.InfoFormat("Checking scanned rev number: {0} against catalog rev number: {1} for driver: {2}", biggest.scannedVersion, greaterRev.ToString(), biggest.PnpDevice.display);
-                int eval = -1;
-                eval = scRev.CompareTo(greaterRev);
+                int eval = scRev.CompareTo(greaterRev);
                 // An update is needed only when the scanned rev is strictly lower. An equal rev
                 // returns null.
                 if (eval < 0)
@@ -895,9 +876,8 @@ namespace PrisaRix.WindowsService
                     ProductDevice release = null;
 
                     // Find the device with the latest release date
-                    foreach (ProductDevice matches in devices)
+                    foreach (ProductDevice device in devices)
                     {
-                        ProductDevice device = matches;
                         DateTime rel = Convert.ToDateTime(device.PnpDevice.releaseDate, System.Globalization.CultureInfo.InvariantCulture);
                         if (rel > greaterRelDate)
                         {
