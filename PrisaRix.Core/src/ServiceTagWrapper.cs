@@ -7,7 +7,7 @@ namespace PrisaRix.Core {
         /// The service tag, or null when the BIOS reports none.
         /// </summary>
         public static string GetServiceTag() {
-            string serial = WMIUtils.QueryFirst(@"root\CIMV2", "SELECT SerialNumber FROM Win32_BIOS", "SerialNumber");
+            string serial = WMIUtils.QueryFirst(WMIUtils.CimV2Namespace, "SELECT SerialNumber FROM Win32_BIOS", "SerialNumber");
             return serial.Length > 0 ? serial : null;
         }
     }

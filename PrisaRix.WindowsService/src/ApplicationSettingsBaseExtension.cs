@@ -1,4 +1,5 @@
-using System.Configuration; using PrisaRix.Core;
+using System.Configuration;
+using PrisaRix.Core;
 
 namespace PrisaRix.WindowsService
 {

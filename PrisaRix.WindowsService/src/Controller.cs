@@ -129,7 +129,7 @@ namespace PrisaRix.WindowsService {
                 _host.Open();
 
 
-                var runCount = (int)RegistryHelper.GetSetting(ConfigKey.RunCount, ConfigDefault.RunCount);
+                var runCount = RegistryHelper.GetSetting(ConfigKey.RunCount, ConfigDefault.RunCount);
                 bool originallyFactoryInstalled = RegistryHelper.GetSetting(ConfigKey.OriginallyFactoryInstalled, 0) == 1;
                 Log.InfoFormat("RunCount: {0}", runCount);
                 Log.InfoFormat("Originally Factory Installed: {0}", originallyFactoryInstalled);
@@ -375,8 +375,7 @@ namespace PrisaRix.WindowsService {
             AppStateData.Updates.Clear();
             var filteredDriverList = new List<SystemUpdateInfo.UpdateInfo>();
             foreach (Update uDownload in updatesTodownload) {
-                foreach (SystemUpdateInfo.UpdateInfo driver in DriverUpdatesFoundState.PnPDeviceList) {
-                    var pnpDevice = driver;
+                foreach (SystemUpdateInfo.UpdateInfo pnpDevice in DriverUpdatesFoundState.PnPDeviceList) {
                     if (pnpDevice.pnpIdString == uDownload.UniqueID) {
                         filteredDriverList.Add(pnpDevice);
                         break;
@@ -386,8 +385,7 @@ namespace PrisaRix.WindowsService {
 
             AppStateData.Updates = new List<Update>();
             bool atLeastOneDownloadQueued = false;
-            foreach (var driver in filteredDriverList) {
-                var pnpDevice = driver;
+            foreach (var pnpDevice in filteredDriverList) {
                 Log.InfoFormat("OnDownload: LocalDestinationFile is: {0}", pnpDevice.LocalDestinationFile);
                 if (FileUtils.FileExistsAndIsValid(pnpDevice)) {
                     Log.InfoFormat("File already exists for {0}, {1} and is valid; Skipping download; Updating status to 'Downloaded'", pnpDevice.packageID, pnpDevice.display);
@@ -537,7 +535,7 @@ namespace PrisaRix.WindowsService {
                     case 1:
                     case 2:
                         break;//do nothing, this loop iteration will end without performing an action and the queue check will exit beacuse of setStopThread event set.
-                    case 258://Timeout = 0x00000102
+                    case WaitHandle.WaitTimeout:
                         break;
                     default:
                         break;

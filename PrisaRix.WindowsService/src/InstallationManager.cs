@@ -12,7 +12,8 @@ using log4net;
 using System.Diagnostics.CodeAnalysis;
 using PrisaRix.Core;
 using PrisaRix.Core.Drivers.Models;
-using static PrisaRix.Core.Drivers.Models.SystemUpdateInfo; using WCF = PrisaRix.Core.WCF;
+using static PrisaRix.Core.Drivers.Models.SystemUpdateInfo;
+using WCF = PrisaRix.Core.WCF;
 
 namespace PrisaRix.WindowsService
 {
@@ -114,10 +115,9 @@ namespace PrisaRix.WindowsService
         {
             lock (_pendingInstallations)
             {
-                var newInstallJob = new InstallJob(pnpDevice);
                 // A queued job for the same update (same pnpIdString) counts as a duplicate.
                 if (_pendingInstallations.Any(job => job.PnpDevice.pnpIdString == pnpDevice.pnpIdString))
-                    Log.WarnFormat("{0} already queued for installation!", newInstallJob.PnpDevice.packageID);
+                    Log.WarnFormat("{0} already queued for installation!", pnpDevice.packageID);
                 else
                     _pendingInstallations.Enqueue(new InstallJob(pnpDevice));
             }

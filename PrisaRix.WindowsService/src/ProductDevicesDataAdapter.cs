@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using PrisaRix.Core;
+using PrisaRix.Core.WCF;
 using PrisaRix.WindowsService.Drivers.RemoteServices;
 using log4net;
 using SystemUpdateInfo = PrisaRix.Core.Drivers.Models.SystemUpdateInfo;
@@ -101,7 +102,6 @@ namespace PrisaRix.WindowsService
                 {
                     // None or more than one entry valid for this platform, get the best match based on BIOS Name
                     int longestMatch = 4;
-                    var searchName = biosName;
                     var stringParts = new[] { "" };
                     string regexNumber = "";
                     if ((biosName.ToUpper()[0]=='M' || biosName.ToUpper().Contains("AURORA")) && biosName.ToUpper().Contains("R"))
@@ -471,8 +471,8 @@ namespace PrisaRix.WindowsService
                                 driver.releaseDate = "5/19/2006";
                             }
 
-                            var arg = RegistryHelper.GetSetting(Constants.ConfigKey.Criticality, 2);
-                            if ((arg == 1) && (driver.Criticality.ToLower() != "urgent"))
+                            var criticality = RegistryHelper.GetSetting(Constants.ConfigKey.Criticality, (int)CriticalityFilter.All);
+                            if ((criticality == (int)CriticalityFilter.UrgentOnly) && (driver.Criticality.ToLower() != "urgent"))
                             {
                                 Log.InfoFormat("Skipping {0}", driver.packageID);
                                 continue;
@@ -798,8 +798,8 @@ namespace PrisaRix.WindowsService
                                                 driver.releaseDate = "5/19/2006";
                                             }
 
-                                            var arg = RegistryHelper.GetSetting(Constants.ConfigKey.Criticality, 2);
-                                            if ((arg == 1) && (driver.Criticality.ToLower() != "urgent"))
+                                            var criticality = RegistryHelper.GetSetting(Constants.ConfigKey.Criticality, (int)CriticalityFilter.All);
+                                            if ((criticality == (int)CriticalityFilter.UrgentOnly) && (driver.Criticality.ToLower() != "urgent"))
                                             {
                                                 Log.InfoFormat("Skipping {0}", driver.packageID);
                                                 continue;
@@ -856,9 +856,9 @@ namespace PrisaRix.WindowsService
                                             }
                                             updates.Add(driver);
                                         }
-                                        catch (Exception exception1)
+                                        catch (Exception ex)
                                         {
-                                            Log.InfoFormat("Error reading catalog data for Apps: {0})", exception1.Message);
+                                            Log.InfoFormat("Error reading catalog data for Apps: {0})", ex.Message);
                                         }
                                     }
 

@@ -218,7 +218,6 @@ namespace PrisaRix.WindowsService
                         if (attValue != "") DriveNode.SetAttribute("InterfaceType", attValue);
                         // A missing Index falls back to 0.
                         uint index = (mo["Index"] != null) ? (uint)mo["Index"] : 0;
-                        if (attValue != "") DriveNode.SetAttribute("InterfaceType", attValue);
                         // The mapped drive is the first logical disk on a partition of this disk,
                         // whose WMI ID is "Disk #<index>, Partition #<n>".
                         System.IO.DriveInfo drive = null;
@@ -561,7 +560,7 @@ namespace PrisaRix.WindowsService
             {
                 // On failure the devices gathered so far are still returned, so callers may get a
                 // partial or empty list.
-                Console.WriteLine(String.Format("{0}", ex.ToString()));
+                Console.WriteLine(ex.ToString());
             }
             return collDisplayDevices;
         }

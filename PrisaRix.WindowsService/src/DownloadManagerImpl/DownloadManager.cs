@@ -337,7 +337,7 @@ namespace PrisaRix.WindowsService.DownloadManagerImpl
         {
             var item = evt.DownloadObject;
             // A temporary error is reported to the controller as Connecting with 0 of 0 bytes.
-            Controller.Instance.UpdateDriverDownloadState(item.LinkedPnpDevice, GenericDownloadState.Connecting, System.Convert.ToUInt64(0), System.Convert.ToUInt64(0));
+            Controller.Instance.UpdateDriverDownloadState(item.LinkedPnpDevice, GenericDownloadState.Connecting, 0, 0);
             Log.DebugFormat("Temporary download error for PID:{0}", item.PId);
         }
 

@@ -502,13 +502,13 @@ namespace PrisaRix.WindowsService.Scanning
         /// </summary>
         private static bool getCDCIFWInfo(ref string description, ref ushort vendorID, ref ushort productID, ref ushort revisionID, ref uint packRatID)
         {
-            IntPtr handle = (IntPtr)0;
+            IntPtr handle = IntPtr.Zero;
             try
             {
                 handle = Win32Helper.CDCI_Initialize();
 
                 //On init failure
-                if (handle == (IntPtr)0)
+                if (handle == IntPtr.Zero)
                     return false;
 
                 //create session
@@ -580,7 +580,7 @@ namespace PrisaRix.WindowsService.Scanning
                             {
                                 // Cleans up on the success path itself, because the return skips
                                 // the shared cleanup below.
-                                if (handle != (IntPtr)0)
+                                if (handle != IntPtr.Zero)
                                 {
                                     Win32Helper.CDCI_SetTargetOptionAsUInteger32(handle, 0, Win32Helper.CDCI_HID_TARGET_OPTION_GPIO_INTERFACE, Win32Helper.CDCI_HID_GPIO_INTERFACE_TYPE_I2C, Win32Helper.CDCI_IO_TIMEOUT);
                                     Win32Helper.CDCI_Uninitialize(handle);
@@ -595,7 +595,7 @@ namespace PrisaRix.WindowsService.Scanning
             catch { }
             try
             {
-                if (handle != (IntPtr)0)
+                if (handle != IntPtr.Zero)
                 {
                     Win32Helper.CDCI_SetTargetOptionAsUInteger32(handle, 0, Win32Helper.CDCI_HID_TARGET_OPTION_GPIO_INTERFACE, Win32Helper.CDCI_HID_GPIO_INTERFACE_TYPE_I2C, Win32Helper.CDCI_IO_TIMEOUT);
                     Win32Helper.CDCI_Uninitialize(handle);
