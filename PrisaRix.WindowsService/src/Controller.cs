@@ -149,7 +149,7 @@ namespace PrisaRix.WindowsService {
                 if (launched) {
                     //Wait until tray app notifies us that its initialization is complete.
                     int traySignalWaitCycles = 0;
-                    int screenshotWaitCycles = 0;
+                    int stateRequestWaitCycles = 0;
                     Log.Info("Waiting for tray app to connect.");
                     while(!_uiAppConnected && traySignalWaitCycles < 120) {
                         traySignalWaitCycles++;
@@ -160,8 +160,8 @@ namespace PrisaRix.WindowsService {
                     }
                     else {
                         Log.Info("Tray app has connected;  Waiting for tray app to request state.");
-                        while (!_uiAppRequestedState && screenshotWaitCycles < 120) {
-                            screenshotWaitCycles++;
+                        while (!_uiAppRequestedState && stateRequestWaitCycles < 120) {
+                            stateRequestWaitCycles++;
                             Thread.Sleep(1000);
                         }
 

@@ -428,7 +428,7 @@ namespace PrisaRix.WindowsService
                 }
 
                 nodeList = xmlDoc.SelectNodes("Product/Drivers/Driver");
-                long pkgId = 1;
+                long catalogPosition = 1;
                 if (nodeList != null)
                 {
                     foreach (System.Xml.XmlNode xmlNode in nodeList)
@@ -630,16 +630,16 @@ namespace PrisaRix.WindowsService
                                             pci.driverVersion = driver.driverVersion;
 
                                         // Only add unique Vendor-Device-SubDevice PnPs
-                                        var newPci = false;
+                                        var pciAlreadyAdded = false;
 
                                         foreach (var pciBlock in driver.pciInfo)
                                         {
                                             // Check to see if we have already added this PCI
                                             if (pciBlock.vendorId == pci.vendorId && pciBlock.deviceId == pci.deviceId && pciBlock.subDeviceId == pci.subDeviceId && pciBlock.subVendorId == pci.subVendorId)
-                                                newPci = true;
+                                                pciAlreadyAdded = true;
                                         }
 
-                                        if (!newPci)
+                                        if (!pciAlreadyAdded)
                                             driver.pciInfo.Add(pci);
                                     }
                                 }
@@ -654,7 +654,7 @@ namespace PrisaRix.WindowsService
 
                             if (driver.pciInfo.Count > 0 || driver.ComponentType.ToUpper() == "BIOS")
                             {
-                                driver.catalogPosition = pkgId++;
+                                driver.catalogPosition = catalogPosition++;
                                 updates.Add(driver);
                                 Log.InfoFormat("Catalog contains Driver for this system: {0} {1} ({2})", driver.packageID, driver.display, driver.driverVersion);
                                 Log.InfoFormat("   Driver Rev: {0}", driver.driverVersion);

@@ -144,12 +144,12 @@ namespace PrisaRix.WindowsService
         private static void LogOneTimePing()
         {
             string CheckDate = string.Empty;
-            string LastPollingTime = string.Empty;
+            string AppConfigRetrievalDate = string.Empty;
             try
             {
                 // If LastAppConfigRetrievalDate is missing, today's date is sent. If either read
                 // throws, any value not yet read keeps its initial value.
-                LastPollingTime = RegistryHelper.GetSetting(Constants.ConfigKey.LastAppConfigRetrievalDate, DateTime.Now).ToString("yyyy-MM-dd");
+                AppConfigRetrievalDate = RegistryHelper.GetSetting(Constants.ConfigKey.LastAppConfigRetrievalDate, DateTime.Now).ToString("yyyy-MM-dd");
                 CheckDate = Controller.Instance.AppStateData.LastPollingTime.ToString("yyyy-MM-dd");
             }
             catch (Exception) { }
@@ -166,7 +166,7 @@ namespace PrisaRix.WindowsService
                     Log.Info("Executing OTP.");
 
                     Success = MiscUtils.LogEventToDawsAndWait(new DawsClient.Event
-                    { EventType = DawsClient.EventType.OneTimePingCbt, AdditionalData1 = CheckDate, AdditionalData2 = LastPollingTime }, true);
+                    { EventType = DawsClient.EventType.OneTimePingCbt, AdditionalData1 = CheckDate, AdditionalData2 = AppConfigRetrievalDate }, true);
 
                     // The flag is saved only on success, so a failed send is retried at the next
                     // Heartbeat.

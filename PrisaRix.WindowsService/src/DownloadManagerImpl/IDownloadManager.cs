@@ -44,7 +44,7 @@ namespace PrisaRix.WindowsService.DownloadManagerImpl
 	{
 		void Initialize();
 		void Dispose();
-		void QueueForDownload(UpdateInfo dd);
+		void QueueForDownload(UpdateInfo pnpDevice);
 		void PauseAll();
 		void ResumeAll(bool forceStopped);
 

@@ -142,8 +142,8 @@ namespace PrisaRix.WindowsService.Scanning
                     pnpDevice.releaseDate = queryObj["DriverDate"] != null ? queryObj["DriverDate"].ToString() : string.Empty;
 
                     string compatId = queryObj["CompatID"] != null ? queryObj["CompatID"].ToString() : string.Empty;
-                    string locationNfo = queryObj["DeviceID"] != null ? queryObj["DeviceID"].ToString() : string.Empty;
-                    Log.DebugFormat("Found CompatID on System: {0} and DeviceID: {1}", compatId, locationNfo);
+                    string deviceId = queryObj["DeviceID"] != null ? queryObj["DeviceID"].ToString() : string.Empty;
+                    Log.DebugFormat("Found CompatID on System: {0} and DeviceID: {1}", compatId, deviceId);
 
                     // Defaults keep later version and date comparisons from seeing empty strings.
                     if (string.IsNullOrEmpty(pnpDevice.driverVersion))
@@ -451,7 +451,7 @@ namespace PrisaRix.WindowsService.Scanning
         /// Adds at most one synthetic entry for the touch controller firmware; any failure leaves
         /// the scan result unchanged.
         /// </summary>
-        private static void GetFirmwareDevices(ref SystemUpdateInfo pnpDevices)
+        private static void GetFirmwareDevices(ref SystemUpdateInfo systemInfo)
         {
             try
             {
@@ -490,7 +490,7 @@ namespace PrisaRix.WindowsService.Scanning
                                         pciInfo.subDeviceId);
 
                     //Add to the list of firmware
-                    pnpDevices.pnpDevices.Add(pnpDevice);
+                    systemInfo.pnpDevices.Add(pnpDevice);
                 }
             }
             catch { }
