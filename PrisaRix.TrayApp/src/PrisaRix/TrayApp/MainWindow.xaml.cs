@@ -134,7 +134,6 @@ namespace PrisaRix.TrayApp
                     throw;
                 }
                 Log.Info("Components Initialized.");
-                ToastNotificationClass.ToastActivated tA = toastActivated;
                 CheckAutoCheckEnabled();
                 trayIcon.Visibility = Visibility.Visible;
                 trayIcon.PreviewTrayToolTipOpen += TrayToolTipOpenPreview;
@@ -174,7 +173,7 @@ namespace PrisaRix.TrayApp
 
             // Until this process has polled once, the service's last polling time is the
             // reference; after that, the local time set in PollingTimerExpired takes over.
-            DateTime dt = (_lastPollingTime == DateTime.MinValue) ? dt = PrisaRixWcfClient.AppStateData.LastPollingTime : _lastPollingTime;
+            DateTime dt = (_lastPollingTime == DateTime.MinValue) ? PrisaRixWcfClient.AppStateData.LastPollingTime : _lastPollingTime;
             double totalMinutes = DateTime.Now.Subtract(dt).TotalMinutes;
 
             if (_lastPollingTime == DateTime.MinValue)
@@ -194,20 +193,20 @@ namespace PrisaRix.TrayApp
             {
                 double minutes = _pollingIntervalMinutes - totalMinutes;
                 Log.InfoFormat("Scheduling next poll for {0:0.#} minutes from now.", minutes); 
-                // A period of -1 ms makes every polling timer one-shot; repetition only comes from
+                // An infinite period makes every polling timer one-shot; repetition only comes from
                 // PollingTimerExpired calling SetPollingTimer.
                 _pollingTimer = new Timer(
                     PollingTimerExpired,
                     String.Format("Scheduled for {0} minutes by SetPollingTimer", minutes),
                     TimeSpan.FromMinutes(minutes),
-                    TimeSpan.FromMilliseconds(-1));
+                    Timeout.InfiniteTimeSpan);
                 _nextPollTime = DateTime.Now.AddMinutes(minutes);
             }
             else
             {
                 bool originallyFactoryInstalled = RegistryHelper.GetSetting(ConfigKey.OriginallyFactoryInstalled, 0) == 1;
                 int appInstallType = RegistryHelper.GetSetting(ConfigKey.AppInstallType, 0);
-                string OobeDate = RegistryHelper.GetSetting(ConfigKey.OobeDate, DateTime.MinValue.ToString("yyyyMMdd")); ;
+                string OobeDate = RegistryHelper.GetSetting(ConfigKey.OobeDate, DateTime.MinValue.ToString("yyyyMMdd"));
                 string utcDateTime = DateTime.UtcNow.ToString("yyyyMMdd");
                 
                 Log.InfoFormat("Originally Factory Installed: {0} / Current Install Type: {1} / DU OobeDate {2} / UtcNow: {3}", originallyFactoryInstalled,appInstallType,OobeDate,utcDateTime);
@@ -219,7 +218,7 @@ namespace PrisaRix.TrayApp
                 if (originallyFactoryInstalled && OobeDate == utcDateTime)
                 {
                     Log.InfoFormat("OOBE Case: Scheduling next poll for 60 minutes from now.");
-                    _pollingTimer = new Timer(PollingTimerExpired, "Scheduled for 60 minutes by SetPollingTimer (OOBE Case)", TimeSpan.FromMinutes(60), TimeSpan.FromMilliseconds(-1)); //Hardcode a 60 minute polling if OOBE
+                    _pollingTimer = new Timer(PollingTimerExpired, "Scheduled for 60 minutes by SetPollingTimer (OOBE Case)", TimeSpan.FromMinutes(60), Timeout.InfiniteTimeSpan); //Hardcode a 60 minute polling if OOBE
                     _nextPollTime = DateTime.Now.AddMinutes(60);
                 }
                 else
@@ -227,7 +226,7 @@ namespace PrisaRix.TrayApp
                     Log.InfoFormat("Scheduling next poll for right now.");
                     // A due time of zero fires the callback on a thread-pool thread right away;
                     // the callback calls SetPollingTimer again, which replaces this timer.
-                    _pollingTimer = new Timer(PollingTimerExpired, "Scheduled for immediate expiration by SetPollingTimer", TimeSpan.FromMilliseconds(0), TimeSpan.FromMilliseconds(-1));
+                    _pollingTimer = new Timer(PollingTimerExpired, "Scheduled for immediate expiration by SetPollingTimer", TimeSpan.Zero, Timeout.InfiniteTimeSpan);
                     _nextPollTime = DateTime.Now;
                 }
             }
@@ -238,15 +237,15 @@ namespace PrisaRix.TrayApp
         private void SetRebootReminderTimer()
         {
             Log.Info("Setting reboot reminder timer");
-            // All reminder intervals are one hour expressed in milliseconds (3,600,000); a period
-            // of -1 makes the reminder fire only once.
-            _rebootReminderTimer = new Timer(RebootRequestTimerExpired, null, _rebootRequestInterval, -1); //Just show once
+            // All reminder intervals are one hour expressed in milliseconds (3,600,000); an infinite
+            // period makes the reminder fire only once.
+            _rebootReminderTimer = new Timer(RebootRequestTimerExpired, null, _rebootRequestInterval, Timeout.Infinite); //Just show once
         }
 
         private void SetBiosReminderTimer()
         {
             Log.Info("Setting BIOS installation reminder timer");
-            _biosReminderTimer = new Timer(BiosRequestTimerExpired, null, _biosReminderInterval, -1); //Just show once
+            _biosReminderTimer = new Timer(BiosRequestTimerExpired, null, _biosReminderInterval, Timeout.Infinite); //Just show once
         }
 
 
@@ -260,12 +259,12 @@ namespace PrisaRix.TrayApp
             if (_installReminderTimerIsSet || (DateTime.Now - _lastPollingTime).TotalHours > 24)
             {
                 Log.InfoFormat("...for 24 hours from now (last poll was {0} hours ago).", (DateTime.Now-_lastPollingTime).TotalHours); 
-                _installUpdatesReminderTimer = new Timer(InstallUpdatesReminderTimerExpired, null, (long)(TimeSpan.FromHours(24).TotalMilliseconds), -1); //Just show once
+                _installUpdatesReminderTimer = new Timer(InstallUpdatesReminderTimerExpired, null, (long)(TimeSpan.FromHours(24).TotalMilliseconds), Timeout.Infinite); //Just show once
             }
             else
             {
                 Log.Info("...for 1 hour from now."); 
-                _installUpdatesReminderTimer = new Timer(InstallUpdatesReminderTimerExpired, null, _installUpdatesReminderInterval, -1); //Just show once
+                _installUpdatesReminderTimer = new Timer(InstallUpdatesReminderTimerExpired, null, _installUpdatesReminderInterval, Timeout.Infinite); //Just show once
             }
 
             // Never reset to false, so after the first "later" every install reminder for the rest
@@ -281,12 +280,12 @@ namespace PrisaRix.TrayApp
             if (_downloadReminderTimerIsSet || (DateTime.Now - _lastPollingTime).TotalHours > 24)
             {
                 Log.InfoFormat("...for 24 hours from now (last poll was {0} hours ago).", (DateTime.Now - _lastPollingTime).TotalHours); 
-                _downloadUpdatesReminderTimer = new Timer(DownloadUpdatesReminderTimerExpired, null, (long)(TimeSpan.FromHours(24).TotalMilliseconds), -1); //Just show once
+                _downloadUpdatesReminderTimer = new Timer(DownloadUpdatesReminderTimerExpired, null, (long)(TimeSpan.FromHours(24).TotalMilliseconds), Timeout.Infinite); //Just show once
             }
             else
             {
                 Log.Info("...for 1 hour from now."); 
-                _downloadUpdatesReminderTimer = new Timer(DownloadUpdatesReminderTimerExpired, null, _downloadUpdatesReminderInterval, -1); //Just show once
+                _downloadUpdatesReminderTimer = new Timer(DownloadUpdatesReminderTimerExpired, null, _downloadUpdatesReminderInterval, Timeout.Infinite); //Just show once
             }
 
             // Never cleared, so later download reminders are always 24 hours apart.
@@ -753,7 +752,7 @@ namespace PrisaRix.TrayApp
                       Log.Info("BIOS Installing Toaster will disappear in 3 minutes.");
                       // One-shot timer that closes the installing balloon after 3 minutes.
                       // UpdatesComplete also closes it early when _showingBiosInstalling is set.
-                      biosInstallingToasterTimer = new Timer(BiosInstallingTimerExpired, null, TimeSpan.FromMinutes(3), TimeSpan.FromMilliseconds(-1));
+                      biosInstallingToasterTimer = new Timer(BiosInstallingTimerExpired, null, TimeSpan.FromMinutes(3), Timeout.InfiniteTimeSpan);
                       _showingBiosInstalling = true;
                   }
                   catch (Exception e)
@@ -1187,8 +1186,8 @@ namespace PrisaRix.TrayApp
             MiscUtils.LogEventToDaws(daws_e);
             // IsChecked holds the state from before this handler runs, so false means the user is
             // turning auto-check on. The item is toggled by hand here.
-            bool autoCheckTurnedOn = (bool)SysTrayMenuAutoCheck.IsChecked;
-            if (!autoCheckTurnedOn)
+            bool autoCheckWasOn = SysTrayMenuAutoCheck.IsChecked;
+            if (!autoCheckWasOn)
             {
                 PrisaRixWcfClient.SetAppSetting(ConfigKey.AutoCheckEnabled, 1);
                 SysTrayMenuAutoCheck.IsChecked = true;
@@ -1198,7 +1197,7 @@ namespace PrisaRix.TrayApp
                 if (_pollingTimer != null)
                     SetPollingTimer();
             }
-            else if(autoCheckTurnedOn == true)
+            else if(autoCheckWasOn == true)
             {
                 PrisaRixWcfClient.SetAppSetting(ConfigKey.AutoCheckEnabled, 0);
                 SysTrayMenuAutoCheck.IsChecked = false;
@@ -1207,7 +1206,7 @@ namespace PrisaRix.TrayApp
                 // Pauses the pending poll without disposing the timer; turning auto-check back on
                 // re-arms it. Skipped if no polling timer has been created yet.
                 if (_pollingTimer != null)
-                    _pollingTimer.Change(-1, -1);
+                    _pollingTimer.Change(Timeout.Infinite, Timeout.Infinite);
             }
         }
 
@@ -1393,7 +1392,7 @@ namespace PrisaRix.TrayApp
             }
             Log.Info("Setting app killer timer...");
             //If app doesn't kill itself off within 5 sec, kill it off anyway
-            _selfDestructTimer = new Timer(SelfDestruct, null, TimeSpan.FromSeconds(5), TimeSpan.FromMilliseconds(-1));
+            _selfDestructTimer = new Timer(SelfDestruct, null, TimeSpan.FromSeconds(5), Timeout.InfiniteTimeSpan);
         }
 
         private static void CloseWcfConnection()

@@ -22,12 +22,12 @@ namespace PrisaRix.TrayApp
     public partial class ToasterAllDone : UserControl
     {
         public delegate void ToasterClickedDelegate();
-        public ToasterAllDone.ToasterClickedDelegate OnToasterClicked;
+        public ToasterClickedDelegate OnToasterClicked;
         /// <summary>
         /// Shares the click delegate type but fires only from the close image, which counts as
         /// choosing to reboot later.
         /// </summary>
-        public ToasterAllDone.ToasterClickedDelegate OnRebootLaterClicked;
+        public ToasterClickedDelegate OnRebootLaterClicked;
 
         public ToasterAllDone()
         {

@@ -21,15 +21,15 @@ namespace PrisaRix.TrayApp
         /// </summary>
         public static readonly DependencyProperty MessageProperty =
             DependencyProperty.Register("Message", typeof(string), typeof(ToasterBios),
-            new FrameworkPropertyMetadata((string)""));
+            new FrameworkPropertyMetadata(""));
 
         public static readonly DependencyProperty BalloonTitleProperty =
             DependencyProperty.Register("BalloonTitle", typeof(string), typeof(ToasterBios),
-            new FrameworkPropertyMetadata((string)""));
+            new FrameworkPropertyMetadata(""));
 
         public static readonly DependencyProperty BalloonIconProperty =
             DependencyProperty.Register("BalloonIcon", typeof(string), typeof(ToasterBios),
-            new FrameworkPropertyMetadata((string)""));
+            new FrameworkPropertyMetadata(""));
         public delegate void ToasterClickedDelegate();
         public delegate void UdateBiosLaterClickedDelegate();
         public delegate void UdateBiosNowClickedDelegate();

@@ -23,15 +23,15 @@ namespace PrisaRix.TrayApp
         /// </summary>
         public static readonly DependencyProperty MessageProperty =
             DependencyProperty.Register("Message", typeof(string), typeof(ToasterBiosInstalling),
-            new FrameworkPropertyMetadata((string)""));
+            new FrameworkPropertyMetadata(""));
 
         public static readonly DependencyProperty BalloonTitleProperty =
             DependencyProperty.Register("BalloonTitle", typeof(string), typeof(ToasterBiosInstalling),
-            new FrameworkPropertyMetadata((string)""));
+            new FrameworkPropertyMetadata(""));
 
         public static readonly DependencyProperty BalloonIconProperty =
             DependencyProperty.Register("BalloonIcon", typeof(string), typeof(ToasterBiosInstalling),
-            new FrameworkPropertyMetadata((string)""));
+            new FrameworkPropertyMetadata(""));
 
         public List<Update> Updates;
 

@@ -41,9 +41,9 @@ namespace PrisaRix.TrayApp
         /// Optional callbacks; each is checked for null before it is invoked, so leaving one unset
         /// is allowed.
         /// </summary>
-        public ToasterUpdatesReady.ToasterClickedDelegate OnToasterClicked;
-        public ToasterUpdatesReady.UpdateClickedDelegate OnUpdateClicked;
-        public ToasterUpdatesReady.CancelClickedDelegate OnCancelClicked;
+        public ToasterClickedDelegate OnToasterClicked;
+        public UpdateClickedDelegate OnUpdateClicked;
+        public CancelClickedDelegate OnCancelClicked;
 
         #endregion
 

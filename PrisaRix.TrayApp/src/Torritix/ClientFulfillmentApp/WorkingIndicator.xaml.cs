@@ -5,9 +5,6 @@ namespace Torritix.ClientFulfillmentApp
 {
    public partial class WorkingIndicator : UserControl
    {
-	  static WorkingIndicator()
-	  {
-	  }
 	  public WorkingIndicator()
 	  {
 		 InitializeComponent();
