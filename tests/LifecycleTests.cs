@@ -178,7 +178,7 @@ namespace PrisaRix.Tests
                 string logged;
                 using (var log = new LogRecorder())
                 {
-                    Assert.True(service.Power(PowerBroadcastStatus.ResumeSuspend)); // the first commit waits a minute here
+                    Assert.True(service.Power(PowerBroadcastStatus.ResumeSuspend)); // OnPowerEvent waits a minute here
                     logged = log.Text;
                 }
                 var reset = logged.IndexOf("Tray app not responding to ping - resetting WCF connections.", StringComparison.Ordinal);

@@ -8,8 +8,8 @@ using log4net.Layout;
 
 namespace PrisaRix.Core {
     /// <summary>
-    /// The loggers of the service and of the tray app (log4net, one file each under <see cref="Constants.File.LogPath"/>
-    ///), and the Windows event log entries.
+    /// The loggers of the service and of the tray app (log4net, one file each under <see cref="Constants.File.LogPath"/>),
+    /// and the Windows event log entries.
     /// </summary>
     public static class Logging {
         private const string EventSource = "PrisaRix";

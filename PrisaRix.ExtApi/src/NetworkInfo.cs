@@ -42,10 +42,6 @@ namespace PrisaRix.ExtApi
             set { this._dataClass = value; }
         }
 
-        /// <summary>
-        /// Lowercase names for version and caption differ from the WWAN properties; renaming
-        /// changes the public member names callers use.
-        /// </summary>
         public string version
         {
             get { return this._version; }

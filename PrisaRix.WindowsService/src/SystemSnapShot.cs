@@ -192,8 +192,8 @@ namespace PrisaRix.WindowsService
 
             #endregion
             #region Network
-            // This call sits outside any try block, so an exception from it ends GetSystemSnapShot
-            // and no snapshot is returned or written.
+            // This call sits outside any try block; GetNetworkInfo catches its own failures and
+            // then leaves the Network node out.
             NetworkUtilsApi.GetNetworkInfo(ref dom, ref SnapShotNode);
             #endregion
             #region Drives

@@ -54,8 +54,7 @@ namespace PrisaRix.WindowsService.Scanning
             foreach (ManagementObject queryObj in searcher.Get())
             {
                 string versionNo = queryObj["Version"] != null ? queryObj["Version"].ToString() : string.Empty;//Version number 10.0.12052
-                // Throws on an empty or malformed Version string, and the exception is not caught
-                // here, which aborts the whole scan.
+                // An empty or malformed Version string becomes 0.0.0 (Scanning.Version).
                 Version verObj = new Version(versionNo);
                 systemInfo.osIdentification.majorVersion = verObj.Major.ToString(); //10
                 systemInfo.osIdentification.minorVersion = verObj.Minor.ToString(); //0
