@@ -994,7 +994,7 @@ namespace PrisaRix.WindowsService
             {
                 // open the softwareInventory folder (base)
                 localKeyX64 = RegistryFake4.GetKeyFromKeyName(
-                    @"HKEY_LOCAL_MACHINE\" + ConfigKey.uninstall32RegKey, RegistryFake4.RegistryView.Registry64, false);
+                    @"HKEY_LOCAL_MACHINE\" + ConfigKey.uninstall32RegKey, RegistryView.Registry64, false);
             }
             catch { }
 
@@ -1002,7 +1002,7 @@ namespace PrisaRix.WindowsService
             {
                 // open the softwareInventory folder (base)
                 localKeyX86 = RegistryFake4.GetKeyFromKeyName(
-                    @"HKEY_LOCAL_MACHINE\" + ConfigKey.uninstall32RegKey, RegistryFake4.RegistryView.Registry32, false);
+                    @"HKEY_LOCAL_MACHINE\" + ConfigKey.uninstall32RegKey, RegistryView.Registry32, false);
             }
             catch { }
 

@@ -6,11 +6,6 @@ namespace PrisaRix.Core.Utilities {
     /// Opens an HKEY_LOCAL_MACHINE key by its full name ("HKEY_LOCAL_MACHINE\...") in the 64-bit or the 32-bit registry view.
     /// </summary>
     public static class RegistryFake4 {
-        public enum RegistryView {
-            Registry64,
-            Registry32
-        }
-
         public static RegistryKey GetKeyFromKeyName(string keyName, RegistryView view, bool writable) {
             int separator = keyName.IndexOf('\\');
             string hiveName = separator < 0 ? keyName : keyName.Substring(0, separator);
@@ -25,7 +20,7 @@ namespace PrisaRix.Core.Utilities {
             // The 32-bit view of SOFTWARE is its WOW6432Node subkey seen from the 64-bit view (Mono keeps one view only).
             if (view == RegistryView.Registry32 && subKeyName.StartsWith(@"SOFTWARE\", StringComparison.OrdinalIgnoreCase))
                 subKeyName = @"SOFTWARE\WOW6432Node\" + subKeyName.Substring(@"SOFTWARE\".Length);
-            return RegistryKey.OpenBaseKey(hive, Microsoft.Win32.RegistryView.Registry64).OpenSubKey(subKeyName, writable);
+            return RegistryKey.OpenBaseKey(hive, RegistryView.Registry64).OpenSubKey(subKeyName, writable);
         }
     }
 }
